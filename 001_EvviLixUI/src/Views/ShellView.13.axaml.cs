@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace EvviLix.UI.Views;
+
+public partial class ShellView : UserControl, IDialogHost
+{
+}
