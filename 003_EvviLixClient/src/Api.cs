@@ -42,7 +42,7 @@ public abstract class JsonApi
     /// server's JSON error body when one parses. Otherwise the kind is "internal" and the message
     /// is like "HTTP 404".
     /// </summary>
-    protected static async Task<T> Read<T>(HttpResponseMessage r, CancellationToken ct)
+    protected static async Task<T> Read<T>(HttpResponseMessage r, CancellationToken ct = default)
     {
         if (!r.IsSuccessStatusCode)
         {
@@ -88,4 +88,23 @@ public abstract class JsonApi
     }
 
     protected static string E(string s) => Uri.EscapeDataString(s);
+}
+
+/// <summary>The server's error reply: <c>{"kind","message"}</c>.</summary>
+public sealed record ErrorBody(string Kind, string Message);
+
+/// <summary>Adds the session ticket to every request as <c>Authorization: Bearer</c>.</summary>
+public sealed class TicketHandler : DelegatingHandler
+{
+    public TicketHandler(HttpMessageHandler inner) : base(inner) { }
+
+    /// <summary>Null until a login or resume.</summary>
+    public string? Ticket { get; set; }
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        if (Ticket != null)
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Ticket);
+        return base.SendAsync(request, ct);
+    }
 }

@@ -34,3 +34,5 @@ public sealed record BackupRun(ulong Number, string Kind, string Trigger, long S
 public sealed record BackupStatus(BackupConfig Config, string Running, long? NextNs, BackupRun LastBackup,
     BackupRun LastMirror, ulong MirrorChange, ulong ServerChange, List<BackupSet> Sets, List<BackupRun> Runs,
     string TargetError);
+
+public sealed record BackupVerify(ulong Files, ulong Bytes, List<string> Problems);

@@ -15,9 +15,6 @@ namespace EvviLix.Client;
 // Model catalogs are read live, per account; a provider that cannot be
 // asked is reported as an error, never substituted from a table.
 
-/// The supported agents.
-public enum CodingAgent { Claude, Codex, Grok }
-
 
 public static class CodingAgents
 {

@@ -1,12 +1,12 @@
 namespace EvviLix.Client;
 
-/// <summary>One row of /api/v1/workitems — a stage task or a review on a branch.</summary>
+/// <summary>One issue (a work item): its fields, links and discussion, as the items endpoints return it.
+/// Scope is "" for a server-wide item, else the repository it belongs to.</summary>
 public sealed record WorkItem(
-    long ItemId, string Repo, string Branch, string Path,
-    string Kind,            // stage | review
-    string Status,          // for reviews: open | done (for stage-tasks the client derives from the branch)
-    string Owner,
-    int Threads, int Votes, long TimeNs);
+    ulong Number, string Kind, string Title, string Body, string State, string Severity,
+    string Assignee, string FoundIn, string Scope, string CreatedBy, long CreatedNs, long UpdatedNs,
+    ulong? Parent, List<string> Labels, List<ulong> Changes, List<string> Docs,
+    List<ReviewComment> Comments, List<ItemAttachment>? Attachments = null);
 
 /// <summary>The owner's desk (web `renderDesk`): active branches, held docs, pending review.</summary>
 public sealed record Desk(string User, List<DocLock> Locks, List<Shelf> Shelves,

@@ -2,9 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using EvviLix.Protocol;
-
-using C = EvviLix.Protocol.FederatedClient;
 
 namespace EvviLix.Client;
 

@@ -3,10 +3,6 @@ namespace EvviLix.Client;
 // The wire shapes behind the Trace page and the import dialog. Lists are
 // `List<T>` (not `IReadOnlyList<T>`) so System.Text.Json deserializes them.
 
-/// <summary>One where of a document item's implementation or test bodies. There may be
-/// several per family; Selected marks the one in the chosen language family.</summary>
-public sealed record TraceHit(string File, uint Line, bool Selected);
-
 /// <summary>One document element's row. Code/Tests hold its implementation and test hits;
 /// Changed means the body changed.</summary>
 public sealed record TraceRow(

@@ -165,7 +165,7 @@ public sealed class WorkspaceChats
 			"Needs resolution" => ChatStatus.NeedsResolution,
 			"Needs attention" => ChatStatus.Failed,
 			"Stopped" or "Interrupted" or "Working" => ChatStatus.Paused,
-			_ => chat.Entries.Count == 0 ? ChatStatus.New : ChatStatus.WaitingForInput
+			_ => chat.Entries.Count == 0 ? ChatStatus.None : ChatStatus.WaitingForInput
 		};
 	}
 

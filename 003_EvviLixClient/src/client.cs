@@ -10,6 +10,10 @@ public record SummaryLease(string Lease, ulong Change, FileDiff Diff);
 public sealed class AgentClient : JsonApi
 {
     ServerClient? rw;
+
+    /// <summary>Every call goes through <c>evvilix ws-call</c>; <paramref name="server"/> is the session whose ticket it passes on.</summary>
+    public AgentClient(ServerClient? server) : base(new HttpClient()) { rw = server; }
+
     public Task<ThreadCheckout> CheckoutThread(string root, string id) => Post<ThreadCheckout>("thread-checkout", new { root, id });
     public Task<List<TreeEntry>> LocalArtifactFiles(string root, string path) => Post<List<TreeEntry>>("artifacts/listing", new { root, path });
     public Task<ArtifactScan> ScanArtifacts(string root) => Post<ArtifactScan>("artifacts/scan", new { root });
