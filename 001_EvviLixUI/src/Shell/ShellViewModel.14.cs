@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvviLix.Client;
 using EvviLix.UI.ViewModels;
-using static EvviLix.UI.Shell.BackendFactory;
-using static EvviLix.UI.Shell.ShellCommands;
 
 namespace EvviLix.UI.Shell;
 

@@ -2,8 +2,6 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvviLix.Client;
-using EvviLix.UI.Design;
-using EvviLix.UI.Tabs;
 
 namespace EvviLix.UI.Shell;
 
@@ -134,7 +132,11 @@ public sealed partial class ShellViewModel : ObservableObject
         UpdateSaveState();
     }
 
-    [ObservableProperty]
+    /// <summary>
+    /// CaseBodyReadOnly depends on this flag, so the body's editability refreshes whenever it
+    /// changes.
+    /// </summary>
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CaseBodyReadOnly))]
     public partial bool CaseEnhancing { get; set; }
 
     partial void OnCaseEnhancingChanged(bool value) =>
@@ -303,7 +305,7 @@ public sealed partial class ShellViewModel : ObservableObject
     partial void OnCurrentCaseChanged(CaseFile? value) => OnPropertyChanged(nameof(HasCase));
 
     [ObservableProperty]
-    public partial bool ItemsMine { get; set; }
+    public partial bool ItemsMine { get; set; } = true;
 
     partial void OnItemsMineChanged(bool value) => Guard(LoadItems);
 
@@ -326,44 +328,4 @@ public sealed partial class ShellViewModel : ObservableObject
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
-    [RelayCommand] void OpenCaseFull() => OpenCase();
-    [RelayCommand] void OpenAdmin() => OpenAdminPane();
-    [RelayCommand] Task ChangePassword() => ChangePasswordAsync();
-    [RelayCommand] Task Start() => StartAsync();
-    [RelayCommand]
-    async Task Refresh()
-    {
-        // Nothing is refreshed without a connection. Replicas are refreshed before the current
-        // path is reopened.
-        if (!await EnsureConnected()) return;
-        await RefreshReplicas();
-        await Open(FileTarget.Path);
-    }
-    [RelayCommand] Task Up() => UpOne();
-    [RelayCommand] Task Publish() => Guard(PublishAsync);
-    [RelayCommand] Task Restore() => Guard(RestoreAsync);
-    [RelayCommand] Task Upload(FileRowVm? f) => Guard(() => UploadAsync(f));
-    [RelayCommand] Task OpenPendingExternalDiff() => OpenPending();
-    [RelayCommand] Task GetLatest() => Guard(GetLatestAsync);
-    [RelayCommand] Task Submit() => Guard(SubmitAsync);
-    [RelayCommand] Task RevertAll() => Guard(RevertAllAsync);
-    /// <summary>
-    /// Enum.TryParse is case-sensitive here, and a string that names no ResolveWhere value does
-    /// nothing.
-    /// </summary>
-    [RelayCommand] Task Resolve(string where) => Enum.TryParse(where, out ResolveWhere w) ? Guard(() => ApplyResolve(w)) : Task.CompletedTask;
-    [RelayCommand] void ShowHistory() => SetDepotPage(false);
-    [RelayCommand] void ShowFiles() => SetDepotPage(true);
-    [RelayCommand] void Compare() => Guard(CompareAsync);
-    [RelayCommand] void SetLens(string lens) => SetViewLens(lens);
-    [RelayCommand] void ToggleLens() => ToggleViewLens();
-    [RelayCommand] Task CheckOut() => Guard(CheckOutAsync);
-    [RelayCommand] Task CheckIn() => Guard(CheckInAsync);
-    [RelayCommand] Task DiscardCheckOut() => Guard(DiscardCheckOutAsync);
-    [RelayCommand] Task Properties() => Guard(ShowPropertiesAsync);
-    [RelayCommand] Task DeleteDocument() => Guard(DeleteDocumentAsync);
-    [RelayCommand] Task ShowDeleted() => Guard(ShowDeletedAsync);
-    [RelayCommand] Task RestoreDeleted() => Guard(RestoreDeletedAsync);
-    [RelayCommand] Task LibrarySettings() => Guard(LibrarySettingsAsync);
-    [RelayCommand] Task NewDepot() => Guard(NewDepotAsync);
 }

@@ -59,7 +59,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     // Applies the selected review suggestion to its branch: the thread is resolved and the
     // pull request gets a new iteration.
-    async Task ApplySuggestion(ReviewEntryVm e)
+    async Task ApplyPrSuggestion(ReviewEntryVm e)
     {
         if (e?.C.Suggestion is null || CurrentReview is not { } r) return;
         var ok = await Ask(new(

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia;
 using Avalonia.Media;
 using EvviLix.Client;
-using EvviLix.UI.Viewer;
 using EvviLix.UI.Binder;
 using EvviLix.UI.ViewModels;
 using EvviLix.UI.Views;

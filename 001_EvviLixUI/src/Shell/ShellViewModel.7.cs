@@ -5,7 +5,6 @@ using EvviLix.Client;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using EvviLix.UI.Av;
 namespace EvviLix.UI.Shell;
 public sealed partial class ShellViewModel
 {

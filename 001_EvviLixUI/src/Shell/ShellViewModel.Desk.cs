@@ -96,7 +96,7 @@ public sealed partial class ShellViewModel
         // the repository determines the binder entry; of several views of the same
         // repository, the one on the branch is preferred
         var hits = Binder.SelectMany(p => p.Children).SelectMany(s => s.Children)
-            .Where(n => n.Kind is NodeKind.Repository or NodeKind.Workstation && n.Path == repo).ToList();
+            .Where(n => n.Kind is NodeKind.Repo or NodeKind.Library && n.Repo == repo).ToList();
         // An entry on the same branch wins; otherwise the first match is used.
         var target = hits.FirstOrDefault(n => n.Branch == branch) ?? hits.FirstOrDefault();
         if (target is null)

@@ -93,7 +93,8 @@ public sealed partial class ShellViewModel
     private Task ApplySuggestion(ReviewEntryVm? e) => Guard(async () =>
     {
         var review = CurrentReview;
-        // Only reviews of a shelf can take a suggestion; any other target does nothing.
+        // A pull request (a branch) takes it as a new iteration; other targets but a shelf do nothing.
+        if (e is not null && review?.Target.Kind == "branch") { await ApplyPrSuggestion(e); return; }
         if (e is null || review?.Target.Kind != "shelf") return;
         var v = await Ask(new FormSpec("Apply the suggested change",
             $"This rewrites {e.C.Path} on the shelf. {e.User}: {e.C.Text}", "Apply",

@@ -213,7 +213,6 @@ public sealed partial class ShellViewModel : ObservableObject
 	ulong? pendingReview; ulong? pendingShelf;
 	string? pendingPath;
 
-	[ObservableProperty] private LeftTabVm? selectedLeftTab;
 	[ObservableProperty] private string myWorkHeader = "0 open tabs";
 
 	Desk? lastDesk;
@@ -226,7 +225,6 @@ public sealed partial class ShellViewModel : ObservableObject
 	/// "threadsX".
 	/// </summary>
 	public const string ThreadPrefix = "threads/";
-	[ObservableProperty] private bool wsThreadsExpanded;
 	[ObservableProperty] private string workspaceBranchesHeader = "Branches";
 
 	/// <summary>
@@ -246,21 +244,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
 	// Ticket detail pane
 	[ObservableProperty] private string[]? caseAssignees;
-	[ObservableProperty] private string edTitle = "";
-	[ObservableProperty] private string edBody = "";
-	[ObservableProperty] private string edKind = "issue";
-	[ObservableProperty] private string edState = "backlog";
-	[ObservableProperty] private string edSeverity = "normal";
-	[ObservableProperty] private string edAssignee = "";
-	[ObservableProperty] private string edFoundIn = "";
-	[ObservableProperty] private string edLabels = "";
 	[ObservableProperty] private string caseSaveState = "";
-	/// <summary>
-	/// CaseBodyReadOnly depends on this flag, so the body's editability refreshes whenever it
-	/// changes.
-	/// </summary>
-	[ObservableProperty, NotifyPropertyChangedFor(nameof(CaseBodyReadOnly))] private bool caseEnhancing;
-	[ObservableProperty] private bool caseSaving;
 	bool loadingFields;
 	// edits arrived while a save was in flight
 	bool saveAgain;
@@ -268,8 +252,6 @@ public sealed partial class ShellViewModel : ObservableObject
 
 	// Older versions of the selected ticket
 	[ObservableProperty] private List<TicketVersion> ticketVersions = new();
-	[ObservableProperty] private TicketVersion? selectedTicketVersion;
-	[ObservableProperty] private bool viewingVersion;
 	[ObservableProperty] private string versionBanner = "";
 	[ObservableProperty] private string versionChanges = "";
 	[ObservableProperty] private bool chTitle, chBody, chKind, chState, chSeverity, chAssignee, chFoundIn, chLabels;
@@ -284,25 +266,15 @@ public sealed partial class ShellViewModel : ObservableObject
 	string? recordingFfmpeg;
 	DispatcherTimer? recordingTimer;
 	[ObservableProperty] private bool recording;
-	[ObservableProperty] private bool recordingPaused;
 	[ObservableProperty] private bool recordingBusy;
 	[ObservableProperty] private string recordingTime = "00:00";
 
 	public const int WikiTab = 11;
 
-	[ObservableProperty] private WikiScopeVm? wikiScope;
-	[ObservableProperty] private WikiInfo? selectedWikiPage;
-	[ObservableProperty] private WikiPage? wikiCurrent;
 	[ObservableProperty] private string wikiTitle = "";
 	[ObservableProperty] private string wikiMeta = "";
 	[ObservableProperty] private string wikiText = "";
-	[ObservableProperty] private string wikiMode = "preview";
-	[ObservableProperty] private string wikiEditTitle = "";
-	[ObservableProperty] private string wikiEditText = "";
-	[ObservableProperty] private string wikiEditComment = "";
 	[ObservableProperty] private WikiRevRowVm? selectedWikiRev;
-	[ObservableProperty] private string wikiBanner = "";
-	[ObservableProperty] private string wikiFilter = "";
 	/// <summary>
 	/// This starts as an empty list rather than null, so bindings can enumerate it before any
 	/// titles load.
@@ -311,7 +283,6 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private IReadOnlyList<string> wikiSlugs = Array.Empty<string>();
 	[ObservableProperty] private string wikiEditStatus = "";
 	[ObservableProperty] private bool wikiHasDraft;
-	[ObservableProperty] private WikiPage? wikiConflict;
 
 	List<WikiInfo> wikiAll = new();
 	uint? wikiEditBase;
@@ -323,20 +294,11 @@ public sealed partial class ShellViewModel : ObservableObject
 	bool wikiListing;
 	readonly WikiDrafts wikiDrafts = new();
 
-	[ObservableProperty] private PrStatus? currentPr;
 	[ObservableProperty] private string prSummary = "";
-	(WorkspaceChats, WorkspaceChat)? prChat;
-	[ObservableProperty] private ItemRowVm? selectedWorkItem;
-	[ObservableProperty] private string? itemKindFilter;
-	[ObservableProperty] private string? itemStateFilter;
 	[ObservableProperty] private string itemSearch = "";
 	[ObservableProperty] private string matrixHeader = "Traceability";
-	[ObservableProperty] private MatrixRowVm? selectedMatrixRow;
 
-	[ObservableProperty] private BaselineRowVm? selectedBaseline;
 
-	[ObservableProperty] private bool caseOpen;
-	[ObservableProperty] private CaseFile? currentCase;
 	[ObservableProperty] private string caseTitle = "";
 	[ObservableProperty] private string caseSubtitle = "";
 	[ObservableProperty] private string caseBody = "";
@@ -346,7 +308,6 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private LedgerRowVm? selectedCaseChange;
 
 	[ObservableProperty] private ItemRowVm? deskSelectedItem;
-	[ObservableProperty] private bool itemsMine = true;
 
 	/// <summary>
 	/// The display text doubles as the constant's value, so rewording a choice also changes what
@@ -363,8 +324,4 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private string workspaceSubtitle = "";
 	[ObservableProperty] private IBrush workspaceSubtitleBrush = IconBrushes.Body;
 
-	/// <summary>
-	/// There is no initializer, so this starts at 0 rather than 1 until it is assigned.
-	/// </summary>
-	[ObservableProperty] private double uiZoom;
 }

@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using EvviLix.Client;
-using EvviLix.UI.Builder;
 using EvviLix.UI.Controls;
 using EvviLix.UI.Shell;
 using System.Diagnostics;

@@ -7,6 +7,7 @@ namespace EvviLix.UI.Views;
 /// </summary>
 public interface IDialogHost
 {
+    Panel DialogLayer { get; }
     void ShowOverlay(Control content);
     void CloseOverlay();
 }

@@ -17,10 +17,10 @@ namespace EvviLix.UI.Views;
 /// </summary>
 public partial class ImportGitDialog : UserControl
 {
-    public GitImportDialogVm? VM => DataContext as GitImportDialogVm;
+    public ImportGitVm? VM => DataContext as ImportGitVm;
 
     /// <summary>The checked repositories.</summary>
-    public GitRepoRowVm[] SelectedGitRepos => VM?.SelectedGitRepos ?? [];
+    public GitRepoRowVm[] SelectedGitRepos => VM?.Repos.Where(r => r.Picked).ToArray() ?? [];
 
     /// <summary>Row template: checkbox, repo name, path and a trailing dim label.</summary>
     public static readonly FuncDataTemplate<GitRepoRowVm> RepoRowTemplate = new((_, _) => BuildRepoRow());

@@ -12,8 +12,6 @@ namespace EvviLix.UI.Views;
 
 public partial class ShellView : UserControl, IDialogHost
 {
-    public ShellView() { InitializeComponent(); }
-
     /// <summary>
     /// Each item gets its own control tree with string bindings to the item, so these names must
     /// match FileLogRowVm members, unchecked at compile time.

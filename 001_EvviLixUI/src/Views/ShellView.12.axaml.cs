@@ -13,11 +13,6 @@ namespace EvviLix.UI.Views;
 
 public partial class ShellView : UserControl, IDialogHost
 {
-    public ShellView()
-    {
-        InitializeComponent();
-    }
-
     internal static readonly FuncDataTemplate<BoundRowVm> BoundRowTemplate = new((_, _) =>
     {
         var grid = new Grid
@@ -61,26 +56,6 @@ public partial class ShellView : UserControl, IDialogHost
         grid.Children.Add(detail);
 
         return grid;
-    });
-
-    /// <summary>
-    /// Key docks left by default and the last child fills what remains, so the value must be added
-    /// after the key to wrap in the leftover width.
-    /// </summary>
-    internal static readonly FuncDataTemplate<KeyValue> KeyValueTemplate = new((_, _) =>
-    {
-        var dock = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
-
-        var key = new TextBlock();
-        key.Classes.Add("k");
-        key.Bind(TextBlock.TextProperty, new Binding("Key"));
-        dock.Children.Add(key);
-
-        var value = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
-        dock.Children.Add(value);
-
-        return dock;
     });
 
     internal static readonly FuncDataTemplate<CheckRowVm> CheckRowTemplate = new((_, _) =>

@@ -8,12 +8,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using EvviLix.UI.Components;
-using EvviLix.UI.Dialogs;
-using EvviLix.UI.Filter;
-using EvviLix.UI.Services;
 using EvviLix.UI.Shell;
-using EvviLix.UI.Theme;
 
 namespace EvviLix.UI.Views;
 

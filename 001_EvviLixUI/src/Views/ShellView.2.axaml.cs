@@ -14,6 +14,7 @@ using EvviLix.Client;
 using EvviLix.UI.Binder;
 using EvviLix.UI.Controls;
 using EvviLix.UI.Shell;
+using EvviLix.UI.ViewModels;
 
 namespace EvviLix.UI.Views;
 
@@ -281,7 +282,7 @@ public partial class ShellView : UserControl, IDialogHost
                     string? folder = Vm.LocalArtifactPath(fileRow);
                     if (folder is not null)
                     {
-                        Workspace? fileWorkspace = Vm.Workspace;
+                        AgentWorkspace? fileWorkspace = Vm.Workspace;
                         if (fileWorkspace is not null)
                             Item("Add artifact listener…",
                                 Vm.AddArtifactListenerCommand, null);
@@ -367,7 +368,7 @@ public partial class ShellView : UserControl, IDialogHost
                 break;
             case MappingRowVm mappingRow:
                 Item("Open repository", Vm.OpenMappingCommand, item);
-                Workspace? mappedWorkspace = Vm.Workspace;
+                AgentWorkspace? mappedWorkspace = Vm.Workspace;
                 if (mappedWorkspace is not null)
                 {
                     Item("Add artifact listener…", Vm.AddArtifactListenerCommand, null);

@@ -7,11 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
-using EvviLix.UI.Contracts.Messages;
-using EvviLix.UI.Core;
-using EvviLix.UI.Core.Services;
-using EvviLix.UI.Desktop;
-using EvviLix.UI.FileManager.ViewModels;
 using EvviLix.UI.Shell;
 
 namespace EvviLix.UI.Views;

@@ -18,42 +18,12 @@ namespace EvviLix.UI.Views;
 
 public partial class ShellView : UserControl, IDialogHost
 {
-    public ShellView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    private void LoadSidebarWidth() => ApplySidebarWidth(_canvasConfigLoader());
-
-    private void SaveSidebarWidth(double width)
-    {
-        // A failure to resolve, read or write the file only loses the saved width; the resize on
-        // screen is kept.
-        try
-        {
-            var path = CanvasConfigStore.ResolvePath(_cfgPath);
-            // The whole config is reloaded and only SidebarWidth is changed, so every other
-            // setting is written back as it was read.
-            var obj = _canvasConfigLoader();
-            // Clamp into [SideMin, SideMax] before writing, so a drag past either limit is stored
-            // as that limit and the next load starts in range.
-            obj.SidebarWidth = Math.Max(CanvasConfigStore.SideMin, Math.Min(CanvasConfigStore.SideMax, width));
-            CanvasConfigStore.Write(obj, path);
-        }
-        catch { /* non-fatal */ }
-    }
-
-    /// <summary>
-    /// Goes through SaveSidebarWidth so every save is clamped and guarded.
-    /// </summary>
-    private void _canvasConfigSaver(double width) => SaveSidebarWidth(width);
-
     /// <summary>
     /// These templates are shared by all instances, and each builds new controls per row. The
     /// bindings name properties as strings, so renaming a row view-model property only fails at
     /// runtime, leaving the cell blank.
     /// </summary>
-    private static class RowTemplates
+    private static partial class RowTemplates
     {
         public static readonly IDataTemplate PendingRowDetail =
             new FuncDataTemplate<PendingRowVm>((_, _) => BuildPendingRowDetail());

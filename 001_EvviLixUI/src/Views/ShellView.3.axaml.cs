@@ -18,6 +18,7 @@ using Avalonia.Media;
 using EvviLix.UI;
 using EvviLix.UI.Controls;
 using EvviLix.UI.Shell;
+using EvviLix.UI.ViewModels;
 
 using EvviLix.Client;
 

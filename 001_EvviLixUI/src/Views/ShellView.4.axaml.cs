@@ -1,7 +1,6 @@
 namespace EvviLix.UI.Views;
 
 using Avalonia.Controls;
-using EvviLix.UI.Modes;
 using EvviLix.UI.Shell;
 
 public partial class ShellView : UserControl, IDialogHost {

@@ -9,9 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using EvviLix.Client;
-using EvviLix.Client.Workspace;
 using EvviLix.UI.Controls;
-using EvviLix.UI.Panels;
 using EvviLix.UI.Shell;
 
 namespace EvviLix.UI.Views;

@@ -19,7 +19,7 @@ public partial class ShellView : UserControl, IDialogHost
     /// that shows these row types. Bindings are by property name, so renaming a row-model property
     /// breaks them without a compile error.
     /// </summary>
-    private static class RowTemplates
+    private static partial class RowTemplates
     {
         public static readonly FuncDataTemplate<LinkedMemberRowVm> LinkedMemberCell =
             new FuncDataTemplate<LinkedMemberRowVm>((_, _) => new TextBlock

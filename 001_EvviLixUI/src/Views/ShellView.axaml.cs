@@ -81,6 +81,20 @@ public partial class ShellView : UserControl, IDialogHost
 
     Panel IDialogHost.DialogLayer => this.FindControl<Panel>("DialogLayer")!;
 
+    public void ShowOverlay(Control content)
+    {
+        var layer = ((IDialogHost)this).DialogLayer;
+        layer.Children.Add(content);
+        layer.IsVisible = true;
+    }
+
+    public void CloseOverlay()
+    {
+        var layer = ((IDialogHost)this).DialogLayer;
+        layer.Children.Clear();
+        layer.IsVisible = false;
+    }
+
     public void Attach(ShellViewModel vm)
     {
         DataContext = vm;
