@@ -265,7 +265,7 @@ public sealed partial class ShellViewModel : ObservableObject
     partial void OnItemKindFilterChanged(string value) => Guard(LoadItems);
 
     [ObservableProperty]
-    public partial string ItemStateFilter { get; set; } = ItemFilter.OpenOnly;
+    public partial string ItemStateFilter { get; set; } = "Unresolved";
 
     partial void OnItemStateFilterChanged(string value) => Guard(LoadItems);
 
@@ -310,7 +310,7 @@ public sealed partial class ShellViewModel : ObservableObject
     partial void OnItemsMineChanged(bool value) => Guard(LoadItems);
 
     [ObservableProperty]
-    public partial double UiZoom { get; set; } = 1.0;
+    public partial double UiZoom { get; set; } = LoadZoom();
 
     partial void OnUiZoomChanged(double value)
     {

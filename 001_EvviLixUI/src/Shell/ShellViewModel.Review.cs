@@ -288,7 +288,7 @@ public sealed partial class ShellViewModel
 
     public ObservableCollection<ShelfRowVm> Shelves { get; } = [];
     public ObservableCollection<ReviewRowVm> Reviews { get; } = [];
-    public List<string> ReviewFilters { get; } = ReviewStateRow.States;
+    public List<string> ReviewFilters { get; } = ["Open", "Draft", "Approved", "Rejected", "Merged", "Closed", "All"];
     public bool HasReview => CurrentReview is not null;
 
     /// <summary>The votes of the review open in the centre view, for binding (Chapter 25).</summary>

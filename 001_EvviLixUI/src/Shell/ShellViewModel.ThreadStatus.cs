@@ -15,18 +15,18 @@ public static class ThreadStatus
 {
     /// <summary>Someone needs to act, so the row asks for attention. Working and
     /// Paused do not: the first is the model's turn, the second asked for nothing.</summary>
-    public static bool NeedsYou(ChatStatus s) => s >= ChatStatus.NeedsYou;
+    public static bool NeedsYou(ChatStatus s) => s >= ChatStatus.WaitingForInput;
 
     /// <summary>
     /// A status not listed here gets an empty label.
     /// </summary>
     public static string Label(ChatStatus s) => s switch
     {
-        ChatStatus.AwaitingApproval => "Needs approval",
+        ChatStatus.NeedsApproval => "Needs approval",
         ChatStatus.Failed => "Failed",
-        ChatStatus.Conflicts => "Conflicts",
+        ChatStatus.NeedsResolution => "Conflicts",
         ChatStatus.ReadyForReview => "Ready for review",
-        ChatStatus.NeedsYou => "Needs your reply",
+        ChatStatus.WaitingForInput => "Needs your reply",
         ChatStatus.Working => "Working",
         ChatStatus.Paused => "Paused",
         ChatStatus.Merged => "Merged",
@@ -38,11 +38,11 @@ public static class ThreadStatus
     /// </summary>
     public static IBrush Brush(ChatStatus s) => s switch
     {
-        ChatStatus.AwaitingApproval => StatusIcon.Orange,
+        ChatStatus.NeedsApproval => StatusIcon.Orange,
         ChatStatus.Failed => StatusIcon.Red,
-        ChatStatus.Conflicts => StatusIcon.Rust,
+        ChatStatus.NeedsResolution => StatusIcon.Rust,
         ChatStatus.ReadyForReview => StatusIcon.Blue,
-        ChatStatus.NeedsYou => StatusIcon.Amber,
+        ChatStatus.WaitingForInput => StatusIcon.Amber,
         ChatStatus.Working => Native.Ok,
         ChatStatus.Merged => StatusIcon.Purple,
         _ => Native.Dim,
@@ -54,11 +54,11 @@ public static class ThreadStatus
     /// </summary>
     private static string Explain(ChatStatus s) => s switch
     {
-        ChatStatus.AwaitingApproval => "an agent is waiting for you to allow or deny a tool call",
+        ChatStatus.NeedsApproval => "an agent is waiting for you to allow or deny a tool call",
         ChatStatus.Failed => "the last turn ended in an error",
-        ChatStatus.Conflicts => "the merge into main has conflicts for you to resolve",
+        ChatStatus.NeedsResolution => "the merge into main has conflicts for you to resolve",
         ChatStatus.ReadyForReview => "the work is done and ready for your review",
-        ChatStatus.NeedsYou => "the agent is waiting for your reply",
+        ChatStatus.WaitingForInput => "the agent is waiting for your reply",
         ChatStatus.Working => "an agent is working",
         ChatStatus.Paused => "stopped; send a message to carry on",
         ChatStatus.Merged => "merged into main, nothing left to do",

@@ -15,6 +15,19 @@ public sealed partial class ShellViewModel : ObservableObject
 	/// SelectedNode. Views bind to the generated names, and assigning a field directly skips the
 	/// notification.
 	/// </summary>
+	public ShellViewModel(ServerClient server, Hello hello)
+	{
+		Server = server;
+		Agent = new AgentClient(server);
+		User = server.User ?? throw new EvviLixException("invalid", "Sign in before opening the workbench");
+		ServerName = hello.ServerName;
+		ServerVersion = hello.ServerVersion;
+		Binder = []; Branches = []; Files = []; Ledger = []; Versions = []; Redline = [];
+		FileHistory = []; Diff = []; Pending = []; Details = []; Bound = []; SectionInfo = [];
+		ExternalToolsAvailable = !OperatingSystem.IsBrowser();
+		Admin = new AdminViewModel(this);
+	}
+
 	ArtifactScan? lastScan;
 	string? scanRoot;
 	int scanGeneration;
@@ -87,7 +100,7 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private string sectionTitle = "";
 
 	[ObservableProperty] private string statusText = "Starting…";
-	[ObservableProperty] private IBrush statusBrush = IconBrushes.Body;
+	[ObservableProperty] private IBrush statusBrush = Native.Ink;
 	[ObservableProperty] private string statusWorkspace = "";
 	[ObservableProperty] private string statusCount = "0 change sets";
 	[ObservableProperty] private bool busy;
@@ -322,6 +335,6 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private bool switcherOpen;
 	[ObservableProperty] private string workspaceTitle = "No branch open";
 	[ObservableProperty] private string workspaceSubtitle = "";
-	[ObservableProperty] private IBrush workspaceSubtitleBrush = IconBrushes.Body;
+	[ObservableProperty] private IBrush workspaceSubtitleBrush = Native.Ink;
 
 }
