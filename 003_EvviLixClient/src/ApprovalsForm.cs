@@ -18,6 +18,9 @@ public sealed record Shelf(ulong Number, string Repo, string Branch, string Owne
                  string Description, long TimeNs, List<SubmitFileRec> Files,
                  ulong? Submitted);
 
+/// <summary>What applying a review suggestion to a shelf did, in one line.</summary>
+public sealed record UpdateShelf(string Summary);
+
 /// <summary>
 /// A library rule for one directory of a repo: mode, checkout requirement,
 /// filename prefix, column schema and minimum marking.

@@ -5,7 +5,8 @@ using System.Text.Json.Serialization;
 /// One row of the review inbox: a shelf, a change, a branch to merge or a
 /// file version — all "things waiting for eyes".
 public sealed record ReviewTarget(string Kind, string Repo, string Branch = "",
-    ulong? Shelf = null, ulong? Change = null, string? Path = null, string? Version = null, string? Into = null) {
+    ulong? Shelf = null, ulong? Change = null, string? Path = null, string? Version = null, string? Into = null,
+    string? Blob = null) {
     /// <summary>
     /// Derived label, kept out of the JSON. Any Kind other than the three named ones falls to the
     /// file form: a null Path or Version just drops out, and a null Shelf gives "shelf S". Shelf 42

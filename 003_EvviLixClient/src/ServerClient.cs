@@ -338,6 +338,7 @@ public sealed class ServerClient : JsonApi {
     public Task<List<FileDiff>> ShelfDiff(ulong n) => Get<List<FileDiff>>($"api/v1/shelves/{n}/diff");
     public Task<ChangeRec> ShelfSubmit(ulong n) => Post<ChangeRec>($"api/v1/shelves/{n}/submit", new { });
     public Task<JsonElement> ShelfDelete(ulong n) => Post<JsonElement>($"api/v1/shelves/{n}/delete", new { });
+    public Task<UpdateShelf> ApplySuggestion(ulong shelf, uint comment, string message) => Post<UpdateShelf>($"api/v1/shelves/{shelf}/apply-suggestion", new { comment, message });
     public Task<List<Review>> Reviews(string? state = null, string? user = null, string? repo = null) => Get<List<Review>>($"api/v1/reviews?{(state != null ? "state=" + E(state) + "&" : "")}{(user != null ? "user=" + E(user) + "&" : "")}{(repo != null ? "repo=" + E(repo) : "")}");
     public Task<Review> Review(ulong n) => Get<Review>($"api/v1/reviews/{n}");
     public Task<Review> ReviewCreate(string title, string description, ReviewTarget target, List<string> reviewers, bool draft = false) => Post<Review>("api/v1/reviews", new { title, description, target, reviewers, draft });

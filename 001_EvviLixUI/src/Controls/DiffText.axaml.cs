@@ -42,7 +42,7 @@ public sealed class DiffCell : TemplatedControl
         {
             // Old and New are each followed by a space, so Old 7 and New 9 give "7 9 ". A null
             // line gives an empty string.
-            c.Numbers = c.Line is null ? "" : c.Line.Old + " " + c.Line.New + " ";
+            c.Numbers = c.Line is null ? "" : c.Line.OldNo + " " + c.Line.NewNo + " ";
         });
     }
 }

@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 using EvviLix.Client;
 
@@ -12,6 +14,13 @@ public static class Native
     public static readonly IBrush Ok = Brush.Parse("#2E7D4F");
     public static readonly IBrush Accent = Brush.Parse("#1F5FA8");
     public static readonly IBrush Error = Brush.Parse("#B3261E");
+
+    /// <summary>A brush from the application's resources (Bg, Ink, Line, …); Dim when the key is missing.</summary>
+    public static IBrush BrushOf(string key) =>
+        Application.Current?.TryFindResource(key, out var value) == true && value is IBrush brush ? brush : Dim;
+    /// <summary>The window background and the body text colour.</summary>
+    public static IBrush Base => BrushOf("WinBg");
+    public static IBrush Text => Ink;
 
     /// <summary>
     /// Matching is exact and case-sensitive; any other state, empty included, shows as Signal.

@@ -185,7 +185,7 @@ public sealed partial class NewWorkspaceVm : ObservableObject
         // Intersection of the branch lists of all lockstep rows. It is empty when no row is in
         // lockstep.
         var common = lsRows.Count == 0 ? new List<string>()
-                   : lsRows.Select(r => r.Branches).Aggregate((a, b) => a.Intersect(b)).ToList();
+                   : lsRows.Select(r => r.Branches.AsEnumerable()).Aggregate((a, b) => a.Intersect(b)).ToList();
         // Branches the server links across repos come first, then the rest the lockstep repos share.
         var common2 = linked.Where(l => common.Contains(l.Name)).Select(l => l.Name)
                             .Concat(common.Where(n => linked.All(l => l.Name != n))).ToList();

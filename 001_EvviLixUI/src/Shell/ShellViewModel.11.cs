@@ -120,7 +120,7 @@ public sealed partial class ShellViewModel : ObservableObject
         }
         // This saves once for the whole batch, even when nothing was filed.
         HandArchive.Save();
-        RefreshSoon(structure: true);
+        RefreshSoon(agents: true);
         return filed;
     }
 
@@ -132,7 +132,7 @@ public sealed partial class ShellViewModel : ObservableObject
             if (chat.IsArchived) chats.Reactivate(chat);
         HandArchive.Set(Server.BaseUrl, repo, branch, false);
         HandArchive.Save();
-        RefreshSoon(structure: true);
+        RefreshSoon(agents: true);
     }
 
     /// <summary>Asks before filing several, names it once done.</summary>
@@ -238,7 +238,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var hits = ChatsOnThread(branch);
         if (hits.Count == 0)
         {
-            Say("No agent chat on this computer works in thread " + ThreadLabel(branch), warn: true);
+            Say("No agent chat on this computer works in thread " + ThreadLabel(branch), error: true);
             return;
         }
         foreach (var (chats, chat) in hits)

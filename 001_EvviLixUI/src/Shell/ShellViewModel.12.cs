@@ -45,15 +45,13 @@ public sealed partial class ShellViewModel : ObservableObject
 		if (Workspace?.Root != ws.Root) return;       // the workspace was changed meanwhile
 		// Trunk sorts first because false orders before true; the rest follow by name.
 		Reconcile(WorkspaceBranches, recs.Where(b => !IsThreadBranch(b.Name))
-			.OrderBy(b => b.Name != ws.Trunk).ThenBy(b => b.Name, GridSort.Text)
-			.Select(b => new WsBranchVm(b.Name, b.BottomText, b.Name == current)).ToList());
+			.OrderBy(b => b.Name != "main").ThenBy(b => b.Name, GridSort.Text)
+			.Select(b => new WsBranchVm(b.Name, b.BottomText, b.Name == current, false)).ToList());
 		var known = WorkspaceThreads.Concat(WorkspaceArchivedThreads).ToList();
-		// A thread counts as archived only when the server lists it and its room has no chats,
-		// whether the room entry is missing or empty. A thread the server does not list stays
-		// live.
+		// A thread counts as archived as the binder's Threads group counts it (IsThreadArchived):
+		// every chat on it here archived, or, with no chat here, filed away or merged.
 		var live = recs.Where(b => IsThreadBranch(b.Name)).OrderBy(b => ThreadLabel(b.Name), GridSort.Text)
-			.Select(t => (Vm: new WsBranchVm(t.Name, t.BottomText, t.Name == current), Archived: ServerThreadNames.Contains(t.Name)
-				&& (!RoomThreads.TryGetValue(t.Name, out var c) || c.Length == 0))).ToList();
+			.Select(t => (Vm: new WsBranchVm(t.Name, t.BottomText, t.Name == current, true), Archived: IsThreadArchived(ws.Repo ?? "", t.Name))).ToList();
 		Reconcile(WorkspaceThreads, live.Where(t => !t.Archived).Select(t => t.Vm).ToList());
 		Reconcile(WorkspaceArchivedThreads, live.Where(t => t.Archived).Select(t => t.Vm).ToList());
 		// A lockstep workspace may have no lockstep branch yet, hence "none".
@@ -125,7 +123,7 @@ public sealed partial class ShellViewModel : ObservableObject
 		// The old record is stale after a switch. Clearing it stops anything from using it while
 		// the list refreshes.
 		Workspace = null;                            // reopen below from the re-read record
-		await RefreshWorkspaces(areYouHere: false);
+		await RefreshWorkspaces(false);
 		if (SelectedLeftTab?.Root != ws.Root) return;   // the control room was closed meanwhile
 		Workspace = Workspaces.FirstOrDefault(w => w.Root == ws.Root);
 		await ReloadBranchesAndWorkspace();
@@ -419,10 +417,10 @@ public sealed partial class ShellViewModel : ObservableObject
 		// produce no line.
 		foreach (var ch in b.Changes.Except(a.Changes)) said.Add($"Linked change @{ch}");
 		foreach (var doc in b.Docs.Except(a.Docs)) said.Add("Bound " + Path.GetFileName(doc));
-		foreach (var at in (b.Attachments ?? []).Where(at => (a.Attachments ?? []).All(x => x.Ref != at.Ref)))
+		foreach (var at in (b.Attachments ?? []).Where(at => (a.Attachments ?? []).All(x => x.Id != at.Id)))
 			said.Add($"Attached {at.Name}");
 		foreach (var c in b.Comments.Where(c => a.Comments.All(x => x.Id != c.Id)))
-			said.Add("Comment: " + Clip(c.Text.Split('\n')[0]));
+			said.Add("Comment: " + Shorten(c.Text.Split('\n')[0]));
 		return (said, fields);
 
 		string line(string label, string from, string to)

@@ -180,7 +180,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public string RecordPauseText => RecordingPaused ? "Resume" : "Pause";
 
     [RelayCommand]
-    Task ToggleRecording() => Recording ? StopRecording() : StartRecording();
+    Task ToggleRecording() => Recording ? Guard(MediaStop) : StartRecording();
 
     [RelayCommand]
     Task StartRecording() => Guard(async () =>
@@ -253,7 +253,7 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             // The open case is only reloaded when it is the one that changed. The list is
             // refreshed either way.
-            if (CurrentCase is { } c && c.Item.Number == n) await ReloadCase();
+            if (CurrentCase is { } c && c.Item.Number == n) await ReloadCaseKeeping(n, Of(c.Item));
             await Refresh();
         });
     }
@@ -535,7 +535,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var r = await Ask!(new FormSpec("New wiki page",
             "Creates a page in the " + (WikiScope?.Label ?? "server") + " wiki. You write it in the editor next,"
             + " with a live preview.", "Create", new List<FormField> {
-                new("Title", wikiAll.Count == 0 ? "Home" : "", Placeholder: "e.g. CAN-FD bring-up guide") }));
+                new("Title", wikiAll.Count == 0 ? "Home" : "", Hint: "e.g. CAN-FD bring-up guide") }));
         // A cancelled form or a blank title does nothing.
         if (r == null || r[0].Trim().Length == 0) return;
         var title = r[0].Trim();

@@ -270,7 +270,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Captured before the await: the reload and the message use this item's number even if
         // another case opens meanwhile.
         var cf = CurrentCase;
-        if (cf == null) { Say("Open a work item first", fail: true); return; }
+        if (cf == null) { Say("Open a work item first", error: true); return; }
         await Server.ItemUpdate(cf.Item.Number, e);
         await ReloadCaseKeeping(cf.Item.Number, Of(cf.Item));
         Say($"#{cf.Item.Number}: {done}");
@@ -289,7 +289,7 @@ public sealed partial class ShellViewModel : ObservableObject
     [RelayCommand]
     Task CaseComment() => Guard(async () =>
     {
-        if (CaseText.Trim().Length == 0) { Say("Write a comment first", fail: true); return; }
+        if (CaseText.Trim().Length == 0) { Say("Write a comment first", error: true); return; }
         await UpdateCase(new ItemEdit { Comment = CaseText.Trim() }, "comment added");
         CaseText = "";
     });
@@ -306,7 +306,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (input == null) return;
         // "@42" and "42" both give 42; anything not a whole non-negative number is rejected.
         if (!ulong.TryParse(input[0].Trim().TrimStart('@'), out var ch))
-        { Say("Not a change number", fail: true); return; }
+        { Say("Not a change number", error: true); return; }
         var e = new ItemEdit();
         e.AddChanges.Add(ch);
         await UpdateCase(e, "linked change @" + ch);
@@ -335,7 +335,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // values.
         var branches = CaseFixed.Where(c => c.Cell == "missing" && c.Kind == "branch")
             .Select(c => c.C.Repo + "@" + c.C.Branch).Distinct().ToList();
-        if (branches.Count == 0) { Say("No branch is missing this fix", fail: true); return; }
+        if (branches.Count == 0) { Say("No branch is missing this fix", error: true); return; }
         var input = await Ask!(new FormSpec("Fix not needed",
             "Marks a branch where this fix is deliberately not needed (e.g. the code did not exist "
             + "there). The matrix shows it as 'not needed' instead of missing.", "Mark",
@@ -366,7 +366,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     async Task CreateBaseline(string kind)
     {
-        if (Repo == null || Branch == null) { Say("Open a repository first", fail: true); return; }
+        if (Repo == null || Branch == null) { Say("Open a repository first", error: true); return; }
         // Null pins the branch head instead of the selected change.
         var at = LedgerChange?.C.Number;
         var input = await Ask!(new FormSpec(kind == "release" ? "New release" : "New baseline",
@@ -394,7 +394,7 @@ public sealed partial class ShellViewModel : ObservableObject
     Task ReleaseNotes() => Guard(async () =>
     {
         if (Repo == null) return;
-        if (Baselines.Count == 0) { Say("Create a baseline first", fail: true); return; }
+        if (Baselines.Count == 0) { Say("Create a baseline first", error: true); return; }
         var names = Baselines.Select(b => b.Name).ToList();
         // The list order is taken as given. "From" defaults to the entry after "to", or empty when
         // "to" is last. For example, with [B3, B2, B1] and "to" B2, "from" is B1.
@@ -440,7 +440,7 @@ public sealed partial class ShellViewModel : ObservableObject
     void OpenDeskItem(ItemRowVm? row)
     {
         row ??= DeskSelectedItem;
-        if (row == null) { Say("Select a work item", fail: true); return; }
+        if (row == null) { Say("Select a work item", error: true); return; }
         // The row is fixed before the async work starts, so a later change of desk selection does
         // not change which case opens.
         Guard(async () => { await ShowCase(row.I.Number); CaseOpen = true; });

@@ -33,11 +33,11 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Branch of " + ws.Repo, ws.Branch, branches),
             new("Add repo", NoRepo, new[] { NoRepo }.Concat(candidates).ToList(), "Adding a repo makes this a multi-repo workspace"),
             new("Its folder", "", null, "default: the repo name"),
-            new($"Put it on {ws.Branch} with {priFolder}", "true", null, $"lockstep: creates {ws.Branch} in the added repo if needed", Yes: true),
+            new($"Put it on {ws.Branch} with {priFolder}", "true", null, $"lockstep: creates {ws.Branch} in the added repo if needed", Check: true),
             new($"Folder for {priFolder}", priFolder, null, $"with several repos, each has a folder: {ws.Repo}'s files move here"),
         };
         var v = await Ask!(new FormSpec($"Edit workspace {ws.Name}", $"{ws.Name} maps {ws.Repo} at {ws.Root}. Pick another branch, or add a repo: the workspace then maps each repo in a folder of its own, and the files it has now move into the folder you name. Needs no pending changes.",
-            Buttons: "Apply", Fields: fields));
+            Ok: "Apply", Fields: fields));
         if (v is null) return;
         var done = new List<string>();
         // The branch switch runs first, so a lockstep add below creates the added repo's branch
@@ -86,9 +86,9 @@ public sealed partial class ShellViewModel : ObservableObject
         }
         fields.Add(new FormField("Add repo", NoRepo, new[] { NoRepo }.Concat(candidates).ToList()));
         fields.Add(new FormField("Its folder", "", null, "default: the repo name"));
-        if (ws.Lockstep is { } line) fields.Add(new FormField("Add it on linked branch " + line, "true", null, "creates the branch in that repo if needed", Yes: true));
+        if (ws.Lockstep is { } line) fields.Add(new FormField("Add it on linked branch " + line, "true", null, "creates the branch in that repo if needed", Check: true));
         var v = await Ask!(new FormSpec($"Edit workspace {ws.Name}", $"The repos {ws.Name} maps at {ws.Root}. Move a repo to another branch, take it out (its folder is deleted, or kept as plain files), or add one from any depot. A repo being changed needs no pending changes.",
-            Buttons: "Apply", Fields: fields));
+            Ok: "Apply", Fields: fields));
         if (v is null) return;
         var done = new List<string>();
         for (var i = 0; i < maps.Count; i++)
@@ -134,7 +134,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // A workspace with fewer than two mappings cannot lose one here.
         if (map.Workspace.Mappings.Count < 2) { Say($"{map.Workspace.Name} maps only {map.Mapping.Repo}: remove the workspace instead", true); return; }
         var v = await Ask!(new FormSpec($"Remove {map.Mapping.Repo}", $"Takes {map.Mapping.Repo} out of workspace {map.Workspace.Name}. Needs no pending changes in {map.Folder}.",
-            Buttons: "Remove", Fields: new List<FormField> { new("Its folder", RemoveRepo, new List<string> { RemoveRepo, RemoveRepoKeepFiles }) }));
+            Ok: "Remove", Fields: new List<FormField> { new("Its folder", RemoveRepo, new List<string> { RemoveRepo, RemoveRepoKeepFiles }) }));
         if (v is null) return;
         await Agent.MappingRemove(map.Workspace.Root, map.Mapping.Folder.Length == 0 ? map.Mapping.Repo : map.Mapping.Folder, keepFiles: v[0] == RemoveRepoKeepFiles);
         await AfterEdit(map.Workspace, [$"removed {map.Mapping.Repo}"]);

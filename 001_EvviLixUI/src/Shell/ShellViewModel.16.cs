@@ -165,7 +165,7 @@ public sealed partial class ShellViewModel : ObservableObject
 			new FormField("Name", "", null, "e.g. feature/can-fd"),
 			new FormField("Type", "dev", new() { "dev", "release", "task" }),
 		};
-		fields.AddRange(lockstep.Select(m => new FormField(m.Folder + "  (" + m.Repo + ")", "true", null, "from " + m.Branch, IsCheck: true)));
+		fields.AddRange(lockstep.Select(m => new FormField(m.Folder + "  (" + m.Repo + ")", "true", null, "from " + m.Branch, Check: true)));
 		var form = await Ask(new FormSpec("New lockstep branch", "Creates the branch in every ticked repo of workspace " + ws.Name
 			+ ", each from the branch it is on now, in one step, and moves the workspace to it. Untick a repo to leave it where it is.", "Create", fields));
 		if (form == null)
@@ -355,7 +355,7 @@ public sealed partial class ShellViewModel : ObservableObject
 		};
 		if (lockstep is not null)
 		{
-			fields.Add(new FormField("Add to linked branch " + lockstep, "true", null, "creates the branch in this repo if needed", IsCheck: true));
+			fields.Add(new FormField("Add to linked branch " + lockstep, "true", null, "creates the branch in this repo if needed", Check: true));
 		}
 		var form = await Ask(new FormSpec("Add repo to workspace", "Maps another repo (any depot) into " + ws.Name + ".", "Add", fields));
 		if (form == null)

@@ -88,8 +88,8 @@ public sealed partial class ShellViewModel : ObservableObject
             $"Changes the password of {User.Name} on {ServerName}. At least 8 characters.",
             "Change", new List<FormField>
             {
-                new("Current password", ""){Mask=true}, new("New password", ""){Mask=true},
-                new("Repeat new password", ""){Mask=true},
+                new("Current password", ""){Password=true}, new("New password", ""){Password=true},
+                new("Repeat new password", ""){Password=true},
             }));
         if (answers is null) return;
         // The answers come in the order of the form fields. The mismatch is caught here, before
@@ -204,7 +204,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // An unchanged scan leaves the rows alone unless forced, so the list is not rebuilt on
         // every poll.
         if (!force && scanRoot == root && lastScan is not null
-            && lastScan.Listeners.SequenceEqual(scan.Listeners) && Equal(lastScan.Counts, scan.Counts)) return;
+            && lastScan.Listeners.SequenceEqual(scan.Listeners) && CountsEqual(lastScan.Counts, scan.Counts)) return;
         lastScan = scan; scanRoot = root;
         SetArtifactListeners(scan.Listeners.Select(l => new ArtifactListenerRow(root, l, scan.Counts?.GetValueOrDefault(l.Id) ?? 0))
             .OrderBy(r => r.Name, GridSort.Text));
@@ -246,9 +246,42 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // A null answer means the user cancelled.
         if (await Ask(new("Remove artifact listener", $"Stop watching {row.Where} for “{row.Name}”? Files and published versions are kept.",
-            "Remove")) is null) return;
+            "Remove", [])) is null) return;
         await Agent.RemoveListener(row.Root, row.Listener);
         await RefreshArtifacts(true);
+    }
+    /// <summary>Adds a listener on a folder of the workspace at root, or edits an existing one; the form
+    /// previews the files it would match.</summary>
+    public async Task EditArtifactListener(string root, string folder = "", ArtifactListener? existing = null)
+    {
+        var form = new ListenerForm { id = existing?.Id ?? Guid.NewGuid().ToString("N"), owner = this, root = root };
+        // Every writable collection of every depot, as "depot/collection", the text ListenerForm.Build splits.
+        var destinations = new List<string>();
+        foreach (var depot in await Server.Depots())
+            destinations.AddRange((await Server.ArtifactCollections(depot.Name)).Select(c => depot.Name + "/" + c));
+        if (destinations.Count == 0) { Say("Ask an administrator to create an artifact collection first", true); return; }
+        // A new listener publishes to the depot of the workspace's repository when it has a collection.
+        var depotHere = Workspaces.FirstOrDefault(w => w.Root == root)?.Repo?.Split('/').ElementAtOrDefault(2);
+        var current = existing is { } e ? e.Destination.Depot + "/" + e.Destination.Collection
+            : destinations.FirstOrDefault(d => d.StartsWith(depotHere + "/")) ?? destinations[0];
+        var values = await Ask(new FormSpec(existing is null ? "New artifact listener" : "Edit artifact listener",
+            $"Watches a folder of {root} for build outputs and offers each match for publishing to an artifact stream.", "Save",
+            [
+                new("Name", existing?.Name ?? ""),
+                new("Folder", existing?.Folder ?? folder, null, "relative to the workspace; empty: the whole workspace"),
+                new("Files", existing?.Pattern ?? "*", null, "a pattern such as *.zip or bin/*.exe"),
+                new("Collection", current, destinations.Contains(current) ? destinations : [current, .. destinations]),
+                new("Stream", existing?.Destination.Stream ?? ""),
+            ])
+        {
+            Preview = form.Preview,
+            // A new listener's stream follows its name until the stream is typed.
+            SuggestLastField = existing is null ? v => v[0].Trim() : null,
+        });
+        if (values is null) return;
+        await Agent.SaveListener(root, form.Build(values));
+        await RefreshArtifacts(true);
+        Say("Saved artifact listener " + values[0].Trim());
     }
     /// <summary>
     /// Picks the highest version in the stream by number, not by text, and suggests the next patch.
@@ -283,7 +316,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // of a file with the same name.
         var last = prior is not null && prior.Depot == depot && collections.Contains(prior.Collection)
             ? prior
-            : history.Where(r => r.SentBy == User.Name).MaxBy(r => r.TimeNs)
+            : history.Where(r => r.Publisher == User.Name).MaxBy(r => r.TimeNs)
               ?? history.FirstOrDefault(r => r.Filename == file.Name);
         var collection = last?.Collection ?? collections[0];
         var stream = last?.Stream ?? Path.GetFileNameWithoutExtension(file.Name);
@@ -334,7 +367,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         Say($"Published {receipt.Destination}/{receipt.Version}");
         await RefreshArtifacts(true);
-        if (await Ask(new("Artifact published", $"{receipt.Destination}/{receipt.Version}\n{receipt.Filename}\n{receipt.Digest}", "Open version")) is not null)
+        if (await Ask(new("Artifact published", $"{receipt.Destination}/{receipt.Version}\n{receipt.Filename}\n{receipt.Digest}", "Open version", [])) is not null)
             OpenUrl?.Invoke(receipt.Link(Server.BaseUrl));
     }
 
@@ -410,7 +443,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 return;
             case 4:
                 if (SelectedReview is { } review)
-                    Guard(() => LoadReview(review));
+                    Guard(() => ShowReview(review.R.Number));
                 else
                 {
                     CurrentReview = null;
@@ -421,7 +454,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // Must come before the general tab 1 case: a file on tab 1 shows its document instead
             // of the change ledger.
             case 1 when SelectedFile is { IsDir: false } liveFile && Repo is not null && Branch is not null:
-                Guard(() => TryShowDocument(liveFile.Entry)); return;
+                Guard(() => ShowFile(liveFile)); return;
             case 0 or 1 or 7 or 8:
                 break;
             default:
@@ -446,7 +479,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Each open takes a new issueRequest number, so an open started earlier carries a smaller
         // one.
         var request = ++issueRequest;
-        Guard(() => TryOpenIssue(n, updatedNs, null, request));
+        Guard(() => ReloadCase(request, n, updatedNs));
     }
 
     private void RefreshItemRow(WorkItem it)

@@ -131,7 +131,7 @@ public sealed partial class ShellViewModel
     {
         if (value != null)
         {
-            LoadChangeDiff(value, shown: BottomTab != 2, true);
+            LoadChangeDiff(value, BottomTab != 2, true);
         }
     }
 

@@ -63,7 +63,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     // entry in the cached list alone does not close the tab.
                     if (w == null)
                     {
-                        await RefreshWorkspaces();
+                        await RefreshWorkspaces(false);
                         w = Workspaces.FirstOrDefault(w => w.Root == value.Root);
                     }
                     // The user may have clicked elsewhere while the list was fetched; do not move them again.
@@ -90,12 +90,12 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     public partial string EdTitle { get; set; } = "";
 
-    partial void OnEdTitleChanged(string value) => FieldEdited();
+    partial void OnEdTitleChanged(string value) => FieldEdited(false);
 
     [ObservableProperty]
     public partial string EdBody { get; set; } = "";
 
-    partial void OnEdBodyChanged(string value) => FieldEdited();
+    partial void OnEdBodyChanged(string value) => FieldEdited(false);
     [ObservableProperty]
     public partial string? EdKind { get; set; }
 
@@ -116,12 +116,12 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     public partial string EdFoundIn { get; set; } = "";
 
-    partial void OnEdFoundInChanged(string value) => FieldEdited();
+    partial void OnEdFoundInChanged(string value) => FieldEdited(false);
 
     [ObservableProperty]
     public partial string EdLabels { get; set; } = "";
 
-    partial void OnEdLabelsChanged(string value) => FieldEdited();
+    partial void OnEdLabelsChanged(string value) => FieldEdited(false);
 
     [ObservableProperty]
     public partial bool CaseSaving { get; set; }
@@ -179,7 +179,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (value == null) return;
         // Edit mode is left before the pages are loaded for the new scope.
         LeaveWikiEdit();
-        Guard(() => LoadWikiPages());
+        Guard(() => LoadWikiPages(null));
     }
 
     [ObservableProperty]
@@ -190,7 +190,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Ignore the reset the list itself does while it is being repopulated.
         if (value == null || wikiListing) return;
         LeaveWikiEdit();
-        Guard(() => OpenWikiPage(value.Slug));
+        Guard(() => OpenWikiPage(value.Slug, null));
     }
 
     [ObservableProperty]
@@ -199,7 +199,7 @@ public sealed partial class ShellViewModel : ObservableObject
     partial void OnWikiCurrentChanged(WikiPage? value) => OnPropertyChanged(nameof(HasWikiPage));
 
     [ObservableProperty]
-    public partial string WikiMode { get; set; } = WikiModeView;
+    public partial string WikiMode { get; set; } = "view";
 
     partial void OnWikiModeChanged(string value)
     {

@@ -13,6 +13,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     public static readonly string[] ItemKinds = { "bug", "feature", "task", "epic", "requirement", "risk", "release" };
     public static readonly string[] ItemStates = { "open", "active", "Ready for Review", "resolved", "verified", "closed", "rejected" };
+    public static readonly string[] ItemSeverities = { "", "critical", "major", "minor", "cosmetic" };
     private static readonly double[] ZoomSteps = { 0.8, 0.9, 1.0, 1.1, 1.25, 1.4, 1.6, 1.8, 2.0 };
 
     /// <summary>True when both maps hold the same keys with the same counts (null counts as empty).</summary>

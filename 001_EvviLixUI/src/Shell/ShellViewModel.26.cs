@@ -89,7 +89,7 @@ public sealed partial class ShellViewModel : ObservableObject
 			"Save",
 			[
 				new("Tool", preset, presets.ToList()),
-				new("Program", current?.Path ?? "", Alternative: "Empty: find Araxis Merge's Compare program automatically"),
+				new("Program", current?.Path ?? "", Hint: "Empty: find Araxis Merge's Compare program automatically"),
 				new("Diff arguments", report.DiffConfig?.Args is { Length: > 0 } ? report.DiffConfig.Args : araxis?.DiffArgs ?? ""),
 				new("Merge arguments", report.MergeConfig?.Args is { Length: > 0 } ? report.MergeConfig.Args : araxis?.MergeArgs ?? ""),
 			]));
@@ -102,7 +102,7 @@ public sealed partial class ShellViewModel : ObservableObject
 		// None clears both settings, yet an installed tool can still be reported as in use.
 		if (page[0] == presets[2])
 		{
-			ToolsReport = await ExternalTools.Set("both", "none");
+			ToolsReport = await ExternalTools.Set("both", "none", null, null);
 			Say(ToolsReport.Diff is not null ? $"Setting cleared: {ToolsReport.Diff.Name} is still used because it is installed" : "No external diff or merge tool");
 			return;
 		}

@@ -34,7 +34,7 @@ public sealed partial class ShellViewModel : ObservableObject
             {
                 // When the work pane is already open on the Work tab, the selected item is not
                 // used as a fallback, so the id comes from the matrix row instead.
-                if (!owner.WorkOpen || owner.CentreTab != CentreTab.Work) row = owner.SelectedWorkItem ?? owner.DeskSelectedItem;
+                if (!owner.WorkOpen || owner.CentreTab != ItemsTab) row = owner.SelectedWorkItem ?? owner.DeskSelectedItem;
             }
             ulong? id = row?.I.Number ?? owner.SelectedMatrixRow?.R.Item;
             if (!id.HasValue) { owner.Say("Select a work item", true); return; }

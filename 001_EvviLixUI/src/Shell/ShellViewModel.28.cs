@@ -16,9 +16,9 @@ public sealed partial class ShellViewModel : ObservableObject
 {
     // Clones the selected binder workspace into a new or empty folder, as a workspace with a
     // name of its own.
-    async Task CloneSelectedWorkspace()
+    async Task CloneSelectedWorkspace(NavWsVm? node)
     {
-        if (Binder.Selected is not { } node) return;
+        if (node is null) return;
         if (node.W.IsMulti)
         {
             Say("Cloning a multi-repo workspace is not supported yet", true);
@@ -40,9 +40,9 @@ public sealed partial class ShellViewModel : ObservableObject
             suggested = Path.Combine(parent, $"{Path.GetFileName(node.Root.TrimEnd('\\', '/'))}-clone-{i}");
         var pick = await Ask(new(
             Title: "Clone workspace",
-            Message: $"Copies {node.Name} ({node.Note}) with its pending changes to a new or empty folder. The copy is a workspace of its own: " +
+            Intro: $"Copies {node.Name} ({node.Note}) with its pending changes to a new or empty folder. The copy is a workspace of its own: " +
                      $"it gets its own name and is registered on the server, so the two never overwrite each other. Ignored files (such as build output) are not copied.",
-            ActionLabel: "Clone",
+            Ok: "Clone",
             Fields:
             [
                 new("Folder", suggested, null, null, true),
@@ -53,7 +53,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(pick[0])) { Say("Pick a folder for the clone", true); return; }
         Say($"Cloning {node.Name}…");
         var result = await Agent.WorkspaceClone(node.Root, pick[0].Trim(), pick[1]);
-        await RefreshWorkspaces();
+        await RefreshWorkspaces(true);
         Say($"Cloned {node.Name} to {result.Root} as {result.Name}: {result.Files} files, {result.Pending} pending");
     }
 
@@ -64,9 +64,9 @@ public sealed partial class ShellViewModel : ObservableObject
         if (e?.C.Suggestion is null || CurrentReview is not { } r) return;
         var ok = await Ask(new(
             Title: "Apply suggested change",
-            Message: $"Submits one change to {r.Target.Branch} that replaces {e.Anchor} with:\n\n{e.Suggestion}\n\n" +
+            Intro: $"Submits one change to {r.Target.Branch} that replaces {e.Anchor} with:\n\n{e.Suggestion}\n\n" +
                      $"The thread is resolved, and the pull request gets a new iteration.",
-            ActionLabel: "Apply",
+            Ok: "Apply",
             Fields: []));
         if (ok is null) return;
         var updated = await ReviewDo(new ReviewActionBody(Action: "apply-suggestion", Comment: e.C.Id), "suggestion applied");

@@ -36,7 +36,7 @@ public sealed partial class ShellViewModel : ObservableObject
             {
                 // Only the main branch is searched. A repository whose tree cannot be read throws,
                 // is skipped, and the search moves on.
-                var entries = await Server.Tree(r.Path, "main");
+                var entries = await Server.Tree(r.Path, "main", "");
                 var t = entries.FirstOrDefault(e => !e.IsDir && e.Name == "binder.toml" && e.Blob != null);
                 if (t == null) continue;
                 var text = System.Text.Encoding.UTF8.GetString(await Server.Blob(t.Blob!));
@@ -207,7 +207,7 @@ public sealed partial class ShellViewModel : ObservableObject
             var known = group.Children.Concat(archive?.Children ?? []).ToList();
             // lifecycle drives the grouping: a recorded terminal status archives
             // the branch as well as the tip test
-            var terminal = threads.Select(b => (row: ThreadChild(node, b, known), archived: ThreadHasTerminalStatus(b.Name) || BranchMerged(b)))
+            var terminal = threads.Select(new ThreadBranchRows { known = known, rows = new BranchRows { owner = this, node = node } }.ThreadRow).Select(t => (row: t.node, archived: t.thread))
                 .ToList();
             var active = terminal.Where(r => !r.archived).Select(r => r.row).ToList();
             var done = terminal.Where(r => r.archived).Select(r => r.row).ToList();

@@ -117,7 +117,7 @@ public sealed partial class ShellViewModel : ObservableObject
     var section = node.Section;
     // A binder section takes precedence. A program node without a section shows its own title.
     SectionTitle = section is not null ? "Section: " + section.Title
-      : node.Kind == BinderNodeKind.Program ? "Program: " + node.Title : "Not in a binder section";
+      : node.Kind == NodeKind.Program ? "Program: " + node.Title : "Not in a binder section";
     if (section is not null)
     {
       SectionInfo.Add(new("Owners", section.Owners.Count > 0 ? string.Join(", ", section.Owners) : "not set"));
@@ -294,7 +294,7 @@ public sealed partial class ShellViewModel : ObservableObject
       var value = f.Props.GetValueOrDefault(c.Name, "");
       fields.Add(c.Kind == "choice"
         ? new(c.Name, value, ["", .. c.Choices])
-        : new(c.Name, value, hint: c.Kind == "date" ? "YYYY-MM-DD" : c.Kind == "user" ? "user name" : null));
+        : new(c.Name, value, Hint: c.Kind == "date" ? "YYYY-MM-DD" : c.Kind == "user" ? "user name" : null));
     }
     var body = columns.Count == 0
       ? f.Name + ". This library has no metadata columns; an administrator adds them in Library settings."
@@ -317,7 +317,7 @@ public sealed partial class ShellViewModel : ObservableObject
     var f = SelectedFile!;
     var answer = await Ask!(new FormSpec("Delete document",
       $"Delete {f.Name} from {Branch!.Name}? This is a new change; the document and its history stay in Deleted items and can be restored.",
-      "Delete", [new("Comment", hint: "why (optional)")]));
+      "Delete", [new("Comment", Hint: "why (optional)")]));
     if (answer is null) return;
     var change = await Server.DocDelete(ActionFor(f, answer[0]));
     Say($"Deleted {f.Name} (change @{change.Number}). Restore it from Deleted items.");
@@ -381,8 +381,8 @@ public sealed partial class ShellViewModel : ObservableObject
     [
       new("Mode", existing?.Mode ?? "controlled", ["controlled", "collaborative", "(no rules)"]),
       new("Require check-out", existing?.RequireCheckout == false ? "No" : "Yes", ["Yes", "No"]),
-      new("Document ID prefix", existing?.IdPrefix ?? "", hint: "e.g. KES-SE (empty: no IDs)"),
-      new("Columns", currentCols, hint: "Owner:user; Discipline:choice=SE|SW|HW; Due:date; Notes"),
+      new("Document ID prefix", existing?.IdPrefix ?? "", Hint: "e.g. KES-SE (empty: no IDs)"),
+      new("Columns", currentCols, Hint: "Owner:user; Discipline:choice=SE|SW|HW; Due:date; Notes"),
       new("Minimum marking", existing?.MinMarking ?? "UNMARKED", listing?.Markings ?? ["UNMARKED"]),
       new("Require approval to publish", existing?.RequireApproval == true ? "Yes" : "No", ["No", "Yes"]),
     ]));
@@ -424,7 +424,7 @@ public sealed partial class ShellViewModel : ObservableObject
   Task NewDepot() => Guard(async () =>
   {
     var a = await Ask!(new FormSpec("New depot", "A depot groups repositories, like a Perforce depot. Only administrators can create depots.", "Create",
-      [new("Name", hint: "e.g. kestrel"), new("Description", hint: "e.g. Kestrel flight controller")]));
+      [new("Name", Hint: "e.g. kestrel"), new("Description", Hint: "e.g. Kestrel flight controller")]));
     if (a is null) return;
     var depot = await Server.DepotCreate(a[0].Trim(), a[1].Trim());
     Say("Created depot //" + depot.Name);
@@ -436,14 +436,14 @@ public sealed partial class ShellViewModel : ObservableObject
   Task NewDocumentLibrary(string? parent = null) => Guard(async () =>
   {
     var a = await Ask!(new FormSpec("New Document Library", "A library lives in one repository. Choose a folder to make it a sub-library.", "Create", [
-      new("Parent folder", parent ?? Dir, hint: "Folder path in the selected repository"),
-      new("Name", hint: "e.g. Requirements"),
-      new("Document ID prefix", hint: "e.g. KES-REQ (empty: no IDs)"),
+      new("Parent folder", parent ?? Dir, Hint: "Folder path in the selected repository"),
+      new("Name", Hint: "e.g. Requirements"),
+      new("Document ID prefix", Hint: "e.g. KES-REQ (empty: no IDs)"),
       new("Mode", "controlled", ["controlled", "collaborative"]),
     ]));
     if (a is null || Repo is null) return;
     // Leading and trailing slashes are trimmed, so "/Specs/" and "Specs" name the same folder.
-    await Server.SetRule(new LibraryRule(Repo.Path, a[0].Trim().Trim('/'), a[1].Trim(), false, a[2].Trim()));
+    await Server.SetRule(new LibraryRule(Repo.Path, (a[0].Trim().Trim('/') + "/" + a[1].Trim()).Trim('/'), a[3], false, a[2].Trim(), [], "UNMARKED"));
     Say("Created document library " + a[1].Trim());
     await LoadFiles();
   });

@@ -351,7 +351,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // straight into the repository. Relaunching would stop them
             // mid-edit. Confirm rather than refuse: the change is recoverable
             // (spool), but the user should know it is pending.
-            int running = AgentNavigator.Sessions(this).Sum(ws => ws.Chats.Count(c => c.IsRunning));
+            int running = AgentNavigator.Sessions(this).Sum(ws => ws.Chats.Count(ws.IsRunning));
             // Ask returns null when the dialog is cancelled; this check only runs while agents are
             // working.
             if (running > 0 && await Ask(new FormSpec(
@@ -682,25 +682,10 @@ public sealed partial class ShellViewModel : ObservableObject
         catch (EvviLixException e) { Say(e.Message, true); }
     }
 
-    /// <summary>Opens the external-tools configuration window with the
-    /// detectable tools rescanned (spec §15.3).</summary>
+    /// <summary>Opens the external-tools form, prefilled from what the tools see (spec §15.3);
+    /// saving sets ToolsReport, so the toolbar names follow at once.</summary>
     [RelayCommand]
-    private Task ConfigureExternalTools() => Guard(async () =>
-    {
-        var report = await ExternalTools.Detect();
-        var vm = new ExternalToolsVm(report);
-        await ShowExternalToolsDialog(vm);
-        if (!vm.Saved) return;
-
-        // Drop the cached report so CanOpenExternalDiff/ExternalDiffName re-read
-        // the saved settings instead of the detection snapshot (spec §15.3).
-        ToolsReport = null;
-
-        // The report predates the detection, so the toolbar names are redrawn
-        // from a fresh read before the next comparison opens.
-        await LoadExternalTools();
-        Say("External tools updated");
-    });
+    private Task ConfigureExternalTools() => Guard(EditExternalToolsAsync);
 
     // ---- Import git repository (desktop only) -------------------
 

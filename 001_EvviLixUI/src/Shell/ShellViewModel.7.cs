@@ -58,8 +58,8 @@ public sealed partial class ShellViewModel
     static void ShowAgentRows(ObservableCollection<KeyValue> rows, List<KeyValue> shown, AgentWork? work, int at)
     {
         var now = DateTime.UtcNow;
-        var done = work?.Details(now).Select(d => new KeyValue(d.label, d.value,
-            d.label switch { "Agent" => ItemRowVm.AgentInk(work!), "Auto-merge" when work!.AutoMerge && work.Merged is null => Native.Signal, _ => null })).ToList()
+        var done = work?.Details(now).Select(d => new KeyValue(d.Key, d.Value,
+            d.Key switch { "Agent" => ItemRowVm.AgentInk(work!), "Auto-merge" when work!.AutoMerge && work.Merged is null => Native.Signal, _ => null })).ToList()
             ?? new();
         var present = shown.Where(rows.Contains).ToList();
         // Leaves the collection untouched when the rows already compare equal, so the 5-second
@@ -220,7 +220,7 @@ public sealed partial class ShellViewModel
         if (OperatingSystem.IsMacOS())
         {
             Directory.CreateDirectory(MountHome);
-            volume = await MountMacVolume(root + ".sparsebundle", lib.Name, id);
+            volume = await MountImage(id, root + ".sparsebundle", lib.Name);
             root = Path.Combine(volume, ".working");
         }
         var mount = new LibraryMount(lib, branch, root) { MacVolume = volume };

@@ -199,7 +199,7 @@ public sealed partial class ShellViewModel
         {
             var answer = await Ask(new FormSpec("Trace a document",
                 "Path of a requirements document (Word or Markdown) in this repository. Requirement IDs such as SRS-004 " +
-                "are traced to code and tests in every repository of the depot.", "Trace", [new("Document", Placeholder: "e.g. Systems Engineering/SRS.docx")]));
+                "are traced to code and tests in every repository of the depot.", "Trace", [new("Document", Hint: "e.g. Systems Engineering/SRS.docx")]));
             if (answer is null || answer[0].Trim().Length == 0) return;
             path = answer[0].Trim();
         }
@@ -286,9 +286,9 @@ public sealed partial class ShellViewModel
             "linked (branches with the others), pinned@CHANGE (fixed, read-only) or follow (tracks main).\n" +
             $"Repositories: {string.Join(", ", repos)}",
             "Save", [
-                new("Name", Placeholder: "e.g. kestrel-fc7"),
+                new("Name", Hint: "e.g. kestrel-fc7"),
                 new("Description", ""),
-                new("Members", Placeholder: "//kestrel/flight-ctl=fc linked; //kestrel/specs=specs follow"),
+                new("Members", Hint: "//kestrel/flight-ctl=fc linked; //kestrel/specs=specs follow"),
             ]));
         if (answer is null) return;
         var members = new List<CompMember>();
@@ -329,7 +329,7 @@ public sealed partial class ShellViewModel
             $"Creates one branch in every linked member of {c.Name} ({string.Join(", ", c.Members.Where(m => m.Mode == "linked").Select(m => m.Repo))}), " +
             $"each from its parent's head, in one step. Pinned and follow members are not branched.",
             "Create", [
-                new("Name", Placeholder: "e.g. feature/can-fd"),
+                new("Name", Hint: "e.g. feature/can-fd"),
                 new("Type", "dev", ["dev", "release", "task"]),
                 new("From", "main"),
             ]));

@@ -94,22 +94,8 @@ public sealed partial class ShellViewModel : ObservableObject
         Say($"Removed {node.Name} from the workspace list");
     });
 
-    /// <summary>Ask has no folder picker, so the destination is a name (default: the source's name with
-    /// -clone) placed beside the original.</summary>
-    [RelayCommand] private Task CloneWorkspace(NavWsVm? node) => Guard(async () =>
-    {
-        if (node is null) return;
-        var taken = Workspaces.Select(w => w.Name).ToList();
-        var suggested = SuggestCloneName(node.Name, node.Root, taken);
-        var root = node.Root;
-        var answer = await Ask!(new FormSpec("Clone working copy", $"Clone {node.Name} into a new folder beside it.", "Clone",
-            [new("destination", "New folder", "text", suggested)]));
-        if (answer == null) return;
-        var target = answer[0].Trim();
-        await Agent.CloneWorkspace(Workspace?.Root ?? node.Root, root, target);
-        await RefreshWorkspaces(true);
-        Say($"Cloned {node.Name} to {target}");
-    });
+    /// <summary>Clones the working copy into a new or empty folder (default: beside it, with -clone).</summary>
+    [RelayCommand] private Task CloneWorkspace(NavWsVm? node) => Guard(() => CloneSelectedWorkspace(node));
 
     /// <summary>Filesystem-safe form of the source's last folder name that nothing already taken is,
     /// compared without case: the tree row shown to the person is the agent workspace's name rather

@@ -23,7 +23,7 @@ public sealed partial class ShellViewModel
         var keep = SelectedShelf?.S.Number;
         Shelves.Clear();
         // Submitted shelves are hidden unless asked for. The newest come first.
-        foreach (var s in (await Server.Shelves(Repo.Path)).Where(s => ShelvesIncludeSubmitted || !s.Submitted.HasValue).OrderByDescending(s => s.Number))
+        foreach (var s in (await Server.Shelves(Repo.Path, null)).Where(s => ShelvesIncludeSubmitted || !s.Submitted.HasValue).OrderByDescending(s => s.Number))
             Shelves.Add(new ShelfRowVm(s));
         if (keep is not null) SelectedShelf = Shelves.FirstOrDefault(s => s.S.Number == keep);
     }
@@ -113,7 +113,7 @@ public sealed partial class ShellViewModel
         {
             // closes the Desk or the admin page first, so the view behind it can be seen
             (DeskOpen, AdminOpen) = (false, false);
-            _ = Guard(() => LoadContents());
+            _ = Guard(() => Open(target));
             return;
         }
         SelectedNode = target;

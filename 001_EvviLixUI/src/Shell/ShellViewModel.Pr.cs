@@ -179,7 +179,7 @@ public sealed partial class ShellViewModel
         // Chats tied to this review number come first, then any chat on the branch. The cast makes
         // an empty list give null instead of a default tuple.
         return chats
-            .Where(c => c.Chat.Review == r.Number)
+            .Where(c => c.chat.Review == r.Number)
             .Concat(chats)
             .Select(c => ((WorkspaceChats, WorkspaceChat)?)c)
             .FirstOrDefault();
@@ -239,7 +239,7 @@ public sealed partial class ShellViewModel
         var title = f[2].Trim().Length > 0 ? f[2].Trim() : "Merge " + f[0] + " into " + f[1];
         // The checkbox field comes back as the string "true" or "false".
         var draft = f[5] == "true";
-        var target = new ReviewTarget { Kind = "branch", Repo = Repo.Path, Branch = f[0], Into = f[1] };
+        var target = new ReviewTarget("branch", Repo.Path, f[0], Into: f[1]);
         var r = await Server.ReviewCreate(title, f[4].Trim(), target, reviewers, draft: draft);
         var added = r.Reviewers.Select(x => x.User).ToList();
         Say($"Opened {(draft ? "draft " : "")}pull request R{r.Number}: {f[0]} → {f[1]}"
@@ -295,8 +295,7 @@ public sealed partial class ShellViewModel
         if (approving) await Server.ReviewAct(r.Number, "approve", ReviewText.Trim());
         // The merge reply replaces the review, and its Merged value is the commit named in the
         // message.
-        CurrentReview = await Server.ReviewAct(r.Number, new ReviewActionBody
-        { Action = "merge", Text = f[0].Trim(), Force = force });
+        CurrentReview = await Server.ReviewAct(r.Number, new ReviewActionBody("merge", f[0].Trim(), Force: force));
         // Cleared only after the merge succeeds, so a failure keeps the text typed as the approval
         // comment.
         ReviewText = "";
@@ -335,7 +334,7 @@ public sealed partial class ShellViewModel
             root = w.Root;
         else
         { Say("Open a workspace on " + st.Source + " to resolve the conflicts there (no agent chat on this computer works in it)", true); return; }
-        var win = new ResolveConflictsWindow(Agent, root, st, r.Title, ExternalToolsAvailable, ExternalMergeName, async () =>
+        var win = new ResolveConflictsWindow(Agent, root, st.Source, st.Into, r.Title, ExternalToolsAvailable, ExternalMergeName, async () =>
         {
             Say($"Merged {st.Into} into {st.Source}: R{r.Number} can be merged now", false);
             // Refreshed only if the same request is still the one open when the resolution

@@ -201,7 +201,7 @@ public sealed partial class ShellViewModel
         if (v is null) return;
         // "From" is the baseline, "To" is the later iteration; the direction does not
         // change what is compared
-        var a = Def(v[0]); var b = Def(v[1]);
+        var a = LeadingNumber(v[0]); var b = LeadingNumber(v[1]);
         // The same iteration on both sides leaves nothing to compare.
         if (a == b) { Say("Pick two different iterations", true); return; }
         // The lower number always goes first, so From 3 To 1 asks for 1 to 3.

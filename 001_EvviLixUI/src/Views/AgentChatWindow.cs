@@ -67,6 +67,152 @@ public sealed partial class AgentChatWindow : Window
     CancellationTokenSource? cancellation;
 
     /// <summary>
+    /// Builds the window around one chat: the status lines on top, the transcript with its
+    /// catch-up button, the chat box or document editor under a splitter, and the controls below.
+    /// </summary>
+    AgentChatWindow(WorkspaceChats session, WorkspaceChat chat)
+    {
+        this.session = session;
+        this.chat = chat;
+        Width = 860;
+        Height = 760;
+        MinWidth = 560;
+        MinHeight = 460;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Background = Brushes.White;
+
+        status = new TextBlock { FontWeight = FontWeight.SemiBold, Foreground = Ink, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        activity = new TextBlock { Foreground = Dim, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, IsVisible = false };
+        progress = new ProgressBar { IsIndeterminate = true, Height = 3, MinHeight = 3, IsVisible = false };
+        settings = ActionButton("Model and effort…", Settings);
+        archive = new Button { Content = "Archive", Margin = new Thickness(6, 0, 0, 0) };
+        archive.Click += async (_, _) => await Try(() =>
+        {
+            if (chat.IsArchived) session.Reactivate(chat); else session.Archive(chat);
+            return Task.CompletedTask;
+        });
+        var join = ActionButton("Add participant…", Join);
+        join.Margin = new Thickness(6, 0, 0, 0);
+        var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 0, Children = { settings, join, archive } };
+        var top = new DockPanel { Margin = new Thickness(16, 10, 16, 8) };
+        DockPanel.SetDock(tools, Dock.Right);
+        top.Children.Add(tools);
+        top.Children.Add(new StackPanel { Spacing = 2, Children = { status, activity } });
+        var header = new Border
+        {
+            BorderBrush = Rule,
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = new StackPanel { Children = { top, progress } }
+        };
+
+        transcript = new StackPanel { Spacing = 8, Margin = new Thickness(18, 12, 18, 16) };
+        scroll = new ScrollViewer { Content = transcript, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        scroll.ScrollChanged += Scrolled;
+        jump = new Button
+        {
+            Content = "↓ Jump to the latest",
+            IsVisible = false,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Margin = new Thickness(0, 0, 0, 10)
+        };
+        jump.Click += (_, _) => Follow();
+
+        message = new TextBox
+        {
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 64,
+            MaxHeight = 220,
+            Margin = new Thickness(16, 8, 16, 0),
+            PlaceholderText = "Message the agents. Enter sends, Shift+Enter starts a new line."
+        };
+        message.TextChanged += (_, _) => Edited();
+        // Tunnelled, so Enter is seen before the text box turns it into a new line.
+        message.AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key != Key.Enter || e.KeyModifiers.HasFlag(KeyModifiers.Shift) || !send.IsEnabled) return;
+            e.Handled = true;
+            _ = Try(Send);
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        editor = new MarkdownEditor { Mode = MarkdownEditorMode.Split, Watermark = "Write the request at length. It is saved as you type." };
+        editor.TextChanged += Edited;
+        editor.SaveRequested += SaveDraft;
+        editorFrame = new Border { BorderBrush = Rule, BorderThickness = new Thickness(1), Margin = new Thickness(16, 4, 16, 0), Child = editor };
+        divider = new GridSplitter { Height = 6, Background = Panel, ResizeDirection = GridResizeDirection.Rows };
+
+        body = new Grid { RowDefinitions = new RowDefinitions("*,Auto,Auto") };
+        var reading = new Panel { Children = { scroll, jump } };
+        Grid.SetRow(divider, 1);
+        var writing = new Panel { Children = { message, editorFrame } };
+        Grid.SetRow(writing, 2);
+        body.Children.Add(reading);
+        body.Children.Add(divider);
+        body.Children.Add(writing);
+
+        recipient = new ComboBox { MinWidth = 150, VerticalAlignment = VerticalAlignment.Center };
+        recipient.SelectionChanged += (_, _) => Refresh();
+        mode = new Button { VerticalAlignment = VerticalAlignment.Center };
+        mode.Click += (_, _) => SwitchMode(!chat.DocumentMode);
+        automatic = new CheckBox { Content = "Auto-merge into main", VerticalAlignment = VerticalAlignment.Center };
+        ToolTip.SetTip(automatic, "Merge this chat's work into main without a second approval once the agents report it complete.");
+        automatic.IsCheckedChanged += (_, _) => session.SetAutoMerge(chat, automatic.IsChecked == true);
+        approveAll = new CheckBox { Content = "Approve automatically", VerticalAlignment = VerticalAlignment.Center };
+        ToolTip.SetTip(approveAll, "Tool calls in this chat run without asking.");
+        approveAll.IsCheckedChanged += (_, _) => session.SetAutoApprove(chat, approveAll.IsChecked == true);
+        var options = new WrapPanel { Margin = new Thickness(16, 8, 16, 0) };
+        foreach (var control in new Control[] { new TextBlock { Text = "To", Foreground = Dim, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) },
+                     recipient, mode, automatic, approveAll })
+        {
+            if (control is not TextBlock) control.Margin = new Thickness(0, 0, 14, 4);
+            options.Children.Add(control);
+        }
+
+        review = ActionButton("Review and merge…", Review);
+        ToolTip.SetTip(review, "Commit the thread's work, open its review and merge it into main once approved.");
+        file = ActionButton("File as issue…", FileIssue);
+        ToolTip.SetTip(file, "Summarize this chat into an issue that you edit before it is filed.");
+        stop = new Button { Content = "Stop" };
+        stop.Click += (_, _) => cancellation?.Cancel();
+        send = ActionButton("Send", Send);
+        send.Classes.Add("accent");
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(16, 4, 16, 12),
+            Children = { review, file, stop, send } };
+        var footer = new StackPanel { Children = { options, actions } };
+
+        var root = new DockPanel();
+        DockPanel.SetDock(header, Dock.Top);
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(header);
+        root.Children.Add(footer);
+        root.Children.Add(body);
+        Content = root;
+
+        autosave = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+        autosave.Tick += (_, _) => SaveDraft();
+        // Refresh asks for a redraw; the timer folds a burst of changes into one.
+        redraw = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
+        redraw.Tick += (_, _) => { redraw.Stop(); Draw(); };
+
+        // The draft comes back into whichever box the chat was last written in.
+        loading = true;
+        if (chat.DocumentMode) editor.Text = session.Draft(chat); else message.Text = session.Draft(chat);
+        loading = false;
+        Participants();
+        Mode();
+        Refresh();
+        session.Changed += Changed;
+        Opened += (_, _) => (chat.DocumentMode ? editor.Source : (Control)message).Focus();
+        Closed += (_, _) =>
+        {
+            session.Changed -= Changed;
+            SaveDraft();
+            redraw.Stop();
+            OpenWindows.Remove(chat);
+        };
+    }
+
+    /// <summary>
     /// Merge a thread's accepted work and switch to its review. The workbench supplies this from
     /// its main view, since taking a review out of a thread is a different window's job.
     /// </summary>
@@ -383,7 +529,7 @@ public sealed partial class AgentChatWindow : Window
             $"Merge {pr.Files.Count} reviewed files from {pr.Source} into {pr.Into}? {verified}. Cancel to inspect the diff, ask for another change in this chat, or leave the branch open for later.",
             "Approve and merge into main", []));
         // A non-null result means the person confirmed. Cancelling leaves the branch unmerged.
-        if (decision is not null) await session.Integrate(chat, abort: false);
+        if (decision is not null) await session.Integrate(chat, automatic: false);
     }
 
     /// <summary>
@@ -975,9 +1121,9 @@ public sealed partial class AgentChatWindow : Window
         Add("Allow once", ApprovalChoice.AllowOnce, accent: true);
         // "Always allow" is offered only when the request names what it is for.
         if (e.To.Length > 0)
-            Add("Always allow " + e.To + " in this chat", ApprovalChoice.Always,
+            Add("Always allow " + e.To + " in this chat", ApprovalChoice.AlwaysAllow,
                 "Later requests of this kind in this chat run without asking.");
-        Add("Approve everything in this chat", ApprovalChoice.AllowAll,
+        Add("Approve everything in this chat", ApprovalChoice.ApproveAll,
             "Allows this and every later tool call in this chat without asking. Turn it off with Approve automatically below.");
         Add("Deny", ApprovalChoice.Deny, "The agent is told you did not allow it and carries on without it.");
         return row;

@@ -3,8 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Platform.Storage;
 using EvviLix.Client;
 using EvviLix.UI.Controls;
 using EvviLix.UI.Shell;
@@ -13,6 +16,70 @@ namespace EvviLix.UI.Views;
 
 public partial class CaseView : UserControl
 {
+    public CaseView() => InitializeComponent();
+
+    private ShellViewModel? Vm => DataContext as ShellViewModel;
+
+    /// The tile's (or its menu item's) attachment.
+    private static TicketAttachmentVm? AttachmentOf(object? sender) => (sender as StyledElement)?.DataContext as TicketAttachmentVm;
+
+    private void AttachmentOpenClick(object? sender, RoutedEventArgs e)
+    {
+        if (AttachmentOf(sender) is { } a) Vm?.OpenCaseAttachmentCommand.Execute(a);
+    }
+
+    private void AttachmentOpen(object? sender, TappedEventArgs e)
+    {
+        if (AttachmentOf(sender) is { } a) Vm?.OpenCaseAttachmentCommand.Execute(a);
+    }
+
+    private async void AttachmentSave(object? sender, RoutedEventArgs e)
+    {
+        if (AttachmentOf(sender) is not { } a || Vm is not { } vm || TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage) return;
+        await vm.GuardPublic(async () =>
+        {
+            var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Save attachment", SuggestedFileName = a.Name });
+            // A cancelled picker saves nothing.
+            if (file is null) return;
+            var bytes = await vm.CaseAttachmentBytes(a);
+            await using var stream = await file.OpenWriteAsync();
+            await stream.WriteAsync(bytes);
+            vm.SayPublic("Saved " + a.Name);
+        });
+    }
+
+    /// Appends the attachment's Markdown reference to the description being edited, on a line of its own.
+    private void AttachmentInsert(object? sender, RoutedEventArgs e)
+    {
+        if (AttachmentOf(sender) is not { } a || Vm is not { } vm) return;
+        if (vm.CaseBodyReadOnly)
+        {
+            vm.SayPublic("The description cannot be edited now: open the ticket's current version.", true);
+            return;
+        }
+        var body = vm.EdBody ?? "";
+        vm.EdBody = body + (body.Length == 0 || body.EndsWith('\n') ? "" : "\n") + a.Reference + "\n";
+    }
+
+    private async void AttachmentCopy(object? sender, RoutedEventArgs e)
+    {
+        if (AttachmentOf(sender) is { } a && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(a.Reference);
+    }
+
+    /// The agent that enhances descriptions: the one last chosen in the open workspace (its model
+    /// and effort go with it), else the first agent connected there.
+    private static (CodingAgent, AgentSettings) EnhancingAgent(ShellViewModel vm)
+    {
+        if (vm.Workspace is not { } workspace)
+            throw new InvalidOperationException("Open a workspace with a connected coding agent first.");
+        var preferences = AgentNavigator.Session(vm, workspace).Preferences;
+        var agent = preferences.LastAgent is { } last && preferences.Connected.Contains(last) ? last
+            : preferences.Connected.Count > 0 ? preferences.Connected[0]
+            : throw new InvalidOperationException("Connect a coding agent to " + workspace.Name + " first.");
+        return (agent, preferences.LastSettings.GetValueOrDefault(agent) ?? new AgentSettings("", ""));
+    }
+
     // ---- attachment templates ------------------------------------------
 
     private static readonly FuncTemplate<Panel?> TicketAttachmentsPanel = new(() => new WrapPanel());

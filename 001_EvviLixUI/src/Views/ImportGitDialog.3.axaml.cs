@@ -10,18 +10,29 @@ namespace EvviLix.UI.Views;
 
 public partial class ImportGitDialog : UserControl
 {
+    /// <summary>The wizard's three row templates: source list, destination and progress.</summary>
+    private static class RowTemplates
+    {
+        public static Control BuildSourceRow() => BuildRepoRow();
+        public static Control BuildTargetRow() => (Control)dy.Build_2(null);
+        public static Control BuildProgressRow() => (Control)dy.Build_3(null);
+    }
+
     private partial class dy
     {
-        private static object FindResource(IServiceProvider provider, string key)
+        private static object FindResource(IServiceProvider? provider, string key)
         {
-            return new StaticResourceExtension(key).ProvideValue(provider);
+            // Rows built in code have no XAML service provider: they look in the application's
+            // resources instead.
+            return provider is null ? Application.Current?.FindResource(key) ?? AvaloniaProperty.UnsetValue
+                : new StaticResourceExtension(key).ProvideValue(provider);
         }
 
         /// <summary>
         /// Builds one editable row per repository. The row hides itself while IsIncluded is false,
         /// so excluded repositories take no space.
         /// </summary>
-        public static object Build_2(IServiceProvider a)
+        public static object Build_2(IServiceProvider? a)
         {
             var row = new Border();
             // If the resource is missing or of another type, the row keeps no border brush, so the
@@ -105,7 +116,7 @@ public partial class ImportGitDialog : UserControl
         /// Builds the summary line for a repository. It also collapses when IsIncluded is false,
         /// and its name shows ResolvedName rather than TargetName.
         /// </summary>
-        public static object Build_3(IServiceProvider a)
+        public static object Build_3(IServiceProvider? a)
         {
             var grid = new Grid
             {

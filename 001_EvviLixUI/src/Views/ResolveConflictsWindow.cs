@@ -54,7 +54,7 @@ public sealed class ResolveConflictsWindow : Window
         MinWidth = 520;
         MinHeight = 420;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SystemDecorations = SystemDecorations.Full;
+        WindowDecorations = WindowDecorations.Full;
         Background = Native.Base;
 
         // Title must be set before this point, because the heading repeats it.

@@ -323,7 +323,7 @@ public sealed class SendToAgentDialog : Window
         var chat = TicketAgentSync.For(session, vm.Server).Start(item, start.Agent, start.Proof, start.Settings, start.AutoApprove);
         // Auto-merge is set on the chat before the window opens and the brief is sent.
         if (start.AutoMerge) session.SetAutoMerge(chat, true);
-        AgentChatWindow.OpenAndSend(session, chat, start.Agent,
+        AgentChatWindow.OpenAndSend(session, chat, [start.Agent],
                                     TicketAgentSync.Brief(item, start.Instructions, start.Proof));
         vm.SayPublic($"Sent #{item.Number} to {start.Agent} in {start.Workspace.Name}");
     }

@@ -77,6 +77,7 @@ public partial class ShellView : UserControl, IDialogHost
         if (row is ListBoxItem row_l && row_l.FindAncestorOfType<ListBox>() is { } list)
             list.SelectedItem = item;
         var menu = new ContextMenu();
+        var mb = new MenuBuilder { menu = menu, vm = Vm, view = this };
         System.Windows.Input.ICommand? refresh = inNav ? Vm.NavRefreshCommand : Vm.RefreshCommand;
         object? refreshTarget = null;
         // Inside Administration the client view holds the loaded administration set.
@@ -137,8 +138,8 @@ public partial class ShellView : UserControl, IDialogHost
                 refreshTarget = tn;
                 break;
             case NavWsVm navWs:
-                Item("Add agent…", Vm.AddAgentCommand, navWs.W);
-                Item("New coding chat", Vm.NewCodingChatCommand, navWs.W);
+                Item("Add agent…", () => mb.ConnectAgent(navWs));
+                Item("New coding chat", () => mb.NewChat(navWs));
                 var agents = AgentNavigator.Session(Vm, navWs.W);
                 {
                     var execution = new MenuItem { Header = "Agent execution" };
@@ -150,7 +151,9 @@ public partial class ShellView : UserControl, IDialogHost
                         "Every chat and every agent in a chat works at the same time"));
                     menu.Items.Add(execution);
                 }
-                Item("Add artifact listener…", Vm.AddArtifactListenerCommand, null);
+                MenuItem ExecutionChoice(string label, bool serial, string tip) =>
+                    mb.ExecutionModeItem(agents, navWs, label, serial, tip);
+                Item("Add artifact listener…", () => mb.AddWorkspaceListener(navWs));
                 Item("Open workspace", Vm.NavOpenCommand, navWs);
                 Item(navWs.IsExpanded ? "Collapse" : "Expand", Vm.NavToggleCommand, navWs);
                 Item("Open workspace folder", Vm.NavOpenFolderCommand, navWs);
@@ -172,7 +175,7 @@ public partial class ShellView : UserControl, IDialogHost
                 break;
             case NavMapVm navMap:
                 Item("Open mapped repository", Vm.NavOpenMappingCommand, navMap);
-                Item("Add artifact listener…", Vm.AddArtifactListenerCommand, null);
+                Item("Add artifact listener…", () => mb.AddMappingListener(navMap));
                 Copy("Copy mapping folder",
                     Path.Combine(navMap.Workspace.Root, navMap.Mapping.Folder));
                 Copy("Copy repository and revision", navMap.RepoBranch);
@@ -213,7 +216,7 @@ public partial class ShellView : UserControl, IDialogHost
                 if (fn.Children.Count > 0)
                     Item(navTree.IsExpanded ? "Collapse" : "Expand",
                         () => { navTree.IsExpanded = !navTree.IsExpanded; });
-                Item("Open", Vm.OpenBinderNodeCommand, fn);
+                Item("Open", () => mb.SelectBinderNode(fn));
                 if (fn.Kind == NodeKind.Server)
                     CollapseTreeItem();
                 if (fn.Kind == NodeKind.Admin)
@@ -268,15 +271,15 @@ public partial class ShellView : UserControl, IDialogHost
                 break;
             case ArtifactListenerRow artifactListener:
                 refresh = Vm.RescanArtifactsCommand;
-                Item("Edit artifact listener…", Vm.EditArtifactListenerCommand, artifactListener);
-                Item("Show matching artifacts…", Vm.ShowArtifactListenerMatchesCommand, artifactListener);
-                Item("Add artifact listener…", Vm.AddArtifactListenerCommand, null);
-                Item("Remove artifact listener…", Vm.RemoveArtifactListenerCommand, artifactListener);
+                Item("Edit artifact listener…", () => mb.EditListener(artifactListener));
+                Item("Show matching artifacts…", () => mb.OpenListener(artifactListener));
+                Item("Add artifact listener…", () => mb.AddListenerBeside(artifactListener));
+                Item("Remove artifact listener…", () => mb.RemoveListener(artifactListener));
                 Copy("Copy destination stream", artifactListener.Listener.Destination.ToString());
                 break;
             case FileRowVm fileRow:
                 if (!fileRow.IsDir)
-                    Item("Send to artifact stream…", Vm.SendToArtifactStreamCommand, fileRow);
+                    Item("Send to artifact stream…", () => mb.SendArtifact(fileRow));
                 else
                 {
                     string? folder = Vm.LocalArtifactPath(fileRow);
@@ -285,11 +288,11 @@ public partial class ShellView : UserControl, IDialogHost
                         AgentWorkspace? fileWorkspace = Vm.Workspace;
                         if (fileWorkspace is not null)
                             Item("Add artifact listener…",
-                                Vm.AddArtifactListenerCommand, null);
+                                () => mb.AddFolderListener(fileWorkspace, folder));
                     }
                 }
                 if (fileRow.IsDir)
-                    Item("Open folder", Vm.OpenFolderCommand, fileRow);
+                    Item("Open folder", () => mb.OpenRow(fileRow));
                 else
                 {
                     Item("Compare", Vm.CompareCommand, null);
@@ -307,24 +310,24 @@ public partial class ShellView : UserControl, IDialogHost
                             Item("Check in…", Vm.CheckInCommand, null);
                     }
                     if (Vm.IsSource)
-                        Item("File history", () => Vm.FileHistoryCommand.Execute(Vm.SelectedFile));
-                    Item("Details", () => Vm.ShowDetailsCommand.Execute(Vm.SelectedFile));
+                        Item("File history", () => mb.ShowRightTab(0));
+                    Item("Details", () => mb.ShowRightTab(1));
                 }
                 Copy("Copy depot path", Vm.CurrentDepotPath);
                 break;
             case LedgerRowVm ledgerRow:
-                Item("View change diff", Vm.DiffChangeCommand, null);
+                Item("View change diff", () => mb.OpenChangeDiff(ledgerRow));
                 Copy("Copy change number", ledgerRow.Number);
                 break;
             case FileLogRowVm historyRow:
-                Item("View revision diff", Vm.DiffChangeCommand, null);
+                Item("View revision diff", () => mb.OpenFileHistoryDiff(historyRow));
                 Copy("Copy change number", historyRow.Change);
                 break;
             // The all-files entry is excluded here and ends in default.
             case DiffFileVm fileDiff when !fileDiff.IsAll:
                 if (Vm.DiffIsReview)
                     Item(Vm.IsViewed(fileDiff) ? "Mark as not viewed" : "Mark as viewed",
-                        () => Vm.ToggleViewedCommand.Execute(fileDiff));
+                        () => mb.ToggleViewed(fileDiff));
                 if (Vm.CanOpenExternalDiff)
                     Item(Vm.OpenExternalDiffText, Vm.OpenExternalDiffCommand, null);
                 Copy("Copy file path", fileDiff.D.Path);
@@ -334,7 +337,7 @@ public partial class ShellView : UserControl, IDialogHost
                 if (Vm.DiffIsReview
                     && (diffCell.Line.OldNo.Trim().Length > 0
                         || diffCell.Line.NewNo.Trim().Length > 0))
-                    Item("Comment on this line…", Vm.AddLineCommentCommand, diffCell.Line);
+                    Item("Comment on this line…", () => mb.CommentOnLine(diffCell));
                 Copy("Copy line", diffCell.Line.Text);
                 break;
             case ItemRowVm itemRow:
@@ -346,7 +349,7 @@ public partial class ShellView : UserControl, IDialogHost
                 Copy("Copy shelf number", shelfRow.Number);
                 break;
             case ReviewRowVm reviewRow:
-                Item("Review details", Vm.ReviewDetailsCommand, null);
+                Item("Review details", () => mb.ShowRightTab(3));
                 Copy("Copy review number", reviewRow.Number);
                 break;
             case DeletedRowVm deletedRow:
@@ -359,11 +362,11 @@ public partial class ShellView : UserControl, IDialogHost
                 Copy("Copy change number", versionRow.Change);
                 break;
             case PendingRowVm pendingRow:
-                Item("View changes", Vm.ViewPendingChangeCommand, null);
+                Item("View changes", () => mb.OpenPending(pendingRow));
                 Copy("Copy file path", pendingRow.Path);
                 break;
             case BaselineRowVm baselineRow:
-                Item("Details", Vm.BaselineDetailsCommand, null);
+                Item("Details", () => mb.ShowRightTab(1));
                 Copy("Copy change number", baselineRow.Change);
                 break;
             case MappingRowVm mappingRow:
@@ -371,7 +374,7 @@ public partial class ShellView : UserControl, IDialogHost
                 AgentWorkspace? mappedWorkspace = Vm.Workspace;
                 if (mappedWorkspace is not null)
                 {
-                    Item("Add artifact listener…", Vm.AddArtifactListenerCommand, null);
+                    Item("Add artifact listener…", () => mb.AddMappingRowListener(mappedWorkspace, mappingRow));
                     Item("Edit workspace…", Vm.EditWorkspaceCommand, mappedWorkspace);
                     if (mappedWorkspace.Mappings.Count > 1)
                         Item("Remove from workspace…",
@@ -411,6 +414,23 @@ public partial class ShellView : UserControl, IDialogHost
         menu.Open(row);
         // Marks the request handled so no other context menu opens as well.
         e.Handled = true;
+
+        // The menu's vocabulary, carried out by the MenuBuilder: a command item follows its
+        // command's CanExecute, an action item is always enabled.
+        void Item(string label, object? target, object? parameter = null)
+        {
+            if (target is System.Windows.Input.ICommand command) mb.AddCommand(label, command, parameter);
+            else if (target is Action action) mb.Add(label, action);
+        }
+        void Copy(string label, string value) => mb.AddCopy(label, value);
+        void NavSection(string? repo, string? branch, IReadOnlyList<string> threads)
+        {
+            if (repo != null) mb.AddThreadItems(repo, branch, threads);
+        }
+        string? ExpandCurrent() => mb.SingleWorkspaceRepo();
+        List<string> BranchLinks() => mb.WorkspaceThreadNames();
+        void CollapseTreeItem() => Item("Collapse all", Vm.NavCollapseAllCommand);
+        void NewRepositoryItem(string depot) => mb.AddDepotItems(depot);
     }
 
     // ----------------------------------------------------------------- tour --

@@ -52,7 +52,7 @@ public partial class ShellView : UserControl, IDialogHost
             Foreground = this.FindResource("Signal") as IBrush,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        glyph[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.StatusGlyph));
+        glyph[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Marker));
         grid.Children.Add(glyph);
 
         var details = new StackPanel { Spacing = 1 };
@@ -86,13 +86,13 @@ public partial class ShellView : UserControl, IDialogHost
             Foreground = this.FindResource("Accent") as IBrush,
             VerticalAlignment = VerticalAlignment.Bottom,
         };
-        badge[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Badge));
+        badge[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.BranchText));
         header.Children.Add(badge);
 
         var path = new TextBlock { FontSize = 10.5 };
         path.Classes.Add("dim");
         path.Classes.Add("mono");
-        path[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Path));
+        path[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Root));
         details.Children.Add(path);
 
         var description = new TextBlock
@@ -100,7 +100,7 @@ public partial class ShellView : UserControl, IDialogHost
             FontSize = 11,
             TextWrapping = TextWrapping.Wrap,
         };
-        description[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Description));
+        description[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Repos));
         details.Children.Add(description);
 
         var warning = new TextBlock
@@ -120,8 +120,8 @@ public partial class ShellView : UserControl, IDialogHost
             Margin = new Thickness(10, 0, 0, 0),
         };
         Grid.SetColumn(state, 2);
-        state[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.StateText));
-        state[!TextBlock.ForegroundProperty] = new Binding(nameof(WorkspaceRowVm.StateBrush));
+        state[!TextBlock.TextProperty] = new Binding(nameof(WorkspaceRowVm.Counts));
+        state[!TextBlock.ForegroundProperty] = new Binding(nameof(WorkspaceRowVm.CountsBrush));
         grid.Children.Add(state);
 
         return row;

@@ -69,7 +69,7 @@ public partial class ShellView : UserControl, IDialogHost
         // container inherits.
         var rows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<MyWorkRowVm>((_, _) => BuildMyWorkRow()),
+            ItemTemplate = new FuncDataTemplate<MyWorkRowVm>((_, _) => BuildMyWorkRowButton()),
         };
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         section.Children.Add(rows);

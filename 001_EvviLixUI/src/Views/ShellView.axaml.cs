@@ -69,7 +69,7 @@ public partial class ShellView : UserControl, IDialogHost
     {
         if (Vm is { } vm && vm.SelectedChange is { } change)
         {
-            vm.LoadChangeDiff(change, awaken: true, alert: true);
+            vm.LoadChangeDiff(change, open: true, details: true);
         }
     }
 
@@ -150,6 +150,9 @@ public partial class ShellView : UserControl, IDialogHost
         // in here like every other prompt.
         vm.ShowWorkspaceDialog = nv => TopLevel.GetTopLevel(this) is Window owner
 	        ? WorkspaceDialog.Open(owner, nv) : Task.FromResult(false);
+        // The git import wizard likewise opens over this window.
+        vm.ShowImportGitDialog = iv => TopLevel.GetTopLevel(this) is Window owner
+	        ? ImportGitDialog.Open(owner, iv) : Task.CompletedTask;
         // The storage picker likewise stays here, with the stream closed immediately so
         // nothing downstream ever holds (and leaks) the handle.
         vm.PickFile = async () =>
@@ -226,7 +229,7 @@ public partial class ShellView : UserControl, IDialogHost
 	        {
 		        Header = name, Tag = "prop", Width = new(col.Kind == "date" ? 86 : 90),
 		        CellTemplate = new FuncDataTemplate<FileRowVm>((row, ns) => new TextBlock
-			        { Text = row is null ? "" : row.Prop(name), FontSize = 11, Background = Avalonia.Media.Brushes.Transparent }),
+			        { Text = row is null ? "" : row.Props.GetValueOrDefault(name, ""), FontSize = 11, Background = Avalonia.Media.Brushes.Transparent }),
 	        });
         }
     }

@@ -14,8 +14,8 @@ namespace EvviLix.UI.Views
                 Padding = new Thickness(52, 2, 8, 2)
             };
             button.Classes.Add("nav");
-            button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
-            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenMyWorkItemCommand")
+            button.Bind(ToolTip.TipProperty, new Binding("Sub"));
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenMyWorkRowCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

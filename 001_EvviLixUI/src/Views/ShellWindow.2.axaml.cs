@@ -22,7 +22,7 @@ public partial class ShellWindow : Window
         var view = this.FindControl<ShellView>("View")!;
         view.Attach(vm);
         Closed += (_, _) => vm.StopMounts();
-        Activated += (_, _) => vm.RefreshSoon(syncList: true);
+        Activated += (_, _) => vm.RefreshSoon(detail: true);
         vm.ReviewScreenRequested += () =>
         {
             if (WindowState == WindowState.Minimized)
