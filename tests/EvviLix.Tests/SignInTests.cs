@@ -1,0 +1,93 @@
+using Avalonia.Headless.XUnit;
+using EvviLix.Client;
+using EvviLix.UI.Shell;
+
+namespace EvviLix.Tests;
+
+/// <summary>Signing in to the stand-in server and opening the workbench's view model on it.</summary>
+public class SignInTests
+{
+    /// <summary>Signs in as the Connect window does: trust on first use, then hello and login.</summary>
+    static async Task<(ServerClient Server, Hello Hello)> SignIn(StandIn s, string password = StandIn.Password)
+    {
+        var trust = new ServerTrust(new Uri(s.Url));
+        var server = new ServerClient(s.Url, trust.Handler());
+        if (!trust.HasPin)
+        {
+            await Assert.ThrowsAsync<EvviLixException>(() => server.Hello());
+            trust.Remember(trust.Presented!);
+        }
+        var hello = await server.Hello();
+        await server.Login(StandIn.User, password);
+        return (server, hello);
+    }
+
+    [Fact]
+    public async Task SignInTrustsTheCertificateAndRefusesAWrongPassword()
+    {
+        using var s = new StandIn();
+        var trust = new ServerTrust(new Uri(s.Url));
+        var server = new ServerClient(s.Url, trust.Handler());
+        var refused = await Assert.ThrowsAsync<EvviLixException>(() => server.Hello());
+        Assert.Equal("unreachable", refused.Kind);
+        Assert.NotNull(trust.Presented);
+        Assert.False(trust.HasPin);
+        trust.Remember(trust.Presented!);
+
+        var hello = await server.Hello();
+        Assert.Equal("evvilix", hello.Product);
+        var denied = await Assert.ThrowsAsync<EvviLixException>(() => server.Login(StandIn.User, "wrong"));
+        Assert.Equal("denied", denied.Kind);
+        var login = await server.Login(StandIn.User, StandIn.Password);
+        Assert.True(login.User.IsAdmin);
+        Assert.True(login.ExpiresNs > DateTimeOffset.UtcNow.AddHours(23).ToUnixTimeMilliseconds() * 1_000_000);
+        Assert.Empty(await server.Depots());
+    }
+
+    [Fact]
+    public async Task AChangedCertificateIsRefusedThoughAPinExists()
+    {
+        int port;
+        using (var first = new StandIn())
+        {
+            port = first.Port;
+            await SignIn(first);
+        }
+        // Another server root, another certificate, on the same address.
+        using var second = new StandIn(port);
+        var trust = new ServerTrust(new Uri(second.Url));
+        Assert.True(trust.HasPin);
+        await Assert.ThrowsAsync<EvviLixException>(() => new ServerClient(second.Url, trust.Handler()).Hello());
+        Assert.NotNull(trust.Presented);
+    }
+
+    [Fact]
+    public async Task PasswordChangeTakesEffect()
+    {
+        using var s = new StandIn();
+        var (server, _) = await SignIn(s);
+        await server.PasswordChange(StandIn.Password, "n3w-secret");
+        await Assert.ThrowsAsync<EvviLixException>(() => SignIn(s));
+        await SignIn(s, "n3w-secret");
+    }
+
+    [AvaloniaFact]
+    public async Task WorkbenchStartsOnTheServerAndShowsItsDepots()
+    {
+        using var s = new StandIn();
+        var (server, hello) = await SignIn(s);
+        await server.DepotCreate("main", "the main depot");
+        await server.RepoCreate("//main/app");
+        var vm = new ShellViewModel(server, hello);
+        await vm.Start();
+        Assert.True(vm.StartupComplete);
+        Assert.DoesNotContain(vm.StartupSteps, st => st.State is StartupStepVm.Failed or StartupStepVm.Waiting or StartupStepVm.Running);
+        Assert.True(vm.AgentOnline);
+        var titles = Flatten(vm.Binder).Select(n => n.Title).ToList();
+        Assert.Contains("the main depot", titles);
+        Assert.Contains("app", titles);
+    }
+
+    static IEnumerable<BinderNodeVm> Flatten(IEnumerable<BinderNodeVm> nodes) =>
+        nodes.SelectMany(n => new[] { n }.Concat(Flatten(n.Children)));
+}

@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace EvviLix.Tests;
+
+/// <summary>The stand-in server (stubs/evvilix) on a free loopback port with a fresh root; "stop" on dispose.</summary>
+public sealed class StandIn : IDisposable
+{
+    public static string Exe => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "evvilix.exe" : "evvilix");
+    public const string User = "ann", Password = "s3cret";
+    readonly Process serve;
+    public string Root { get; }
+    public int Port { get; }
+    public string Url => $"https://127.0.0.1:{Port}";
+
+    public StandIn(int port = 0, string? root = null)
+    {
+        Root = root ?? Directory.CreateTempSubdirectory("evvilix-srv").FullName;
+        if (!File.Exists(Path.Combine(Root, "evvilix.db")))
+            Run("server", "init", "--root", Root, "--user", User, "--password", Password).WaitForExit();
+        Port = port > 0 ? port : FreePort();
+        serve = Run("serve", "--root", Root, "--listen", $"127.0.0.1:{Port}");
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, Port); return; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("the stand-in did not start: " + serve.StandardError.ReadToEnd());
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    static Process Run(params string[] args)
+    {
+        var psi = new ProcessStartInfo(Exe) { RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return Process.Start(psi)!;
+    }
+
+    public void Dispose()
+    {
+        try { serve.StandardInput.WriteLine("stop"); serve.StandardInput.Flush(); } catch (IOException) { }
+        if (!serve.WaitForExit(10_000)) serve.Kill(true);
+    }
+}
