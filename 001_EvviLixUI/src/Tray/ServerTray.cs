@@ -100,7 +100,7 @@ public sealed class ServerTray
             context.DrawEllipse(brush, null, new Point(16, 16), 10, 10);
         }
         var png = new MemoryStream();
-        bitmap.Save(png);
+        bitmap.Save(png, new PngBitmapEncoderOptions());
         png.Position = 0;
         return new WindowIcon(png);
     }
