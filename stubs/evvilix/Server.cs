@@ -18,7 +18,7 @@ using Microsoft.Extensions.Logging;
 
 namespace EvviLix.Stub;
 
-static class Server
+static partial class Server
 {
     const string Version = "0.1.0-stand-in";
 
@@ -231,15 +231,20 @@ static class Server
             var head = at is { } a ? Math.Min(a, s.Head(b) ?? 0) : s.Head(b);
             return new Manifest(repo, branch, head, [.. s.Files(b, head ?? 0).Values]);
         }));
-        v.MapGet("tree", (string repo, string branch, string? dir) => db.Read(s =>
+        v.MapGet("tree", (string repo, string branch, string? dir) => db.Read(s => s.Tree(s.Branch(repo, branch), dir)));
+        // The Server tab's file list: the tree with each file's version (0.N, N its revisions since it
+        // was last added: nothing is published here) and last change. No locks, markings or props are stored.
+        v.MapGet("docs/list", (string repo, string branch, string? dir) => db.Read(s =>
         {
-            var prefix = (dir ?? "").Trim('/') is { Length: > 0 } d ? d + "/" : "";
-            return s.Files(s.Branch(repo, branch)).Values.Where(f => f.Path.StartsWith(prefix, StringComparison.Ordinal))
-                .GroupBy(f => f.Path[prefix.Length..].Split('/')[0])
-                .Select(g => g.Any(f => f.Path.Length > prefix.Length + g.Key.Length)
-                    ? new TreeEntry(g.Key, prefix + g.Key, true, (ulong)g.Sum(f => (long)f.Size), g.Max(f => f.Change), "")
-                    : new TreeEntry(g.Key, prefix + g.Key, false, g.First().Size, g.First().Change, g.First().Blob))
-                .OrderBy(e => !e.IsDir).ThenBy(e => e.Name, StringComparer.Ordinal).ToList();
+            var b = s.Branch(repo, branch);
+            var history = s.Lineage(b, ulong.MaxValue).ToList();
+            return new DocListing(repo, branch, (dir ?? "").Trim('/'), null!, [.. s.Tree(b, dir).Select(e =>
+            {
+                var revs = history.SelectMany(c => c.Files.Where(f => f.Path == e.Path)).Reverse().TakeWhile(f => f.Action != "delete").Count();
+                var last = e.IsDir ? null : history.Last(c => c.Change.Number == e.Change).Change;
+                return new DocEntry(e.Name, e.Path, e.IsDir, e.Size, e.Change, e.Blob, e.IsDir ? "" : $"0.{revs}", null!,
+                    last?.Author ?? "", last?.TimeNs ?? 0, null, "", "UNMARKED", []);
+            })], ["UNMARKED"]);
         }));
         v.MapGet("blob/{id}", (string id) => Results.Bytes(db.Get(id), "application/octet-stream"));
         v.MapPost("blob", async (HttpContext c) =>
@@ -270,12 +275,13 @@ static class Server
             [.. s.Changes.Where(x => x.Change.Author == Me(c).Name).Reverse().Take(20).Select(x => x.Change)], [])));
 
         // Private to the stand-in's own ws-call: a change from a workspace (contents uploaded
-        // first to POST blob), and the registry of workspaces.
+        // first to POST blob), and the registries of workspaces and of lockstep branches.
         v.MapPost("submit", (HttpContext c, Req b) => db.Write(s =>
         {
             var branch = s.Branch(b.Repo, b.Branch);
             var head = s.Files(branch);
-            if (b.Files is not { Count: > 0 } files) throw new Fail("invalid", "Nothing to submit");
+            // A merge with nothing to change still lands, to record what was merged.
+            if (b.Files is not { } files || files.Count == 0 && b.MergedFrom is not { Count: > 0 }) throw new Fail("invalid", "Nothing to submit");
             if (files.DistinctBy(f => f.Path).Count() != files.Count) throw new Fail("invalid", "A path is listed twice");
             foreach (var f in files)
             {
@@ -291,8 +297,15 @@ static class Server
                 : new FileRev(f.Path, n, head.ContainsKey(f.Path) ? "edit" : "add", f.Blob, (ulong)new FileInfo(db.BlobPath(f.Blob)).Length)).ToList();
             var id = "ch:" + Store.Sha(Encoding.UTF8.GetBytes(string.Join("\n",
                 [$"{n}", b.Repo!, b.Branch!, parent, Me(c).Name, b.Description ?? "", .. revs.Select(r => r.Path + " " + r.Blob)])))[..40];
-            var rec = new ChangeRec(n, id, b.Repo!, b.Branch!, parent, Me(c).Name, State.Now(), b.Description ?? "", (ulong)revs.Count, []);
+            var rec = new ChangeRec(n, id, b.Repo!, b.Branch!, parent, Me(c).Name, State.Now(), b.Description ?? "", (ulong)revs.Count, b.MergedFrom ?? []);
             s.Changes.Add(new ChangeDetail(rec, revs, []));
+            return rec;
+        }));
+        v.MapGet("lockstep", (string? repo) => db.Read(s => s.Linked.Where(l => repo is null || l.Members.Any(m => m.Repo == repo)).ToList()));
+        v.MapPost("lockstep", (HttpContext c, LinkedBranchInfo l) => db.Write(s =>
+        {
+            var rec = l with { CreatedBy = Me(c).Name, CreatedNs = State.Now() };
+            s.Linked.Add(rec);
             return rec;
         }));
         v.MapGet("workspaces", () => db.Read(s => s.Workspaces.ToList()));

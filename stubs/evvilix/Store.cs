@@ -23,12 +23,14 @@ sealed record Req(string? User = null, string? Password = null, string? Name = n
     string? Repo = null, string? Branch = null, string? Btype = null, string? Parent = null, ulong? At = null,
     string? Old = null, string? New = null, bool Admin = false, bool Restart = false, string? Root = null,
     string? Server = null, string? Host = null, string? Path = null, List<string>? Paths = null,
-    List<SubmitFileRec>? Files = null, bool Forget = false, string? Mode = null);
+    List<SubmitFileRec>? Files = null, bool Forget = false, string? Mode = null, List<string>? MergedFrom = null,
+    List<WsMapping>? Mappings = null, WsMapping? Mapping = null, bool Link = false, string? Folder = null, bool KeepFiles = false,
+    bool? Lockstep = null, ulong? Pin = null, bool Unpin = false, string? Dest = null, string? Source = null, List<string>? Folders = null);
 
 sealed record User(long Id, string Name, bool IsAdmin, string Hash);
 sealed record Session(long User, long ExpiresNs);
 
-sealed class State
+sealed partial class State
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public long NextId { get; set; } = 1;
@@ -41,6 +43,7 @@ sealed class State
     public List<BranchRec> Branches { get; set; } = [];
     public List<ChangeDetail> Changes { get; set; } = [];
     public List<WorkspaceRec> Workspaces { get; set; } = [];
+    public List<LinkedBranchInfo> Linked { get; set; } = [];
     public DiscoveryConfig Discovery { get; set; } = new();
 
     public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1_000_000;
@@ -85,6 +88,18 @@ sealed class State
         foreach (var f in Lineage(b, at).SelectMany(c => c.Files))
             if (f.Action == "delete") files.Remove(f.Path); else files[f.Path] = f;
         return files;
+    }
+
+    /// <summary>One folder of a branch: its subfolders (size and change summed up) and its files.</summary>
+    public List<TreeEntry> Tree(BranchRec b, string? dir)
+    {
+        var prefix = (dir ?? "").Trim('/') is { Length: > 0 } d ? d + "/" : "";
+        return Files(b).Values.Where(f => f.Path.StartsWith(prefix, StringComparison.Ordinal))
+            .GroupBy(f => f.Path[prefix.Length..].Split('/')[0])
+            .Select(g => g.Any(f => f.Path.Length > prefix.Length + g.Key.Length)
+                ? new TreeEntry(g.Key, prefix + g.Key, true, (ulong)g.Sum(f => (long)f.Size), g.Max(f => f.Change), "")
+                : new TreeEntry(g.Key, prefix + g.Key, false, g.First().Size, g.First().Change, g.First().Blob))
+            .OrderBy(e => !e.IsDir).ThenBy(e => e.Name, StringComparer.Ordinal).ToList();
     }
 
     public ulong? Head(BranchRec b) => Lineage(b, ulong.MaxValue).LastOrDefault()?.Change.Number;

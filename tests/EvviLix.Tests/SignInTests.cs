@@ -7,21 +7,6 @@ namespace EvviLix.Tests;
 /// <summary>Signing in to the stand-in server and opening the workbench's view model on it.</summary>
 public class SignInTests
 {
-    /// <summary>Signs in as the Connect window does: trust on first use, then hello and login.</summary>
-    static async Task<(ServerClient Server, Hello Hello)> SignIn(StandIn s, string password = StandIn.Password)
-    {
-        var trust = new ServerTrust(new Uri(s.Url));
-        var server = new ServerClient(s.Url, trust.Handler());
-        if (!trust.HasPin)
-        {
-            await Assert.ThrowsAsync<EvviLixException>(() => server.Hello());
-            trust.Remember(trust.Presented!);
-        }
-        var hello = await server.Hello();
-        await server.Login(StandIn.User, password);
-        return (server, hello);
-    }
-
     [Fact]
     public async Task SignInTrustsTheCertificateAndRefusesAWrongPassword()
     {
@@ -51,7 +36,7 @@ public class SignInTests
         using (var first = new StandIn())
         {
             port = first.Port;
-            await SignIn(first);
+            await first.SignIn();
         }
         // Another server root, another certificate, on the same address.
         using var second = new StandIn(port);
@@ -65,17 +50,17 @@ public class SignInTests
     public async Task PasswordChangeTakesEffect()
     {
         using var s = new StandIn();
-        var (server, _) = await SignIn(s);
+        var (server, _) = await s.SignIn();
         await server.PasswordChange(StandIn.Password, "n3w-secret");
-        await Assert.ThrowsAsync<EvviLixException>(() => SignIn(s));
-        await SignIn(s, "n3w-secret");
+        await Assert.ThrowsAsync<EvviLixException>(() => s.SignIn());
+        await s.SignIn(StandIn.User, "n3w-secret");
     }
 
     [AvaloniaFact]
     public async Task WorkbenchStartsOnTheServerAndShowsItsDepots()
     {
         using var s = new StandIn();
-        var (server, hello) = await SignIn(s);
+        var (server, hello) = await s.SignIn();
         await server.DepotCreate("main", "the main depot");
         await server.RepoCreate("//main/app");
         var vm = new ShellViewModel(server, hello);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using EvviLix.Client;
 
 namespace EvviLix.Tests;
 
@@ -27,6 +28,21 @@ public sealed class StandIn : IDisposable
             catch (SocketException) { Thread.Sleep(100); }
         }
         throw new InvalidOperationException("the stand-in did not start: " + serve.StandardError.ReadToEnd());
+    }
+
+    /// <summary>Signs in as the Connect window does: trust on first use, then hello and login.</summary>
+    public async Task<(ServerClient Server, Hello Hello)> SignIn(string user = User, string password = Password)
+    {
+        var trust = new ServerTrust(new Uri(Url));
+        var server = new ServerClient(Url, trust.Handler());
+        if (!trust.HasPin)
+        {
+            await Assert.ThrowsAsync<EvviLixException>(() => server.Hello());
+            trust.Remember(trust.Presented!);
+        }
+        var hello = await server.Hello();
+        await server.Login(user, password);
+        return (server, hello);
     }
 
     static int FreePort()
