@@ -13,5 +13,8 @@ static class Isolation
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
         Environment.SetEnvironmentVariable("EVVILIX_HOME", Path.Combine(home, ".evvilix"));
+        // .NET names a special folder on Linux only once it exists.
+        Directory.CreateDirectory(Path.Combine(home, "data"));
+        Directory.CreateDirectory(Path.Combine(home, "config"));
     }
 }

@@ -56,6 +56,28 @@ public class SignInTests
         await s.SignIn(StandIn.User, "n3w-secret");
     }
 
+    [Fact]
+    public async Task RelaunchResumesFromAHandoffTakenOnceFreshAndFromTheSessionFolder()
+    {
+        using var s = new StandIn();
+        var (server, _) = await s.SignIn();
+        var handoff = server.WriteHandoff();
+        var h = ServerClient.TakeHandoff(handoff);
+        Assert.NotNull(h);
+        Assert.Null(ServerClient.TakeHandoff(handoff));
+        var resumed = new ServerClient(h.Server, new ServerTrust(new Uri(h.Server)).Handler());
+        await resumed.Resume(h.Ticket);
+        Assert.Equal(StandIn.User, resumed.User!.Name);
+
+        var stale = server.WriteHandoff();
+        File.SetLastWriteTimeUtc(stale, DateTime.UtcNow.AddMinutes(-6));
+        Assert.Null(ServerClient.TakeHandoff(stale));
+        var outside = Path.Combine(Path.GetTempPath(), Path.GetFileName(server.WriteHandoff()));
+        File.Copy(handoff.Replace(Path.GetFileName(handoff), Path.GetFileName(outside)), outside);
+        Assert.Null(ServerClient.TakeHandoff(outside));
+        await Assert.ThrowsAsync<EvviLixException>(() => new ServerClient(h.Server, new ServerTrust(new Uri(h.Server)).Handler()).Resume("not-a-ticket"));
+    }
+
     [AvaloniaFact]
     public async Task WorkbenchStartsOnTheServerAndShowsItsDepots()
     {
