@@ -193,6 +193,8 @@ public partial class ShellView : UserControl, IDialogHost
         // Ctrl+K jumps to the search box.
         KeyBindings.Add(new() { Gesture = new(Key.K, KeyModifiers.Control),
 	        Command = new RelayCommand(() => this.FindControl<TextBox>("Search")?.Focus()) });
+        // Ctrl+Shift+R starts or stops the screen recording of the open ticket, as its status line says.
+        KeyBindings.Add(new() { Gesture = new(Key.R, KeyModifiers.Control | KeyModifiers.Shift), Command = vm.ToggleRecordingCommand });
     }
 
     private ShellViewModel? Vm => DataContext as ShellViewModel;
@@ -277,7 +279,7 @@ public partial class ShellView : UserControl, IDialogHost
 
     private void MatrixOpen(object? sender, TappedEventArgs e) => Vm?.OpenMatrixCaseCommand.Execute(null);
 
-    private void ItemOpen(object? sender, TappedEventArgs e) => Vm?.OpenCaseCommand.Execute(null);
+    private void ItemOpen(object? sender, TappedEventArgs e) => Vm?.OpenCaseCommand.Execute(Vm.SelectedWorkItem);
 
     private int split;
 
