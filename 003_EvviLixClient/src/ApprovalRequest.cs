@@ -23,5 +23,5 @@ public sealed record ApprovalRequest(string Subject, string Detail, string? Rule
 
     /// <summary>The tool's input as indented JSON, for the detail pane.</summary>
     public static string Pretty(JsonElement input) =>
-        JsonSerializer.Serialize(input, new JsonSerializerOptions { WriteIndented = true });
+        JsonSerializer.Serialize(input, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 }

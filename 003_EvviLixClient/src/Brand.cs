@@ -90,14 +90,14 @@ public static class Brand
 
     /// <summary>The profile's local app-data folder, migrated from the legacy name in place.</summary>
     public static string LocalData =>
-        Migrate(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Migrate(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 AppFolder, LegacyAppFolder);
 
     /// <summary>
     /// The roaming app-data folder, migrated from the legacy name in the same way as LocalData.
     /// </summary>
     public static string RoamingData =>
-        Migrate(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Migrate(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 AppFolder, LegacyAppFolder);
 
     /// <summary>The per-profile state folder, migrated from <c>.stratum</c>.</summary>

@@ -82,7 +82,7 @@ public sealed class ServerClient : JsonApi {
             var full = Path.GetFullPath(path);
             // Only an existing file under the session directory is read. Any other path yields
             // null without being touched.
-            if (!full.StartsWith(SessionDirectory(), StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) return null;
+            if (!full.StartsWith(SessionDirectory() + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) return null;
             // Freshness is taken before the delete below, so a handoff older than 5 minutes is
             // still consumed, then rejected.
             var fresh = DateTime.UtcNow - File.GetLastWriteTimeUtc(full) < TimeSpan.FromMinutes(5);

@@ -413,7 +413,7 @@ public sealed class WorkspaceChats
 						else
 						{
 							chunk = chat.Entries.Count;
-							chat.Entries.Add(new ChatEntry(who, "reply", output.Text, "", settings, "", "", ""));
+							chat.Entries.Add(new ChatEntry(who, "reply", WithoutMarker(output.Text), "", settings, "", "", ""));
 						}
 						Save(chat);
 						return;

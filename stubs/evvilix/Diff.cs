@@ -9,7 +9,7 @@ static class Diff
 {
     /// <summary>One step of an edit script: ' ' keeps a[A] = b[B], '-' drops a[A], '+' inserts b[B]
     /// (A and B are always the positions in both sides).</summary>
-    record struct Op(char K, int A, int B);
+    internal record struct Op(char K, int A, int B);
 
     /// <summary>Lines with their line ends, so joining them gives the text back.</summary>
     public static string[] Lines(string s)
@@ -27,7 +27,7 @@ static class Diff
 
     public static bool Binary(byte[] b) => b.AsSpan(0, Math.Min(b.Length, 8000)).Contains((byte)0);
 
-    static List<Op> Ops(string[] a, string[] b)
+    internal static List<Op> Ops(string[] a, string[] b)
     {
         int n = a.Length, m = b.Length, off = n + m + 1;
         var v = new int[2 * off + 1];

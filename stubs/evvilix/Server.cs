@@ -115,9 +115,19 @@ static partial class Server
             while (Console.ReadLine() is { } line)
                 if (line.Trim() == "stop") { app.Lifetime.StopApplication(); return; }
         }) { IsBackground = true }.Start();
-        try { _ = Discovery(new UdpClient(new IPEndPoint(ip, port)), db, ip, port, app.Lifetime.ApplicationStopping); }
+        UdpClient? udp = null;
+        try { _ = Discovery(udp = new UdpClient(new IPEndPoint(ip, port)), db, ip, port, app.Lifetime.ApplicationStopping); }
         catch (SocketException e) { Console.Error.WriteLine($"evvilix: no LAN discovery on UDP {port}: {e.Message}"); }
         await app.RunAsync();
+        udp?.Dispose();
+        // No supervisor (the tray sets EVVILIX_SUPERVISOR) watches this server: it starts its successor itself.
+        if (exit == ServerSupervisor.RestartExit && Environment.GetEnvironmentVariable("EVVILIX_SUPERVISOR") is null)
+        {
+            var next = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+            foreach (var a in Environment.GetCommandLineArgs()[1..]) next.ArgumentList.Add(a);
+            next.Environment["EVVILIX_RESTARTED"] = "1";
+            System.Diagnostics.Process.Start(next);
+        }
         return exit;
     }
 
@@ -131,14 +141,15 @@ static partial class Server
             {
                 var r = await udp.ReceiveAsync(stop);
                 var (cfg, id) = db.Read(s => (s.Discovery, s.Id));
-                if (Encoding.UTF8.GetString(r.Buffer).Trim() != "STRATUM-DISCOVER 1" || !cfg.Enabled
-                    || (!cfg.AnySender && !IPAddress.IsLoopback(r.RemoteEndPoint.Address))) continue;
+                if (Encoding.UTF8.GetString(r.Buffer).Trim() != "STRATUM-DISCOVER 1") continue;
+                if (!cfg.Enabled || (!cfg.AnySender && !IPAddress.IsLoopback(r.RemoteEndPoint.Address))) { Interlocked.Increment(ref refused); continue; }
                 var answer = new
                 {
                     id, name = cfg.Name is { Length: > 0 } n ? n : Environment.MachineName, version = Version, scheme = "https",
                     host = ip.Equals(IPAddress.Any) ? null : ip.ToString(), port,
                 };
                 await udp.SendAsync(Encoding.UTF8.GetBytes("STRATUM-SERVER 1\n" + JsonSerializer.Serialize(answer, Json.Options)), r.RemoteEndPoint, stop);
+                Interlocked.Increment(ref answered);
             }
             catch (OperationCanceledException) { return; }
             catch (SocketException) { }
@@ -206,7 +217,6 @@ static partial class Server
             s.Branches.Add(new BranchRec(s.NextId++, repo.Id, "main", "main", null, null, null, repo.CreatedNs, null, 0));
             return repo;
         }));
-        v.MapGet("libraries", () => new List<DocumentLibrary>());
         v.MapGet("branches", (string repo) => db.Read(s =>
         {
             var r = s.Repo(repo);
@@ -215,7 +225,7 @@ static partial class Server
         v.MapPost("branches", (Req b) => db.Write(s =>
         {
             var repo = s.Repo(b.Repo);
-            var name = Name(b.Name);
+            var name = string.Join('/', (b.Name ?? "").Split('/').Select(Name));
             if (s.Branches.Any(x => x.RepoId == repo.Id && x.Name == name)) throw new Fail("conflict", $"Branch {name} exists in {b.Repo}");
             var parent = s.Branch(b.Repo, b.Parent ?? "main");
             var at = b.At ?? s.Head(parent);
@@ -232,20 +242,6 @@ static partial class Server
             return new Manifest(repo, branch, head, [.. s.Files(b, head ?? 0).Values]);
         }));
         v.MapGet("tree", (string repo, string branch, string? dir) => db.Read(s => s.Tree(s.Branch(repo, branch), dir)));
-        // The Server tab's file list: the tree with each file's version (0.N, N its revisions since it
-        // was last added: nothing is published here) and last change. No locks, markings or props are stored.
-        v.MapGet("docs/list", (string repo, string branch, string? dir) => db.Read(s =>
-        {
-            var b = s.Branch(repo, branch);
-            var history = s.Lineage(b, ulong.MaxValue).ToList();
-            return new DocListing(repo, branch, (dir ?? "").Trim('/'), null!, [.. s.Tree(b, dir).Select(e =>
-            {
-                var revs = history.SelectMany(c => c.Files.Where(f => f.Path == e.Path)).Reverse().TakeWhile(f => f.Action != "delete").Count();
-                var last = e.IsDir ? null : history.Last(c => c.Change.Number == e.Change).Change;
-                return new DocEntry(e.Name, e.Path, e.IsDir, e.Size, e.Change, e.Blob, e.IsDir ? "" : $"0.{revs}", null!,
-                    last?.Author ?? "", last?.TimeNs ?? 0, null, "", "UNMARKED", []);
-            })], ["UNMARKED"]);
-        }));
         v.MapGet("blob/{id}", (string id) => Results.Bytes(db.Get(id), "application/octet-stream"));
         v.MapPost("blob", async (HttpContext c) =>
         {
@@ -265,14 +261,12 @@ static partial class Server
             {
                 var old = before.GetValueOrDefault(f.Path)?.Blob;
                 var now = f.Action == "delete" ? null : f.Blob;
-                return Diff.File(f.Path, f.Action, old, db.Get(old), now, db.Get(now));
+                return Diff.File(f.Path, f.Action, old, db.Get(old), now, db.Get(now)) with { Summary = s.FileSummary(n, f.Path) };
             }).ToList();
         }));
         v.MapGet("filelog", (string repo, string branch, string path) => db.Read(s => s.Lineage(s.Branch(repo, branch), ulong.MaxValue)
             .Reverse().SelectMany(c => c.Files.Where(f => f.Path == path)
                 .Select(f => new FileLogEntry(f, c.Change.Branch, c.Change.Author, c.Change.TimeNs, c.Change.Description))).ToList()));
-        v.MapGet("desk", (HttpContext c) => db.Read(s => new Desk(Me(c).Name, [], [], [], [],
-            [.. s.Changes.Where(x => x.Change.Author == Me(c).Name).Reverse().Take(20).Select(x => x.Change)], [])));
 
         // Private to the stand-in's own ws-call: a change from a workspace (contents uploaded
         // first to POST blob), and the registries of workspaces and of lockstep branches.
@@ -317,5 +311,14 @@ static partial class Server
                 s.Workspaces.Add(new WorkspaceRec(b.Name ?? "", Me(c).Name, host, b.Root ?? "", b.Repo, b.Branch, b.At, State.Now()));
             return true;
         }));
+        MapWiki(v, db);
+        MapAdmin(v, db);
+        MapDocs(v, db);
+        MapArtifacts(v, db);
+        MapReviews(v, db);
+        MapAgents(v, db);
+        MapItems(v, db);
+        MapImport(v, db);
+        MapCompositions(v, db);
     }
 }

@@ -57,10 +57,10 @@ sealed class Api(HttpClient http, ServerClient client) : JsonApi(http)
         if (string.IsNullOrEmpty(ticket) && Environment.GetEnvironmentVariable("EVVILIX_SESSION_TICKET_FILE") is { Length: > 0 } file)
             ticket = JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("ticket").GetString();
         // The stand-in server's certificate is self-signed: it is accepted as it is.
-        var handler = new TicketHandler(new HttpClientHandler
+        var handler = new TicketHandler(new HaveHandler(new HttpClientHandler
         {
             ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
-        }) { Ticket = ticket };
+        })) { Ticket = ticket };
         return new Api(new HttpClient(handler) { BaseAddress = new Uri(server.TrimEnd('/') + "/") }, new ServerClient(server, handler));
     }
 
@@ -102,6 +102,14 @@ static partial class WsCall
                 ("POST", "mapping-remove") => MappingRemove(Root(b.Root), b.Folder ?? "", b.KeepFiles),
                 ("POST", "mapping-set") => await MappingSet(Root(b.Root), b.Folder ?? "", b.Branch, b.Lockstep, b.Pin, b.Unpin),
                 ("POST", "merge") => await Merge(Root(b.Root), b.Source ?? ""),
+                ("POST", "shelve") => JsonSerializer.Deserialize<ShelveReq>(input, Json.Options) is { } sh
+                    ? await Shelve(Root(sh.Root), sh.Description, sh.Revert) : null,
+                ("POST", "unshelve") => JsonSerializer.Deserialize<ShelveReq>(input, Json.Options) is { } un
+                    ? await Unshelve(Root(un.Root), un.Number) : null,
+                ("POST", "thread-checkout") => JsonSerializer.Deserialize<ThreadReq>(input, Json.Options) is { } th
+                    ? await ThreadCheckout(Root(th.Root), th.Id) : null,
+                ("POST", "repo-renamed") => RepoRenamed(b.Server, JsonSerializer.Deserialize<RenameReq>(input, Json.Options)!),
+                ("POST", _) when path.StartsWith("artifacts/") => await Artifacts(path["artifacts/".Length..], input),
                 _ => throw new Fail("not_found", $"No ws-call {method} /{path}"),
             };
             Console.Out.Write(JsonSerializer.Serialize(result, Json.Options));
@@ -126,7 +134,7 @@ static partial class WsCall
     {
         var rows = List(false).Select(w => new
         {
-            what = $"{w.Name} · " + string.Join(",", w.Mappings.Select(m => $"{m.Repo}@{(m.Pin is { } p ? "@" + p : m.Branch)}")),
+            what = $"{w.Name} · " + string.Join(",", w.Mappings.Select(m => $"{m.Repo}@{m.Branch}")),
             root = w.Root,
         }).ToList();
         Console.WriteLine(json ? JsonSerializer.Serialize(rows, Json.Options) : string.Join("\n", rows.Select(r => $"{r.what}\t{r.root}")));
@@ -278,6 +286,7 @@ static partial class WsCall
 
     static async Task Apply(Api api, string root, Map m, Manifest to, List<(string Path, string? Blob)> writes)
     {
+        Directory.CreateDirectory(Path.Combine(root, m.Folder));
         foreach (var (p, blob) in writes) WriteFile(root, p, blob is null ? null : await api.Client.Blob(blob));
         m.Branch = to.Branch;
         m.Synced = to.At;
@@ -318,8 +327,9 @@ static partial class WsCall
         if (Pending(root, ws).Count > 0) throw new Fail("conflict", $"{ws.Name} has pending files: submit or revert them first");
         var m = ws.Maps[0];
         ws.Maps.Clear();
-        AddMap(ws, new WsMapping(m.Repo, "", m.Branch), folder is { Length: > 0 } ? folder : RepoName(m.Repo));
-        var target = Path.Combine(root, ws.Maps[0].Folder);
+        (m.Folder, m.Lockstep) = (AddMap(ws, new WsMapping(m.Repo, "", m.Branch), folder is { Length: > 0 } ? folder : RepoName(m.Repo)).Folder, true);
+        (ws.Maps[0], ws.Multi, ws.Lockstep) = (m, true, m.Branch);
+        var target = Path.Combine(root, m.Folder);
         var moving = Path.Combine(root, ".evvilix", "convert");
         if (Directory.Exists(moving)) Directory.Delete(moving, true);
         Directory.CreateDirectory(moving);
@@ -330,8 +340,6 @@ static partial class WsCall
         }
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         Directory.Move(moving, target);
-        ws.Maps[0] = m;
-        (m.Folder, m.Lockstep, ws.Multi, ws.Lockstep) = (ws.Maps[0].Folder, true, true, m.Branch);
         return await Commit(Api.Connect(ws.Server), root, ws);
     }
 
@@ -453,7 +461,7 @@ static partial class WsCall
             if (tracked.TryGetValue(e.Path, out var t)) WriteFile(root, e.Path, await api!.Client.Blob(t.F.Blob));
             ws.Added.Remove(e.Path);
             ws.Conflicts.RemoveAll(c => c.Path == e.Path);
-            File.Delete(Keep(root, e.Path));
+            if (File.Exists(Keep(root, e.Path))) File.Delete(Keep(root, e.Path));
         }
         if (paths is null) foreach (var m in ws.Maps) m.Merge = null;
         Save(root, ws);
@@ -541,6 +549,7 @@ static partial class WsCall
                 // Kept for `resolve` with mode "ours"; the file on disk stays as the merge left it.
                 Directory.CreateDirectory(Path.GetDirectoryName(Keep(root, p))!);
                 if (ours is null) File.Delete(Keep(root, p)); else File.WriteAllBytes(Keep(root, p), ours);
+                File.WriteAllBytes(KeepBase(root, p), common);
                 ws.Conflicts.RemoveAll(c => c.Path == p);
                 ws.Conflicts.Add(new ConflictInfo(p, ours is null || theirs is null ? "delete" : "content", source));
                 report.Conflicts.Add(p);
@@ -653,7 +662,7 @@ static partial class WsCall
         if (link && !(await api.Client.Branches(m.Repo)).Any(b => b.Name == m.Branch))
             await api.Client.BranchCreate(m.Repo, m.Branch, "dev", "main", null);
         var to = await api.Client.Manifest(m.Repo, m.Branch, m.Pin);
-        await Apply(api, root, m, to, Plan(root, new Map { Folder = m.Folder }, to));
+        await Apply(api, root, m, to, Plan(root, m, to));
         await Commit(api, root, ws);
         return Status(root);
     }
@@ -718,6 +727,8 @@ static partial class WsCall
             var them = theirs.Files.ToDictionary(f => f.Path);
             var common = await MergeBase(api, m.Repo, m.Branch, m.Synced ?? 0, source, theirs.At ?? 0) is var (cb, cn)
                 ? (await api.Client.Manifest(m.Repo, cb, cn)).Files.ToDictionary(f => f.Path) : [];
+            // Nothing there since the common ancestor: nothing to merge into this mapping.
+            if (them.Count == common.Count && them.All(f => common.GetValueOrDefault(f.Key)?.Blob == f.Value.Blob)) continue;
             var label = $"{source}@{theirs.At}";
             var keep = new Dictionary<string, string>();
             async Task<byte[]?> Get(string? blob) => blob is null ? null : await api.Client.Blob(blob);
@@ -738,6 +749,7 @@ static partial class WsCall
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(Keep(root, p))!);
                 if (ours is null) File.Delete(Keep(root, p)); else File.WriteAllBytes(Keep(root, p), ours);
+                File.WriteAllBytes(KeepBase(root, p), baseText);
                 ws.Conflicts.RemoveAll(c => c.Path == p);
                 ws.Conflicts.Add(new ConflictInfo(p, ours is null || incoming is null ? "delete" : "content", label));
                 keep[p] = t ?? "";
@@ -746,7 +758,7 @@ static partial class WsCall
             m.Merge = new Merging(source, theirs.At, keep);
         }
         Save(root, ws);
-        return new { source, into = targets.Select(m => m.Label).ToList(), updated, merged, conflicts };
+        return new { source, into = targets.Where(m => m.Merge is not null).Select(m => m.Label).ToList(), updated, merged, conflicts };
     }
 
     /// <summary>The latest point both sides hold, as (branch, change): each side holds its own branch up to its

@@ -374,7 +374,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public bool ShowIssuePane => CentreTab is 5 or 6;
     public bool ShowLedger => CentreTab is 0 or 1 or 7 or 8;
     public bool ShowBottomTabs => ShowLedger || CentreTab is 3 or 4
-        || (CentreTab == WikiTab && IsWikiHistory);
+        || (CentreTab == WikiTab && (IsWikiHistory || WikiHasConflict));
     public bool ShowBottomPane => ShowIssuePane || ShowBottomTabs;
     public int CentreRowSpan => ShowBottomPane ? 1 : 3;
     public bool ShowVersionsTab => IsLibrary && CentreTab == 1;

@@ -282,7 +282,7 @@ public sealed partial class ShellViewModel
     {
         if (value != null && CentreTab == 3)
         {
-            ShowShelf(value);
+            Guard(() => ShowShelf(value));
         }
     }
 

@@ -241,7 +241,12 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     public partial WikiPage? WikiConflict { get; set; }
 
-    partial void OnWikiConflictChanged(WikiPage? value) => OnPropertyChanged(nameof(WikiHasConflict));
+    partial void OnWikiConflictChanged(WikiPage? value)
+    {
+        OnPropertyChanged(nameof(WikiHasConflict));
+        // Their changes show in the bottom pane while the conflict is open.
+        if (CentreTab == WikiTab) ContextChanged();
+    }
 
     [ObservableProperty]
     public partial PrStatus? CurrentPr { get; set; }
@@ -260,7 +265,7 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    public partial string ItemKindFilter { get; set; } = "";
+    public partial string ItemKindFilter { get; set; } = "All kinds";
 
     partial void OnItemKindFilterChanged(string value) => Guard(LoadItems);
 

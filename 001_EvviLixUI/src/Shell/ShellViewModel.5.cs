@@ -435,6 +435,8 @@ public sealed partial class ShellViewModel : ObservableObject
   [RelayCommand]
   Task NewDocumentLibrary(string? parent = null) => Guard(async () =>
   {
+    // From a depot or repository node ("//depot", "//depot/repo"): a library repository, or a library in that repository.
+    if (parent?.StartsWith("//") == true) { await new LibraryCreation { owner = this, parent = parent }.Create(); return; }
     var a = await Ask!(new FormSpec("New Document Library", "A library lives in one repository. Choose a folder to make it a sub-library.", "Create", [
       new("Parent folder", parent ?? Dir, Hint: "Folder path in the selected repository"),
       new("Name", Hint: "e.g. Requirements"),

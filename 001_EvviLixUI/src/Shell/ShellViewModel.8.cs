@@ -167,7 +167,9 @@ public sealed partial class ShellViewModel
         var tick = SelectedTick;
         if (tick is null) return;
         BottomTab = 2;
-        SelectedChange = Ledger.FirstOrDefault(c => c.C.Number == tick.Change);
+        // A tick on another band is no row of this branch's ledger: the repository's change index has it.
+        SelectedChange = Ledger.FirstOrDefault(c => c.C.Number == tick.Change)
+            ?? (changeIndex.TryGetValue(tick.Change, out var change) ? new(change) : null);
     }
 
     /// <summary>The traced document's requirements for the Traceability tab.</summary>

@@ -189,6 +189,7 @@ public sealed partial class ShellViewModel
     {
         var st = await Server.PrStatus(r.Number);
         CurrentPr = st;
+        ShowReviewProcess(CurrentReview);
         // The server can report the merge before the review's state says so; the review is
         // reloaded so both agree.
         if (st.Merged is not null && r.State != "merged") CurrentReview = await Server.Review(r.Number);

@@ -61,6 +61,9 @@ public partial class CaseView : UserControl
         vm.EdBody = body + (body.Length == 0 || body.EndsWith('\n') ? "" : "\n") + a.Reference + "\n";
     }
 
+    /// A text field of the inline editor was left: save what changed (the combos save at once).
+    private void FieldLeft(object? sender, RoutedEventArgs e) => _ = Vm?.CommitCaseFields();
+
     private async void AttachmentCopy(object? sender, RoutedEventArgs e)
     {
         if (AttachmentOf(sender) is { } a && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
@@ -164,6 +167,16 @@ public partial class CaseView : UserControl
     });
 
     // ---- case enhancement ----------------------------------------------
+
+    private async void EnhanceClick(object? sender, RoutedEventArgs e)
+    {
+        if (Vm is { } vm) await vm.GuardPublic(() => EnhanceAsync(vm));
+    }
+
+    private async void SendToAgentClick(object? sender, RoutedEventArgs e)
+    {
+        if (Vm is { CurrentCase.Item.Number: var number } vm) await vm.GuardPublic(() => SendToAgentDialog.Send(this, vm, number));
+    }
 
     /// The ticket's own description through the client's case-enhancement
     /// pipeline. Whatever comes back is what the ticket's description becomes;

@@ -102,6 +102,8 @@ public partial class ConnectWindow : Window
         var vm = new ShellViewModel(s, hello);
         var main = new ShellWindow(vm);
         main.Show();
+        // The workbench is the main window from now on (the owner of the windows it opens), not this closed dialog.
+        if (Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime d) d.MainWindow = main;
         // Not awaited, so the progress window stays up while Start runs below.
         new StartupWindow(vm, url).ShowDialog(main);
         Close();

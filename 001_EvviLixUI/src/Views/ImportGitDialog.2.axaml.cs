@@ -53,7 +53,7 @@ public partial class ImportGitDialog : UserControl
         };
         Grid.SetColumn(role, 2);
         role.Classes.Add("dim");
-        role.Bind(TextBlock.TextProperty, new Binding("Role"));
+        role.Bind(TextBlock.TextProperty, new Binding("Facts"));
 
         // The name column is fixed at 220 so paths line up across rows. The path takes the
         // remaining width and ellipsis-trims, and the role column fits its text.
@@ -74,7 +74,7 @@ public partial class ImportGitDialog : UserControl
         // The whole grid is the checkbox content, so clicking anywhere on the row toggles
         // IsSelected.
         var check = new CheckBox { Content = grid };
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("Picked"));
 
         var row = new Border
         {

@@ -43,7 +43,7 @@ public partial class ImportGitDialog : UserControl
             }
             row.BorderThickness = new Thickness(0, 0, 0, 1);
             row.Padding = new Thickness(4, 4, 4, 4);
-            row.Bind(Visual.IsVisibleProperty, new Binding("IsIncluded"));
+            row.Bind(Visual.IsVisibleProperty, new Binding("Picked"));
 
             // The two star columns share what is left equally. At 600 px wide, 600 − 24 − 200 −
             // 3×6 spacing leaves 358 px, so each gets 179 px.
@@ -65,7 +65,7 @@ public partial class ImportGitDialog : UserControl
             grid.Children.Add(source);
             source.Classes.Add("mono");
             source.FontSize = 11.5;
-            source.Bind(TextBlock.TextProperty, new Binding("SourcePath"));
+            source.Bind(TextBlock.TextProperty, new Binding("Path"));
             source.TextTrimming = TextTrimming.CharacterEllipsis;
             source.VerticalAlignment = VerticalAlignment.Center;
 
@@ -82,7 +82,7 @@ public partial class ImportGitDialog : UserControl
             Grid.SetColumn(target, 2);
             // TextBox.Text binds two-way by default, so edits reach TargetName without an explicit
             // mode.
-            target.Bind(TextBox.TextProperty, new Binding("TargetName"));
+            target.Bind(TextBox.TextProperty, new Binding("Name"));
             if (FindResource(a, "Mono") is FontFamily mono)
             {
                 target.FontFamily = mono;
@@ -98,16 +98,16 @@ public partial class ImportGitDialog : UserControl
             status.Children.Add(resolved);
             resolved.Classes.Add("mono");
             resolved.FontSize = 11.5;
-            resolved.Bind(TextBlock.TextProperty, new Binding("ResolvedName"));
+            resolved.Bind(TextBlock.TextProperty, new Binding("Target"));
 
             var error = new TextBlock();
             status.Children.Add(error);
             error.Classes.Add("err");
             error.FontSize = 11;
-            error.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
+            error.Bind(TextBlock.TextProperty, new Binding("Problem"));
             // ErrorText stays bound when there is no error; only HasError decides whether it
             // shows.
-            error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+            error.Bind(Visual.IsVisibleProperty, new Binding("HasProblem"));
 
             return row;
         }
@@ -128,27 +128,27 @@ public partial class ImportGitDialog : UserControl
                 },
                 ColumnSpacing = 8,
             };
-            grid.Bind(Visual.IsVisibleProperty, new Binding("IsIncluded"));
+            grid.Bind(Visual.IsVisibleProperty, new Binding("Picked"));
 
             var marker = new TextBlock();
             // The marker sits in column 0 by default, within the 18 px fixed width.
             grid.Children.Add(marker);
             marker.Classes.Add("mono");
             marker.Classes.Add("strong");
-            marker.Bind(TextBlock.TextProperty, new Binding("Marker"));
+            marker.Bind(TextBlock.TextProperty, new Binding("StateGlyph"));
 
             var name = new TextBlock();
             grid.Children.Add(name);
             Grid.SetColumn(name, 1);
             name.Classes.Add("mono");
-            name.Bind(TextBlock.TextProperty, new Binding("ResolvedName"));
+            name.Bind(TextBlock.TextProperty, new Binding("Target"));
             name.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var detail = new TextBlock();
             grid.Children.Add(detail);
             Grid.SetColumn(detail, 2);
             detail.Classes.Add("dim");
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Status"));
             detail.TextTrimming = TextTrimming.CharacterEllipsis;
 
             return grid;

@@ -93,9 +93,9 @@ public partial class ImportGitDialog : UserControl
             Spacing = 22,
             Children =
             {
-                StepMarker("1  SOURCE", "IsStepSource"),
-                StepMarker("2  DESTINATION", "IsStepDestination"),
-                StepMarker("3  IMPORT", "IsStepImport"),
+                StepMarker("1  SOURCE", "IsStep1"),
+                StepMarker("2  DESTINATION", "IsStep2"),
+                StepMarker("3  IMPORT", "IsStep3"),
             },
         };
 
@@ -114,20 +114,20 @@ public partial class ImportGitDialog : UserControl
     {
         var back = new Button { Classes = { "btn" }, Content = "Back", MinWidth = 80 };
         back.Bind(Button.CommandProperty, new Binding("BackCommand"));
-        back.Bind(IsEnabledProperty, new Binding("CanGoBack"));
+        back.Bind(IsEnabledProperty, new Binding("CanBack"));
 
         // IsDefault makes Enter trigger this button. Its label and command come from the view
         // model, so one button serves every step.
         var next = new Button { Classes = { "btn", "def" }, MinWidth = 96, IsDefault = true };
-        next.Bind(ContentControl.ContentProperty, new Binding("PrimaryLabel"));
-        next.Bind(Button.CommandProperty, new Binding("PrimaryCommand"));
+        next.Bind(ContentControl.ContentProperty, new Binding("NextText"));
+        next.Bind(Button.CommandProperty, new Binding("NextCommand"));
         // The primary action stays disabled until at least one repository is selected.
-        next.Bind(IsEnabledProperty, new Binding("HasSelection"));
+        next.Bind(IsEnabledProperty, new Binding("CanContinue"));
 
         var cancel = new Button { Classes = { "btn" }, Content = "Cancel", MinWidth = 80 };
         cancel.Bind(Button.CommandProperty, new Binding("CancelCommand"));
         // The leading "!" negates the bound value, so Cancel is hidden once IsDone is true.
-        cancel.Bind(IsVisibleProperty, new Binding("!IsDone"));
+        cancel.Bind(IsVisibleProperty, new Binding("!Finished"));
 
         var buttons = new StackPanel
         {
@@ -139,11 +139,11 @@ public partial class ImportGitDialog : UserControl
         DockPanel.SetDock(buttons, Dock.Right);
 
         var error = new TextBlock { Classes = { "err" }, TextWrapping = TextWrapping.Wrap };
-        error.Bind(TextBlock.TextProperty, new Binding("Error"));
+        error.Bind(TextBlock.TextProperty, new Binding("Message"));
 
         var folderSummary = new TextBlock { Classes = { "dim", "mono" }, FontSize = 11 };
-        folderSummary.Bind(TextBlock.TextProperty, new Binding("FolderSummary"));
-        folderSummary.Bind(IsVisibleProperty, new Binding("IsFolderSource"));
+        folderSummary.Bind(TextBlock.TextProperty, new Binding("PickedText"));
+        folderSummary.Bind(IsVisibleProperty, new Binding("FromFolder"));
 
         // Added after the buttons, which dock right, this stack fills the footer's remaining
         // width.
@@ -170,14 +170,14 @@ public partial class ImportGitDialog : UserControl
         // The shared group name makes the two options mutually exclusive. IsChecked binds two-way,
         // so checking one sets its own flag on the view model.
         var folderOption = new RadioButton { GroupName = "src", Content = "Folder on this computer" };
-        folderOption.Bind(RadioButton.IsCheckedProperty, new Binding("IsFolderSource"));
+        folderOption.Bind(RadioButton.IsCheckedProperty, new Binding("FromFolder"));
         // Both source options are locked while IsBusy is set, so the source kind cannot change
         // during a scan or connect.
-        folderOption.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        folderOption.Bind(IsEnabledProperty, new Binding("!Busy"));
 
         var forgeOption = new RadioButton { GroupName = "src", Content = "Forgejo or Gitea server" };
-        forgeOption.Bind(RadioButton.IsCheckedProperty, new Binding("IsForgeSource"));
-        forgeOption.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        forgeOption.Bind(RadioButton.IsCheckedProperty, new Binding("FromForgejo"));
+        forgeOption.Bind(IsEnabledProperty, new Binding("!Busy"));
 
         var sourceKind = new StackPanel
         {
@@ -192,7 +192,7 @@ public partial class ImportGitDialog : UserControl
             TextWrapping = TextWrapping.Wrap,
             Text = "Pick a folder. Every git repository in it, or up to two levels below, is listed. History, branches, merges, authors and dates are kept; each repository becomes one EvviLix repo, its default branch becomes main.",
         };
-        folderHint.Bind(IsVisibleProperty, new Binding("IsFolderSource"));
+        folderHint.Bind(IsVisibleProperty, new Binding("FromFolder"));
 
         var forgeHint = new TextBlock
         {
@@ -200,11 +200,11 @@ public partial class ImportGitDialog : UserControl
             TextWrapping = TextWrapping.Wrap,
             Text = "For private repositories, create a token in Forgejo under Settings → Applications. Grant read access to repositories, organizations and your user profile. EvviLix uses the token only for this import.",
         };
-        forgeHint.Bind(IsVisibleProperty, new Binding("IsForgeSource"));
+        forgeHint.Bind(IsVisibleProperty, new Binding("FromForgejo"));
 
         var serverUrl = new TextBox { PlaceholderText = "https://forge.example.com" };
         Grid.SetColumn(serverUrl, 1);
-        serverUrl.Bind(TextBox.TextProperty, new Binding("ServerUrl"));
+        serverUrl.Bind(TextBox.TextProperty, new Binding("ForgejoUrl"));
         serverUrl.SetValue(TextBox.FontFamilyProperty, Resource("Mono"));
 
         var tokenLabel = FieldLabel("Access token");
@@ -213,7 +213,7 @@ public partial class ImportGitDialog : UserControl
         // PasswordChar only masks what is drawn; the full text still flows into AccessToken.
         var token = new TextBox { PasswordChar = '•', PlaceholderText = "optional for public repositories" };
         Grid.SetColumn(token, 4);
-        token.Bind(TextBox.TextProperty, new Binding("AccessToken"));
+        token.Bind(TextBox.TextProperty, new Binding("ForgejoToken"));
         token.SetValue(TextBox.FontFamilyProperty, Resource("Mono"));
 
         var ownerLabel = FieldLabel("Owner");
@@ -221,13 +221,13 @@ public partial class ImportGitDialog : UserControl
 
         var connect = new Button { Classes = { "btn" }, Content = "Connect", Margin = new Thickness(6, 0, 0, 0) };
         DockPanel.SetDock(connect, Dock.Right);
-        connect.Bind(Button.CommandProperty, new Binding("ConnectCommand"));
-        connect.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        connect.Bind(Button.CommandProperty, new Binding("ConnectForgejoCommand"));
+        connect.Bind(IsEnabledProperty, new Binding("!Busy"));
 
         var owners = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        owners.Bind(ComboBox.ItemsSourceProperty, new Binding("Owners"));
-        owners.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOwner"));
-        owners.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        owners.Bind(ComboBox.ItemsSourceProperty, new Binding("ForgejoOwners"));
+        owners.Bind(ComboBox.SelectedItemProperty, new Binding("ForgejoOwner"));
+        owners.Bind(IsEnabledProperty, new Binding("!Busy"));
 
         // Connect must come before the combo box so it docks right and the owner list stretches
         // over the remaining width.
@@ -247,7 +247,7 @@ public partial class ImportGitDialog : UserControl
         Grid.SetColumn(forgeStatus, 3);
         // Spanning columns 3 and 4 puts the status under the token label and box.
         Grid.SetColumnSpan(forgeStatus, 2);
-        forgeStatus.Bind(TextBlock.TextProperty, new Binding("ForgeStatus"));
+        forgeStatus.Bind(TextBlock.TextProperty, new Binding("ForgejoStatus"));
 
         // The columns are label, server field, a 12 px gap, token label and a 260 px token box.
         // Row 1 is a 6 px spacer, so the owner row and status sit in row 2. Children with no Grid
@@ -258,34 +258,34 @@ public partial class ImportGitDialog : UserControl
             RowDefinitions = new RowDefinitions("Auto,6,Auto"),
             Children = { FieldLabel("Server"), serverUrl, tokenLabel, token, ownerLabel, ownerRow, forgeStatus },
         };
-        forgeFields.Bind(IsVisibleProperty, new Binding("IsForgeSource"));
+        forgeFields.Bind(IsVisibleProperty, new Binding("FromForgejo"));
 
         var scan = new Button { Classes = { "btn" }, Content = "Scan", Margin = new Thickness(6, 0, 0, 0) };
         DockPanel.SetDock(scan, Dock.Right);
         scan.Bind(Button.CommandProperty, new Binding("ScanCommand"));
-        scan.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+        scan.Bind(IsEnabledProperty, new Binding("!Busy"));
 
         var browse = new Button { Classes = { "btn" }, Content = "Browse…", Margin = new Thickness(6, 0, 0, 0) };
         DockPanel.SetDock(browse, Dock.Right);
         browse.Click += BrowseFolder;
 
         var sourcePath = new TextBox();
-        sourcePath.Bind(TextBox.TextProperty, new Binding("SourcePath"));
+        sourcePath.Bind(TextBox.TextProperty, new Binding("Folder"));
         sourcePath.SetValue(TextBox.FontFamilyProperty, Resource("Mono"));
 
         // Children of a DockPanel dock in the order added. The label has no Dock set and defaults
         // to Left. Scan docks right first, so Browse sits to its left, and the path box comes last
         // and fills the rest.
         var folderRow = new DockPanel { Children = { FieldLabel("Folder"), scan, browse, sourcePath } };
-        folderRow.Bind(IsVisibleProperty, new Binding("IsFolderSource"));
+        folderRow.Bind(IsVisibleProperty, new Binding("FromFolder"));
 
         var selectAll = new Button { Classes = { "btn" }, Content = "Select all" };
-        selectAll.Bind(Button.CommandProperty, new Binding("SelectAllCommand"));
-        selectAll.Bind(IsEnabledProperty, new Binding("HasRepos"));
+        selectAll.Bind(Button.CommandProperty, new Binding("PickAllCommand"));
+        selectAll.Bind(IsEnabledProperty, new Binding("HasRepositories"));
 
         var clearSelection = new Button { Classes = { "btn" }, Content = "Clear selection" };
-        clearSelection.Bind(Button.CommandProperty, new Binding("ClearSelectionCommand"));
-        clearSelection.Bind(IsEnabledProperty, new Binding("HasSelection"));
+        clearSelection.Bind(Button.CommandProperty, new Binding("PickNoneCommand"));
+        clearSelection.Bind(IsEnabledProperty, new Binding("CanContinue"));
 
         var selectionButtons = new StackPanel
         {
@@ -296,8 +296,8 @@ public partial class ImportGitDialog : UserControl
         DockPanel.SetDock(selectionButtons, Dock.Right);
 
         var remoteBranches = new CheckBox { Content = "Also import remote-tracking branches (origin/*), e.g. from a fresh clone" };
-        remoteBranches.Bind(CheckBox.IsCheckedProperty, new Binding("IncludeRemoteBranches"));
-        remoteBranches.Bind(IsVisibleProperty, new Binding("IsFolderSource"));
+        remoteBranches.Bind(CheckBox.IsCheckedProperty, new Binding("IncludeRemotes"));
+        remoteBranches.Bind(IsVisibleProperty, new Binding("FromFolder"));
 
         // The selection buttons dock right and the checkbox, added last, takes the remaining
         // width.
@@ -312,7 +312,7 @@ public partial class ImportGitDialog : UserControl
         DockPanel.SetDock(options, Dock.Top);
 
         var scanStatusText = new TextBlock { Classes = { "dim" } };
-        scanStatusText.Bind(TextBlock.TextProperty, new Binding("ScanStatus"));
+        scanStatusText.Bind(TextBlock.TextProperty, new Binding("GitVersion"));
         var scanStatus = new Border
         {
             BorderThickness = new Thickness(0, 1, 0, 0),
@@ -337,7 +337,7 @@ public partial class ImportGitDialog : UserControl
                 Children = { PaneHeader("1  Where are the git repositories?"), options, scanStatus, new ScrollViewer { Content = repos } },
             },
         };
-        pane.Bind(IsVisibleProperty, new Binding("IsStepSource"));
+        pane.Bind(IsVisibleProperty, new Binding("IsStep1"));
         return pane;
     }
 
@@ -345,8 +345,8 @@ public partial class ImportGitDialog : UserControl
     {
         var depots = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(depots, 1);
-        depots.Bind(ComboBox.ItemsSourceProperty, new Binding("Depots"));
-        depots.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedDepot"));
+        depots.Bind(ComboBox.ItemsSourceProperty, new Binding("DepotChoices"));
+        depots.Bind(ComboBox.SelectedItemProperty, new Binding("Depot"));
 
         var newNameLabel = FieldLabel("New depot name");
         Grid.SetColumn(newNameLabel, 3);
@@ -407,7 +407,7 @@ public partial class ImportGitDialog : UserControl
                 Children = { PaneHeader("2  Into which depot?"), depotFields, columnHeaders, new ScrollViewer { Content = repos } },
             },
         };
-        pane.Bind(IsVisibleProperty, new Binding("IsStepDestination"));
+        pane.Bind(IsVisibleProperty, new Binding("IsStep2"));
         return pane;
     }
 
@@ -418,7 +418,7 @@ public partial class ImportGitDialog : UserControl
 
         // ProgressPercent is read on a 0–100 scale, so a value of 25 fills a quarter of the bar.
         var progress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 6 };
-        progress.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
+        progress.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
 
         var progressBox = new StackPanel
         {
@@ -436,7 +436,7 @@ public partial class ImportGitDialog : UserControl
         repos.Bind(ListBox.ItemsSourceProperty, new Binding("Repos"));
         // SelectedItem binds two-way by default, so the current row is highlighted as the import
         // advances, and clicking a row also writes that row back to CurrentRow.
-        repos.Bind(ListBox.SelectedItemProperty, new Binding("CurrentRow"));
+        repos.Bind(ListBox.SelectedItemProperty, new Binding("SelectedRepo"));
 
         var progressPane = new Border
         {
@@ -453,7 +453,7 @@ public partial class ImportGitDialog : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
         log.SetValue(TextBlock.FontFamilyProperty, Resource("Mono"));
-        log.Bind(TextBlock.TextProperty, new Binding("ServerLog"));
+        log.Bind(TextBlock.TextProperty, new Binding("SelectedLog"));
 
         var logPane = new Border
         {
@@ -469,7 +469,7 @@ public partial class ImportGitDialog : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,6,380"),
             Children = { progressPane, logPane },
         };
-        step.Bind(IsVisibleProperty, new Binding("IsStepImport"));
+        step.Bind(IsVisibleProperty, new Binding("IsStep3"));
         return step;
     }
 }

@@ -72,6 +72,8 @@ public sealed class ResolveConflictsWindow : Window
         header.Children.Add(actions);
 
         var scroll = new ScrollViewer { Content = rows };
+        // The header runs across the top; the file rows fill the rest (a DockPanel docks left by default).
+        DockPanel.SetDock(header, Dock.Top);
         Content = new Border
         {
             Padding = new Thickness(18, 14),

@@ -54,7 +54,7 @@ public partial class ShellView : UserControl, IDialogHost
         // A row carries the object its commands act on; select it so the menu
         // never acts on a stale selection.
         Control? row = chain.FirstOrDefault(c => c is DataGridRow || c is ListBoxItem
-                                                 || c is TreeViewItem);
+                                                 || c is TreeViewItem || c is DiffCell);
         // Navigator entries are often plain buttons rather than rows. Falling back to a "nav"
         // button, and then to the source itself, means a navigator request always gets a row and a
         // menu.
@@ -68,7 +68,7 @@ public partial class ShellView : UserControl, IDialogHost
         // Outside any list and outside the navigator, no menu is built and the request stays
         // unhandled.
         if (row == null) return;
-        object? item = row.DataContext;
+        object? item = row is DiffCell ? row : row.DataContext;
         // Many items below pass a null parameter, and their commands act on the view model's
         // selection. Selecting the clicked row first keeps those commands aimed at that row. Tree
         // items are not selected here.
@@ -363,6 +363,10 @@ public partial class ShellView : UserControl, IDialogHost
                 break;
             case PendingRowVm pendingRow:
                 Item("View changes", () => mb.OpenPending(pendingRow));
+                // A conflict is settled from its row: mine, theirs, or the file as edited.
+                if (pendingRow.State == "conflict")
+                    foreach (var (label, mode) in new[] { ("Keep mine", "ours"), ("Take theirs", "theirs"), ("Mark edited file resolved", "merged") })
+                        Item(label, () => { Vm.SelectedPending = pendingRow; Vm.ResolveCommand.Execute(mode); });
                 Copy("Copy file path", pendingRow.Path);
                 break;
             case BaselineRowVm baselineRow:
