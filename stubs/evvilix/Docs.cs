@@ -2,7 +2,8 @@
 // CreateLibrary, DocList, Checkout, Release, DocUpload, DocPublish, SetProps, DocDelete, Deleted, DocRestore,
 // DocVersions, DocCompare, SetRule, AllLocks): library rules on folders (a library is a folder under rules),
 // check-out locks, published versions (major.minor: publishing makes the current revision the next major),
-// document IDs, markings and properties, deleted documents, and a word-level redline of two text versions.
+// document IDs, markings and properties, publishing only once a reviewer approves where the rule asks for it,
+// deleted documents, and a word-level redline of two text versions.
 using System.Text;
 using System.Text.RegularExpressions;
 using EvviLix.Client;
@@ -219,6 +220,9 @@ static partial class Server
             if (LockOf(s, a.Repo, a.Branch, a.Path) is { } l) throw new Fail("conflict", $"{a.Path} is checked out by {l.User}: check it in first");
             if (s.Publishes.Any(p => p.Repo == a.Repo && p.Path == a.Path && p.Change == f.Change))
                 throw new Fail("conflict", $"Version @{f.Change} of {a.Path} is already published");
+            if (RuleFor(s, a.Repo, ParentDir(a.Path)) is { RequireApproval: true } && !s.Reviews.Any(r => r.State == "approved"
+                && r.Target is { Kind: "document" } t && t.Repo == a.Repo && t.Path == a.Path && t.Blob == f.Blob))
+                throw new Fail("denied", $"This library publishes a version once a reviewer approves it: request a review of {Path.GetFileName(a.Path)}");
             s.Publishes.Add(new DocPublish(a.Repo, a.Branch, a.Path, f.Change, Me(c).Name, State.Now(), a.Comment ?? ""));
             return Versions(s, a.Repo, a.Branch, a.Path)[^1];
         }));

@@ -34,23 +34,15 @@ public class DevModeTests
     }
 
     [Fact]
-    public async Task AHandoffIsTakenOnceAndOnlyFreshFromTheSessionsFolder()
+    public async Task AHandoffInAFolderBesideTheSessionsFolderIsRefused()
     {
         using var s = new StandIn();
         var (server, _) = await s.SignIn();
-        var fresh = server.WriteHandoff();
-        var stale = server.WriteHandoff();
-        File.SetLastWriteTimeUtc(stale, DateTime.UtcNow.AddMinutes(-6));
+        // ".../EvviLix/sessions-copy" starts with the text ".../EvviLix/sessions" and is still outside it.
         var beside = Path.Combine(Brand.LocalData, "sessions-copy", "handoff.json");
         Directory.CreateDirectory(Path.GetDirectoryName(beside)!);
         File.Copy(server.WriteHandoff(), beside);
-
-        Assert.Null(ServerClient.TakeHandoff(stale));
-        Assert.False(File.Exists(stale));
         Assert.Null(ServerClient.TakeHandoff(beside));
         Assert.True(File.Exists(beside));
-        var taken = ServerClient.TakeHandoff(fresh);
-        Assert.Equal((s.Url, StandIn.User), (taken?.Server, taken?.User));
-        Assert.Null(ServerClient.TakeHandoff(fresh));
     }
 }

@@ -153,8 +153,7 @@ public class LibraryTests
         await vm.CheckOutCommand.ExecuteAsync(null);
         vm.PickFile = () => Task.FromResult<(string, byte[])?>(("plan.md", Edited));
         await vm.CheckInCommand.ExecuteAsync(null);
-        await Until(() => vm.Versions.Count == 2 && vm.Redline.Count > 0, "the versions and their redline");
-        Assert.Equal("Version 0.1 → 0.2", vm.CompareTitle);
+        await Until(() => vm.Versions.Count == 2 && vm.CompareTitle == "Version 0.1 → 0.2", "the versions and their redline");
         Assert.Equal("text: 1 changed, 1 inserted, 0 deleted", vm.CompareStats);
         var changed = vm.Redline.Single(b => b.Kind == "changed").Segments;
         Assert.Contains(new Segment('-', "40"), changed);
@@ -176,6 +175,15 @@ public class LibraryTests
         await File.WriteAllTextAsync(Path.Combine(folder, "notes.txt"), "Test notes\n");
         await Until(() => vm.StatusText.StartsWith("Committed specs on main"), "the prompt to commit the new file");
         Assert.Contains(await server.Tree(Lib, "main", ""), e => e.Name == "notes.txt");
+        // A version checked in on the server comes down with Sync; the drafts folder keeps what was committed.
+        var plan = new DocAction(Lib, "main", "plan.md", null, "");
+        await server.Checkout(plan);
+        await server.DocUpload(Lib, "main", "plan.md", "edited", Edited, true);
+        await vm.SyncLibraryMountCommand.ExecuteAsync(null);
+        Assert.Equal("Synced specs on main", vm.StatusText);
+        Assert.Equal(Edited, await File.ReadAllBytesAsync(Path.Combine(folder, "plan.md")));
+        vm.OpenLibraryDraftsCommand.Execute(null);
+        Assert.Single(Directory.GetFiles(Path.Combine(opened[^1], "notes.txt")));
         await vm.UnmountLibraryCommand.ExecuteAsync(null);
         Assert.Equal("Unmounted specs. Local drafts are retained.", vm.StatusText);
         vm.StopMounts();
@@ -203,6 +211,27 @@ public class LibraryTests
         await bob.Checkout(plan);
         await bob.DocUpload(Lib, "main", "plan.md", "mine", Edited, true);
         Assert.Null((await bob.DocList(Lib, "main", "")).Entries.Single().Lock);
+    }
+
+    [Fact]
+    public async Task ALibraryThatRequiresApprovalPublishesOnlyAnApprovedRevision()
+    {
+        using var s = new StandIn();
+        var (ann, _) = await s.SignIn();
+        await ann.DepotCreate("eng", "");
+        await ann.CreateLibrary("//eng", "specs");
+        await ann.UserCreate("bob", "b0b-secret", false);
+        await ann.SetRule(new LibraryRule(Lib, "", "controlled", false, "", [], "UNMARKED", RequireApproval: true));
+        await ann.DocUpload(Lib, "main", "plan.md", "first", Draft);
+        var plan = new DocAction(Lib, "main", "plan.md", null, "");
+        Assert.Equal("denied", (await Assert.ThrowsAsync<EvviLixException>(() => ann.DocPublish(plan))).Kind);
+        var review = await ann.ReviewCreate("Plan", "", new ReviewTarget("document", Lib, "main", Path: "plan.md"), ["bob"]);
+        var (bob, _) = await s.SignIn("bob", "b0b-secret");
+        await bob.ReviewAct(review.Number, "approve", "");
+        Assert.Equal("1.0", (await ann.DocPublish(plan)).Version);
+        // The approval was of that revision: the next one needs its own.
+        await ann.DocUpload(Lib, "main", "plan.md", "second", Edited);
+        Assert.Equal("denied", (await Assert.ThrowsAsync<EvviLixException>(() => ann.DocPublish(plan))).Kind);
     }
 
     [Fact]

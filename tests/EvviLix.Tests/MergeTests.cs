@@ -232,6 +232,27 @@ public class MergeTests
         Assert.DoesNotContain(await server.Changes(Lib, "main", 10), c => c.MergedFrom.Count > 0);
     }
 
+    [Fact]
+    public async Task APinnedMappingIsReadOnlyUntilUnpinned()
+    {
+        using var s = new StandIn();
+        var (server, agent) = await Agent(s);
+        await Setup(server);
+        var lib = await Workspace(agent, s, Lib, "main");
+        await Commit(agent, lib, "l.txt", "one\n");
+        await Commit(agent, lib, "l.txt", "two\n");
+        var root = Directory.CreateTempSubdirectory("evvilix-ws").FullName;
+        await agent.WorkspaceCreateMulti(root, s.Url, "pinned", [new WsMapping(App, "app", "main", true), new WsMapping(Lib, "lib", "main", false, 1)]);
+        var file = Path.Combine(root, "lib", "l.txt");
+        Assert.Equal("one\n", File.ReadAllText(file));
+        File.WriteAllText(file, "edited\n");
+        Assert.Equal("invalid", (await Assert.ThrowsAsync<EvviLixException>(() => agent.Submit(root, "edit a pin"))).Kind);
+        await agent.Revert(root, null!);
+        var st = await agent.MappingSet(root, "lib", null, null, unpin: true);
+        Assert.Null(st.Mappings!.Single(m => m.Folder == "lib").Pin);
+        Assert.Equal("two\n", File.ReadAllText(file));
+    }
+
     // ---- helpers ----
 
     /// <summary>ann's workbench on a workspace of main, where main and feature changed the second line of a.txt.</summary>

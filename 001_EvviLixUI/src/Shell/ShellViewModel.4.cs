@@ -291,6 +291,8 @@ public sealed partial class ShellViewModel : ObservableObject
     if (file is null)
       return;
     var cmp = await Server.DocCompare(file, prev?.V.Blob, v.V.Blob);
+    if (SelectedVersion != v)
+      return;    // another version was selected while awaiting: its compare fills the redline
     CompareTitle = prev is null
       ? "Version " + v.Version + " (first version)"
       : "Version " + prev.Version + " → " + v.Version;
