@@ -59,17 +59,7 @@ static partial class Server
         var (bs, bd) = (s.Branch(repo, src), s.Branch(repo, dst));
         var (hs, hd) = (Holds(s, r, src, s.Head(bs) ?? 0), Holds(s, r, dst, s.Head(bd) ?? 0));
         var common = hs.Keys.Intersect(hd.Keys).Select(b => (B: b, At: Math.Min(hs[b], hd[b]))).MaxBy(x => x.At);
-        var (o, ours, theirs) = (s.Files(s.Branch(repo, common.B ?? dst), common.At), s.Files(bd), s.Files(bs));
-        var (writes, conflicts) = (new List<(string, string?, ulong)>(), new List<string>());
-        foreach (var p in o.Keys.Union(ours.Keys).Union(theirs.Keys).Order(StringComparer.Ordinal))
-        {
-            var (ob, ab, tb) = (o.GetValueOrDefault(p)?.Blob, ours.GetValueOrDefault(p)?.Blob, theirs.GetValueOrDefault(p)?.Blob);
-            if (ab == tb || ob == tb) continue;
-            if (ob == ab) writes.Add((p, tb, theirs.GetValueOrDefault(p)?.Size ?? 0));
-            else if (MergeText(db, ob, ab, tb) is { } merged) writes.Add((p, db.Put(merged), (ulong)merged.Length));
-            else conflicts.Add(p);
-        }
-        return (writes, conflicts);
+        return Merge3(db, s.Files(s.Branch(repo, common.B ?? dst), common.At), s.Files(bd), s.Files(bs));
     }
 
     static StrataBand Band(State s, string repo, BranchRec b)

@@ -273,6 +273,22 @@ static partial class Server
 
     /// <summary>Merging a pull request's branch (theirs) into its target (ours) three ways against the
     /// latest point both hold: files changed on one side only are taken, text changed on both is merged.</summary>
+    /// <summary>Three-way merge of two sides' files over their base: what to write into ours, and the conflicts.</summary>
+    static (List<(string Path, string? Blob, ulong Size)> Writes, List<string> Conflicts) Merge3(Store db,
+        SortedDictionary<string, FileRev> o, SortedDictionary<string, FileRev> ours, SortedDictionary<string, FileRev> theirs)
+    {
+        var (writes, conflicts) = (new List<(string, string?, ulong)>(), new List<string>());
+        foreach (var p in o.Keys.Union(ours.Keys).Union(theirs.Keys).Order(StringComparer.Ordinal))
+        {
+            var (ob, ab, tb) = (o.GetValueOrDefault(p)?.Blob, ours.GetValueOrDefault(p)?.Blob, theirs.GetValueOrDefault(p)?.Blob);
+            if (ab == tb || ob == tb) continue;
+            if (ob == ab) writes.Add((p, tb, theirs.GetValueOrDefault(p)?.Size ?? 0));
+            else if (MergeText(db, ob, ab, tb) is { } merged) writes.Add((p, db.Put(merged), (ulong)merged.Length));
+            else conflicts.Add(p);
+        }
+        return (writes, conflicts);
+    }
+
     static PrPlan Plan(State s, Store db, Review r)
     {
         var t = r.Target;
@@ -282,16 +298,7 @@ static partial class Server
         var common = hs.Keys.Intersect(hd.Keys).Select(b => (B: b, At: Math.Min(hs[b], hd[b]))).MaxBy(x => x.At);
         var o = s.Files(s.Branch(t.Repo, common.B ?? dst.Name), common.At);
         var (ours, theirs) = (s.Files(dst), s.Files(src));
-        var writes = new List<(string, string?, ulong)>();
-        var conflicts = new List<string>();
-        foreach (var p in o.Keys.Union(ours.Keys).Union(theirs.Keys).Order(StringComparer.Ordinal))
-        {
-            var (ob, ab, tb) = (o.GetValueOrDefault(p)?.Blob, ours.GetValueOrDefault(p)?.Blob, theirs.GetValueOrDefault(p)?.Blob);
-            if (ab == tb || ob == tb) continue;
-            if (ob == ab) writes.Add((p, tb, theirs.GetValueOrDefault(p)?.Size ?? 0));
-            else if (MergeText(db, ob, ab, tb) is { } merged) writes.Add((p, db.Put(merged), (ulong)merged.Length));
-            else conflicts.Add(p);
-        }
+        var (writes, conflicts) = Merge3(db, o, ours, theirs);
         bool In(Dictionary<string, ulong> h, ChangeRec c) => h.TryGetValue(c.Branch, out var at) && c.Number <= at;
         var changes = s.Changes.Select(c => c.Change).Where(c => c.Repo == t.Repo && In(hs, c) && !In(hd, c)).Reverse().ToList();
         return new PrPlan(o, theirs, writes, conflicts, changes);

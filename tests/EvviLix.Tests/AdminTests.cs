@@ -3,6 +3,8 @@ using EvviLix.Client;
 using EvviLix.UI.Shell;
 using static EvviLix.Tests.WikiTests;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>Administration through the pane's own view model (ShellViewModel.Admin) against the stand-in.</summary>

@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using EvviLix.Client;
 using EvviLix.UI.Shell;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>Issues, the case file, the where-fixed matrix, baselines, releases and trace, through the
@@ -262,20 +264,5 @@ public class ItemsTests
         Assert.True(vm.CaseOpen);
     }
 
-    static IEnumerable<BinderNodeVm> Flatten(IEnumerable<BinderNodeVm> nodes) =>
-        nodes.SelectMany(n => new[] { n }.Concat(Flatten(n.Children)));
-
     static List<string> Titles(ShellViewModel vm) => [.. vm.WorkItems.Select(r => r.Title)];
-
-    static void Answer(ShellViewModel vm, params string[][] answers)
-    {
-        var queue = new Queue<string[]>(answers);
-        vm.Ask = _ => Task.FromResult<string[]?>(queue.Dequeue());
-    }
-
-    static async Task Until(Func<bool> ok, ShellViewModel vm)
-    {
-        for (var i = 0; i < 200 && !ok(); i++) await Task.Delay(50);
-        Assert.True(ok(), "status: " + vm.StatusText);
-    }
 }

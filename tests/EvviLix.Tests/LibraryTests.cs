@@ -4,6 +4,8 @@ using Avalonia.Headless.XUnit;
 using EvviLix.Client;
 using EvviLix.UI.Shell;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>The documents library (issue 9): a library made from the depot menu, its documents checked out,
@@ -21,12 +23,6 @@ public class LibraryTests
         public Task<string[]?> Ask(FormSpec f) { Asked.Add(f.Title); return Task.FromResult(TryGetValue(f.Title, out var a) ? a(f) : null); }
     }
 
-    static async Task Until(Func<bool> done, string what)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
-        Assert.True(done(), "timed out waiting for " + what);
-    }
-
     /// <summary>A workbench on a new library //eng/specs, made as an administrator makes it from the depot's
     /// menu, open on its main branch in the Files tab, with plan.md uploaded and selected.</summary>
     static async Task<(ShellViewModel Vm, ServerClient Server, Forms Forms)> Workbench(StandIn s)
@@ -38,7 +34,7 @@ public class LibraryTests
         vm.Ask = forms.Ask;
         await vm.Start();
         await vm.NewDocumentLibraryCommand.ExecuteAsync("//eng");
-        await Until(() => vm.Repo?.Path == Lib && vm.Branch?.Name == "main" && vm.IsLibrary && !vm.Busy, "the new library to open");
+        await Until(() => vm.Repo?.Path == Lib && vm.Branch?.Name == "main" && vm.IsLibrary && !vm.Busy, vm);
         vm.PickFile = () => Task.FromResult<(string, byte[])?>(("plan.md", Draft));
         await vm.UploadCommand.ExecuteAsync(null);
         Assert.True(vm.SelectedFile?.Name == "plan.md", vm.StatusText);
@@ -153,7 +149,7 @@ public class LibraryTests
         await vm.CheckOutCommand.ExecuteAsync(null);
         vm.PickFile = () => Task.FromResult<(string, byte[])?>(("plan.md", Edited));
         await vm.CheckInCommand.ExecuteAsync(null);
-        await Until(() => vm.Versions.Count == 2 && vm.CompareTitle == "Version 0.1 → 0.2", "the versions and their redline");
+        await Until(() => vm.Versions.Count == 2 && vm.CompareTitle == "Version 0.1 → 0.2", vm);
         Assert.Equal("text: 1 changed, 1 inserted, 0 deleted", vm.CompareStats);
         var changed = vm.Redline.Single(b => b.Kind == "changed").Segments;
         Assert.Contains(new Segment('-', "40"), changed);
@@ -173,7 +169,7 @@ public class LibraryTests
         var folder = Assert.Single(opened);
         Assert.True(File.Exists(Path.Combine(folder, "plan.md")));
         await File.WriteAllTextAsync(Path.Combine(folder, "notes.txt"), "Test notes\n");
-        await Until(() => vm.StatusText.StartsWith("Committed specs on main"), "the prompt to commit the new file");
+        await Until(() => vm.StatusText.StartsWith("Committed specs on main"), vm);
         Assert.Contains(await server.Tree(Lib, "main", ""), e => e.Name == "notes.txt");
         // A version checked in on the server comes down with Sync; the drafts folder keeps what was committed.
         var plan = new DocAction(Lib, "main", "plan.md", null, "");

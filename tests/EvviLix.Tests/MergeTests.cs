@@ -4,6 +4,8 @@ using EvviLix.Client;
 using EvviLix.UI.Shell;
 using EvviLix.UI.Views;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>Merges and conflicts, multi-repository workspaces, compositions, the strata map and the external
@@ -321,17 +323,5 @@ public class MergeTests
         File.WriteAllText(file, "#!/bin/sh\n" + body + "\n");
         File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return file;
-    }
-
-    static void Answer(ShellViewModel vm, params string[][] answers)
-    {
-        var queue = new Queue<string[]>(answers);
-        vm.Ask = _ => Task.FromResult<string[]?>(queue.Dequeue());
-    }
-
-    static async Task Until(Func<bool> ok, ShellViewModel vm)
-    {
-        for (var i = 0; i < 200 && !ok(); i++) await Task.Delay(50);
-        Assert.True(ok(), "status: " + vm.StatusText);
     }
 }

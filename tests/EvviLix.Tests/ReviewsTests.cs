@@ -5,6 +5,8 @@ using EvviLix.Client;
 using EvviLix.UI.Shell;
 using EvviLix.UI.Views;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>Shelves, reviews, pull requests and the desk, with two users on the stand-in.</summary>
@@ -61,7 +63,7 @@ public class ReviewsTests
         await bob.CommentOnLine(bob.Diff.First(l => l.Sign == "+"));
         bob.ReviewText = "see the line";
         await bob.RejectCommand.ExecuteAsync(null);
-        Assert.Equal("rejected", bob.CurrentReview!.State);
+        await Until(() => bob.CurrentReview?.State == "rejected", bob);
 
         await Reload(ann, r => r.State == "rejected");
         var thread = ann.ReviewEntries.Single(e => e.IsThread);
@@ -69,17 +71,17 @@ public class ReviewsTests
         Answer(ann, ["Loud on purpose"], ["Everyone who voted"]);
         await ann.ReplyToThreadCommand.ExecuteAsync(thread);
         await ann.RerequestReviewCommand.ExecuteAsync(null);
-        Assert.Equal("pending", ann.CurrentReview!.Reviewers.Single().Vote);
+        await Until(() => ann.CurrentReview!.Reviewers.Single().Vote == "pending", ann);
 
         await Reload(bob, r => r.Comments.Any(c => c.ReplyTo == thread.C.Id));
         await bob.ApproveCommand.ExecuteAsync(null);
-        Assert.Equal("approved", bob.CurrentReview!.State);
+        await Until(() => bob.CurrentReview?.State == "approved", bob);
 
         await Reload(ann, r => r.State == "approved");
         Assert.True(ann.CanSubmitShelf);
         await ann.SubmitShelfCommand.ExecuteAsync(null);
-        Assert.Equal("merged", ann.CurrentReview!.State);
-        Assert.Equal(2UL, ann.CurrentReview.Merged);
+        await Until(() => ann.CurrentReview?.State == "merged", ann);
+        Assert.Equal(2UL, ann.CurrentReview!.Merged);
     }
 
     [AvaloniaFact]
@@ -98,7 +100,7 @@ public class ReviewsTests
         Assert.True(ann.CanMergeUnapproved);
 
         await ann.MergeWithoutApprovalCommand.ExecuteAsync(null);
-        Assert.Equal("merged", ann.CurrentReview!.State);
+        await Until(() => ann.CurrentReview?.State == "merged", ann);
         var main = await ann.Server.Manifest(Repo, "main");
         Assert.Contains(main.Files, f => f.Path == "b.txt");
         Assert.Equal(new[] { "feature" }, (await ann.Server.Changes(Repo, "main", 1)).Single().MergedFrom);
@@ -193,6 +195,15 @@ public class ReviewsTests
         var inter = await t.Bob.ReviewInterdiff(pr.Number, 1, 2);
         Assert.Equal(new[] { "c.txt" }, inter.Select(f => f.Path));
         Assert.Equal(new[] { "b.txt", "c.txt" }, (await t.Bob.PrStatus(pr.Number)).Files.Select(f => f.Path));
+
+        // An applied suggestion is one more change on the branch, so one more iteration.
+        r = await t.Ann.ReviewAct(pr.Number, new ReviewActionBody("comment", "say more", "b.txt", 1, Suggestion: "newer"));
+        r = await t.Bob.ReviewAct(pr.Number, new ReviewActionBody("apply-suggestion", Comment: r.Comments.Single(c => c.Suggestion is not null).Id));
+        Assert.NotNull(r.Comments.Single(c => c.Suggestion is not null).Applied);
+        Assert.Equal(3u, r.Iteration);
+        var third = Assert.Single(await t.Bob.ReviewInterdiff(pr.Number, 2, 3));
+        Assert.Equal("b.txt", third.Path);
+        Assert.Contains(third.Hunks.SelectMany(h => h.Lines), l => l.Kind == '+' && l.Text == "newer");
     }
 
     [Fact]
@@ -330,18 +341,6 @@ public class ReviewsTests
         vm.SelectedReview = null;
         vm.SelectedReview = row;
         await Until(() => vm.CurrentReview is { } r && until(r), vm);
-    }
-
-    static void Answer(ShellViewModel vm, params string[][] answers)
-    {
-        var queue = new Queue<string[]>(answers);
-        vm.Ask = _ => Task.FromResult<string[]?>(queue.Dequeue());
-    }
-
-    static async Task Until(Func<bool> ok, ShellViewModel vm)
-    {
-        for (var i = 0; i < 200 && !ok(); i++) await Task.Delay(50);
-        Assert.True(ok(), "status: " + vm.StatusText);
     }
 
     static string Text(byte[] b) => System.Text.Encoding.UTF8.GetString(b);

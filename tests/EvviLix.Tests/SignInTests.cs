@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using EvviLix.Client;
 using EvviLix.UI.Shell;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>Signing in to the stand-in server and opening the workbench's view model on it.</summary>
@@ -94,7 +96,4 @@ public class SignInTests
         Assert.Contains("the main depot", titles);
         Assert.Contains("app", titles);
     }
-
-    static IEnumerable<BinderNodeVm> Flatten(IEnumerable<BinderNodeVm> nodes) =>
-        nodes.SelectMany(n => new[] { n }.Concat(Flatten(n.Children)));
 }

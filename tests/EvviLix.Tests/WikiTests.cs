@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using EvviLix.Client;
 using EvviLix.UI.Shell;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>The wiki through the workbench's own commands against the stand-in.</summary>
@@ -13,12 +15,6 @@ public class WikiTests
         var vm = new ShellViewModel(server, hello) { Ask = _ => Task.FromResult<string[]?>([]) };
         await vm.Start();
         return vm;
-    }
-
-    internal static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
     }
 
     /// <summary>The Wiki tab, once its page list has loaded (a scope change loads it in the background).</summary>
