@@ -36,18 +36,21 @@ public sealed class ServerTrust
             if (errors == SslPolicyErrors.None) return true;
             if (cert is null) { Problems = errors.ToString(); return false; }
             var der = cert.RawData;
-            if (Pin() is { } pin && pin == Hash(der)) return true;
+            if ((remembered ?? Pin()) is { } pin && pin == Hash(der)) return true;
             Presented = der;
             Problems = errors.ToString();
             return false;
         },
     };
 
+    /// <summary>The pin this instance remembered, so its handler keeps taking it whatever the file holds.</summary>
+    string? remembered;
+
     /// <summary>Trusts this certificate for this address from now on, replacing any earlier one.</summary>
     public void Remember(byte[] der)
     {
         var pins = Pins();
-        pins[Address] = Hash(der);
+        pins[Address] = remembered = Hash(der);
         Directory.CreateDirectory(Path.GetDirectoryName(PinFile)!);
         File.WriteAllText(PinFile, JsonSerializer.Serialize(pins));
     }

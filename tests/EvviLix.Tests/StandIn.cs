@@ -35,12 +35,14 @@ public sealed class StandIn : IDisposable
     {
         var trust = new ServerTrust(new Uri(Url));
         var server = new ServerClient(Url, trust.Handler());
-        if (!trust.HasPin)
+        Hello hello;
+        // A first contact, or a pin left by an earlier server on this port: trusted, as the Connect window asks.
+        try { hello = await server.Hello(); }
+        catch (EvviLixException) when (trust.Presented is not null)
         {
-            await Assert.ThrowsAsync<EvviLixException>(() => server.Hello());
-            trust.Remember(trust.Presented!);
+            trust.Remember(trust.Presented);
+            hello = await server.Hello();
         }
-        var hello = await server.Hello();
         await server.Login(user, password);
         return (server, hello);
     }
