@@ -47,7 +47,7 @@ public sealed class StandIn : IDisposable
         return (server, hello);
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -16,7 +14,7 @@ public class TrayTests
     [AvaloniaFact]
     public async Task TrayWithStartRunsTheServerAndItsMenuStopsIt()
     {
-        var (root, listen) = (NewRoot(), $"127.0.0.1:{FreePort()}");
+        var (root, listen) = (NewRoot(), $"127.0.0.1:{StandIn.FreePort()}");
         _ = new ServerTray(TrayArgs.Parse(["--server-tray", "--root", root, "--listen", listen, "--start"])!);
         var menu = TrayIcon.GetIcons(Application.Current!)!.Single().Menu!.Items.OfType<NativeMenuItem>().ToList();
         await Until(() => menu[0].Header!.StartsWith("EvviLix server: Running on " + listen));
@@ -32,7 +30,7 @@ public class TrayTests
     [AvaloniaFact]
     public async Task RestartFromAdministrationBringsTheServerBackUnderTheSupervisor()
     {
-        var listen = $"127.0.0.1:{FreePort()}";
+        var listen = $"127.0.0.1:{StandIn.FreePort()}";
         var supervisor = new ServerSupervisor(NewRoot(), listen);
         await supervisor.Start();
         Assert.Equal("running", supervisor.Phase);
@@ -50,7 +48,7 @@ public class TrayTests
     [Fact]
     public async Task ConnectWindowStartRunsTheServerAndSignInWorks()
     {
-        var listen = $"127.0.0.1:{FreePort()}";
+        var listen = $"127.0.0.1:{StandIn.FreePort()}";
         var local = await LocalServerControl.Start(NewRoot(), listen);
         try
         {
@@ -75,7 +73,7 @@ public class TrayTests
     public async Task AFolderWithoutADatabaseIsRefused()
     {
         var empty = Directory.CreateTempSubdirectory("evvilix-empty").FullName;
-        var listen = $"127.0.0.1:{FreePort()}";
+        var listen = $"127.0.0.1:{StandIn.FreePort()}";
         var refused = await Assert.ThrowsAsync<EvviLixException>(() => LocalServerControl.Start(empty, listen));
         Assert.Equal("not_found", refused.Kind);
         Assert.Contains("evvilix server init", refused.Message);
@@ -107,14 +105,5 @@ public class TrayTests
     {
         for (var i = 0; i < 150 && !done(); i++) await Task.Delay(100);
         Assert.True(done());
-    }
-
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
