@@ -101,6 +101,8 @@ static partial class Server
                 c.Response.StatusCode = fail.Status;
                 await c.Response.WriteAsJsonAsync(new ErrorBody(fail.Kind, fail.Message), Json.Options);
             }
+            // A server's log: one line per request on standard output.
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss} {c.Request.Method} {c.Request.Path}{c.Request.QueryString} {c.Response.StatusCode}");
         });
         var exit = 0;
         Map(app.MapGroup("/api/v1"), db, restart =>
@@ -118,6 +120,7 @@ static partial class Server
         UdpClient? udp = null;
         try { _ = Discovery(udp = new UdpClient(new IPEndPoint(ip, port)), db, ip, port, app.Lifetime.ApplicationStopping); }
         catch (SocketException e) { Console.Error.WriteLine($"evvilix: no LAN discovery on UDP {port}: {e.Message}"); }
+        app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"evvilix {Version}: serving {root} on https://{listen}"));
         await app.RunAsync();
         udp?.Dispose();
         // No supervisor (the tray sets EVVILIX_SUPERVISOR) watches this server: it starts its successor itself.

@@ -3,6 +3,7 @@ using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using EvviLix.Client;
+using EvviLix.UI.Shell;
 using EvviLix.UI.Views;
 
 namespace EvviLix.Tests;
@@ -288,15 +289,21 @@ public class AgentsTests
         finally { IssueEnhancer.Runner = before; }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ASubmittedFileChangeIsSummarizedByTheChosenAgent()
     {
-        var (s, server, local, ws) = await Workspace();
+        var (s, server, _, ws) = await Workspace();
         using var _ = s;
         await CodingAgents.SignIn(CodingAgent.Codex);
-        var chats = new WorkspaceChats(ws, server, local);
+        var (_, hello) = await s.SignIn();
+        var vm = new ShellViewModel(server, hello);
+        await vm.Start();
+        var chats = AgentNavigator.Session(vm, ws);
+        // With no summarizer chosen, the background pass asks no agent.
+        Assert.True(await vm.RefreshInBackground(true));
+        Assert.Equal("", chats.SummaryStatus);
         chats.Preferences.Summarizer = CodingAgent.Codex;
-        await chats.ProcessSummary(Soon);
+        Assert.True(await vm.RefreshInBackground(true));
         Assert.Equal("Summarized notes.txt at @1", chats.SummaryStatus);
         Assert.Equal("Adds notes.txt: 1 line added, 0 removed.", (await server.ChangeDiff(1)).Single().Summary);
         // Nothing is left to claim.

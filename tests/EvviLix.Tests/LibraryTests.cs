@@ -154,6 +154,19 @@ public class LibraryTests
         var changed = vm.Redline.Single(b => b.Kind == "changed").Segments;
         Assert.Contains(new Segment('-', "40"), changed);
         Assert.Contains(new Segment('+', "45"), changed);
+        // Shown in the workbench with the Compare tab up, a document selected after another compares its own versions.
+        var view = new EvviLix.UI.Views.ShellView();
+        var window = new Window { Content = view };
+        window.Show();
+        view.Attach(vm);
+        vm.PickFile = () => Task.FromResult<(string, byte[])?>(("design.md", Draft));
+        await vm.UploadCommand.ExecuteAsync(null);
+        vm.SelectedFile = vm.Files.First(f => f.Name == "plan.md");
+        await Until(() => vm.CompareTitle == "Version 0.1 → 0.2" && vm.Versions.Count == 2, vm);
+        vm.BottomTab = 1;
+        vm.SelectedFile = vm.Files.First(f => f.Name == "design.md");
+        await Until(() => vm.CompareTitle == "Version 0.1 (first version)" && vm.Versions.Count == 1, vm);
+        window.Close();
     }
 
     [AvaloniaFact]

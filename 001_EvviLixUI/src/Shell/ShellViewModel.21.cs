@@ -124,6 +124,9 @@ public sealed partial class ShellViewModel
         {
             Guard(() => LoadCompositions());
         }
+        // Deleted and Wiki load on their tab as their commands do; a running command is not started twice.
+        if (value == 2 && ShowDeletedCommand.CanExecute(null)) ShowDeletedCommand.Execute(null);
+        if (value == WikiTab) Guard(EnsureWikiScopes);
         ContextChanged();
     }
 
@@ -137,7 +140,9 @@ public sealed partial class ShellViewModel
 
     partial void OnSelectedVersionChanged(VersionRowVm? value)
     {
-        if (value == null)
+        // A version list that has not caught up (the grid on a hidden tab) hands back a version of the
+        // document selected before: only the selected document's own versions are compared.
+        if (value == null || !Versions.Contains(value))
         {
             return;
         }

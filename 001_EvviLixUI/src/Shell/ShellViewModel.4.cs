@@ -273,8 +273,11 @@ public sealed partial class ShellViewModel : ObservableObject
 
   /// <summary>Compares <paramref name="v"/> against the version before it and fills the
   /// redline with the compared blocks.</summary>
+  private int compareRequest;
+
   private async Task CompareVersion(VersionRowVm v)
   {
+    var request = ++compareRequest;
     var index = Versions.IndexOf(v);
     // Versions runs newest first, so the version before this one is the next index. The oldest has
     // none and is compared against a null blob.
@@ -291,7 +294,7 @@ public sealed partial class ShellViewModel : ObservableObject
     if (file is null)
       return;
     var cmp = await Server.DocCompare(file, prev?.V.Blob, v.V.Blob);
-    if (SelectedVersion != v)
+    if (request != compareRequest)
       return;    // another version was selected while awaiting: its compare fills the redline
     CompareTitle = prev is null
       ? "Version " + v.Version + " (first version)"

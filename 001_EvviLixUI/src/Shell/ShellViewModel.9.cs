@@ -223,7 +223,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     // Errors are caught per session, so one unreachable session does not stop the
                     // others or the rest of the pass.
-                    try { await sess.WatchMerges(); }
+                    try { await sess.WatchMerges(); await sess.ProcessSummary(CancellationToken.None); }
                     catch (Exception glitch) when (glitch is EvviLixException or IOException or HttpRequestException or TaskCanceledException)
                     {
                         if (EvviLix.Client.Brand.Env("EVVILIX_UI_DEBUG") == "1")

@@ -57,9 +57,12 @@ public sealed class AgentNavigator : UserControl
             var answers = await FormDialog.Show(owner, new FormSpec("Connect a coding agent",
                 "EvviLix runs the provider's own coding CLI in a thread checkout of " + session.Workspace.Name
                 + ". Signing in happens in that CLI; EvviLix never sees the credentials.", "Connect",
-                [new FormField("Agent", session.Preferences.LastAgent?.ToString() ?? names[0], names)]));
+                [new FormField("Agent", session.Preferences.LastAgent?.ToString() ?? names[0], names),
+                 new FormField("Summarizes submitted files", session.Preferences.Summarizer?.ToString() ?? "None", ["None", .. names])]));
             if (answers is null) return;
             agent = Enum.Parse<CodingAgent>(answers[0]);
+            // The summary model: the agent that writes each submitted file's one-sentence summary, or none.
+            session.Preferences.Summarizer = answers[1] == "None" ? null : Enum.Parse<CodingAgent>(answers[1]);
         }
         var chosen = agent.Value;
         // Throws with the install hint when the CLI is not on PATH.
@@ -161,6 +164,8 @@ public sealed class AgentNavigator : UserControl
             row.Click += (_, _) => AgentChatWindow.Open(session, chat);
             rows.Children.Add(row);
         }
+        if (session.SummaryStatus.Length > 0)
+            rows.Children.Add(new TextBlock { Text = session.SummaryStatus, Classes = { "dim" }, FontSize = 10.5, TextTrimming = TextTrimming.CharacterEllipsis });
         var start = new Button { Classes = { "link" }, Content = "+ New chat", FontSize = 11.5 };
         ToolTip.SetTip(start, "Start a chat with a coding agent in its own thread checkout of this workspace");
         start.Click += (_, _) => vm.GuardPublic(() => NewChat(this, session));
