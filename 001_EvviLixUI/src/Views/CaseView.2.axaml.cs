@@ -65,10 +65,10 @@ public partial class CaseView : UserControl
             row.Bind(ToolTip.TipProperty, new Binding("Path"));
 
             var glyph = new Glyph();
-            glyph.Bind(Glyph.KindProperty, new Binding("Kind"));
+            glyph.Bind(Glyph.KindProperty, new Binding("GlyphKind"));
 
             var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
             row.Children.Add(glyph);
             row.Children.Add(title);
@@ -84,8 +84,8 @@ public partial class CaseView : UserControl
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0),
             };
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
-            status.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+            status.Bind(TextBlock.TextProperty, new Binding("State"));
+            status.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
             return status;
         }
 
@@ -102,7 +102,7 @@ public partial class CaseView : UserControl
             // left after the key.
             var value = new TextBlock { TextWrapping = TextWrapping.Wrap };
             value.Bind(TextBlock.TextProperty, new Binding("Value"));
-            value.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+            value.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
 
             // DockPanel fills its last child by default, so the value must stay the last child
             // added: it takes the width the key leaves, and wrapping happens within that. Adding

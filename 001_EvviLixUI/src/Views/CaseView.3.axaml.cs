@@ -29,13 +29,13 @@ public partial class CaseView : UserControl
         when.Classes.Add("dim");
         // String paths resolve at runtime, so a renamed property leaves the text empty without a
         // build error.
-        when.Bind(TextBlock.TextProperty, new Binding("WhenText"));
+        when.Bind(TextBlock.TextProperty, new Binding("When"));
         DockPanel.SetDock(when, Dock.Right);
         header.Children.Add(when);
 
         var title = new TextBlock();
         title.Classes.Add("strong");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Header"));
         // Added after the time so it is the DockPanel's last child and fills the remaining width.
         // Added first, it would dock left and the time would take the leftover space.
         header.Children.Add(title);
@@ -72,13 +72,13 @@ public partial class CaseView : UserControl
 
         var when = new TextBlock { FontSize = 11 };
         when.Classes.Add("dim");
-        when.Bind(TextBlock.TextProperty, new Binding("WhenText"));
+        when.Bind(TextBlock.TextProperty, new Binding("When"));
         DockPanel.SetDock(when, Dock.Right);
         header.Children.Add(when);
 
         var author = new TextBlock();
         author.Classes.Add("strong");
-        author.Bind(TextBlock.TextProperty, new Binding("Author"));
+        author.Bind(TextBlock.TextProperty, new Binding("User"));
         // As in the version row, the author must come after the right-docked time so it fills the
         // rest.
         header.Children.Add(author);
@@ -86,7 +86,7 @@ public partial class CaseView : UserControl
         body.Children.Add(header);
 
         var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        text.Bind(TextBlock.TextProperty, new Binding("Body"));
+        text.Bind(TextBlock.TextProperty, new Binding("Text"));
         body.Children.Add(text);
 
         return border;

@@ -16,7 +16,20 @@ namespace EvviLix.UI.Views;
 
 public partial class CaseView : UserControl
 {
-    public CaseView() => InitializeComponent();
+    public CaseView()
+    {
+        InitializeComponent();
+        this.FindControl<ComboBox>("Versions")!.ItemTemplate = VersionRowTemplate;
+        this.FindControl<ItemsControl>("Comments")!.ItemTemplate = CommentRowTemplate;
+        this.FindControl<ItemsControl>("Attachments")!.ItemTemplate = AttachmentTile;
+        this.FindControl<ItemsControl>("Attachments")!.ItemsPanel = TicketAttachmentsPanel;
+        this.FindControl<ItemsControl>("CaseFields")!.ItemTemplate = new FuncDataTemplate<KeyValue>((_, _) => Templates.KeyValueRow());
+    }
+
+    /// The document row's glyph and name, and the review row's state: the Templates cells.
+    private void DocumentChipAttached(object? sender, VisualTreeAttachmentEventArgs e) => ((ContentControl)sender!).ContentTemplate = new FuncDataTemplate<CaseDocVm>((_, _) => Templates.DocumentChip());
+
+    private void ReviewStatusAttached(object? sender, VisualTreeAttachmentEventArgs e) => ((ContentControl)sender!).ContentTemplate = new FuncDataTemplate<ReviewRowVm>((_, _) => Templates.ReviewStatus());
 
     private ShellViewModel? Vm => DataContext as ShellViewModel;
 
@@ -111,8 +124,8 @@ public partial class CaseView : UserControl
             {
                 new Image
                 {
-                    [!Image.SourceProperty] = new Binding("Preview"),
-                    [!Image.IsVisibleProperty] = new Binding("HasPreview"),
+                    [!Image.SourceProperty] = new Binding("Thumb"),
+                    [!Image.IsVisibleProperty] = new Binding("HasThumb"),
                     Stretch = Stretch.Uniform,
                 },
                 new Viewbox
@@ -154,7 +167,7 @@ public partial class CaseView : UserControl
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("Detail"),
+                        [!TextBlock.TextProperty] = new Binding("Info"),
                         Classes = { "dim" },
                         FontSize = 10.5,
                         TextTrimming = TextTrimming.CharacterEllipsis,

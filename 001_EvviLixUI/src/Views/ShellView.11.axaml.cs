@@ -36,19 +36,19 @@ public partial class ShellView : UserControl, IDialogHost
         var path = new TextBlock();
         path.Classes.Add("strong");
         path.Classes.Add("mono");
-        path.Bind(TextBlock.TextProperty, new Binding("Path"));
+        path.Bind(TextBlock.TextProperty, new Binding("Change"));
         grid.Children.Add(path);
 
         var time = new TextBlock();
         Grid.SetColumn(time, 1);
         time.Classes.Add("dim");
-        time.Bind(TextBlock.TextProperty, new Binding("Time"));
+        time.Bind(TextBlock.TextProperty, new Binding("When"));
         grid.Children.Add(time);
 
         var detail = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetRow(detail, 1);
         Grid.SetColumnSpan(detail, 2);
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Description"));
         grid.Children.Add(detail);
 
         var summary = new TextBlock
@@ -74,17 +74,17 @@ public partial class ShellView : UserControl, IDialogHost
         meta.Classes.Add("dim");
 
         var source = new Run();
-        source.Bind(Run.TextProperty, new Binding("Source"));
+        source.Bind(Run.TextProperty, new Binding("Action"));
         meta.Inlines!.Add(source);
         meta.Inlines.Add(" · ");
 
         var agent = new Run();
-        agent.Bind(Run.TextProperty, new Binding("Agent"));
+        agent.Bind(Run.TextProperty, new Binding("By"));
         meta.Inlines.Add(agent);
         meta.Inlines.Add(" · ");
 
         var session = new Run();
-        session.Bind(Run.TextProperty, new Binding("SessionId"));
+        session.Bind(Run.TextProperty, new Binding("Branch"));
         meta.Inlines.Add(session);
 
         grid.Children.Add(meta);

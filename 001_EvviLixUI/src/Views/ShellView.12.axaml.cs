@@ -29,20 +29,20 @@ public partial class ShellView : UserControl, IDialogHost
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        glyph.Bind(Glyph.KindProperty, new Binding("Icon"));
+        glyph.Bind(Glyph.KindProperty, new Binding("Glyph"));
         grid.Children.Add(glyph);
 
         // The star column takes what the 21 and 50 columns leave, so long titles get an ellipsis
         // instead of pushing the value.
         var title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         Grid.SetColumn(title, 1);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(title);
 
         var value = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
         value.Classes.Add("mono");
         Grid.SetColumn(value, 2);
-        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.Bind(TextBlock.TextProperty, new Binding("Version"));
         grid.Children.Add(value);
 
         var detail = new TextBlock { FontSize = 11 };
@@ -51,8 +51,8 @@ public partial class ShellView : UserControl, IDialogHost
         // The detail spans the title and value columns in the second row, so it sits under both
         // but not under the icon.
         Grid.SetColumnSpan(detail, 2);
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-        detail.Bind(TextBlock.ForegroundProperty, new Binding("DetailBrush"));
+        detail.Bind(TextBlock.TextProperty, new Binding("State"));
+        detail.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
         grid.Children.Add(detail);
 
         return grid;
@@ -75,7 +75,7 @@ public partial class ShellView : UserControl, IDialogHost
         };
         mark.Classes.Add("mono");
         mark.Bind(TextBlock.TextProperty, new Binding("Mark"));
-        mark.Bind(TextBlock.ForegroundProperty, new Binding("MarkBrush"));
+        mark.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
         stack.Children.Add(mark);
 
         var text = new TextBlock

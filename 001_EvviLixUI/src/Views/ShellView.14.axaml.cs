@@ -38,7 +38,7 @@ public partial class ShellView : UserControl, IDialogHost
 
         var timestamp = new TextBlock { FontSize = 11 };
         timestamp.Classes.Add("dim");
-        timestamp.Bind(TextBlock.TextProperty, new Binding("Timestamp"));
+        timestamp.Bind(TextBlock.TextProperty, new Binding("When"));
         // DockPanel places docked children in the order they are added, so the timestamp goes to
         // the far right and the status sits left of it.
         DockPanel.SetDock(timestamp, Dock.Right);
@@ -50,15 +50,15 @@ public partial class ShellView : UserControl, IDialogHost
             FontWeight = FontWeight.SemiBold,
             Margin = new Thickness(0, 0, 8, 0),
         };
-        status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
-        status.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
-        status.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+        status.Bind(TextBlock.TextProperty, new Binding("State"));
+        status.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("HasState"));
         DockPanel.SetDock(status, Dock.Right);
         header.Children.Add(status);
 
         var author = new TextBlock();
         author.Classes.Add("strong");
-        author.Bind(TextBlock.TextProperty, new Binding("Author"));
+        author.Bind(TextBlock.TextProperty, new Binding("User"));
         // The author is the last child and is not docked, so it fills the space that remains.
         header.Children.Add(author);
 
@@ -70,8 +70,8 @@ public partial class ShellView : UserControl, IDialogHost
         content.Children.Add(anchor);
 
         var body = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        body.Bind(TextBlock.TextProperty, new Binding("Body"));
-        body.Bind(TextBlock.ForegroundProperty, new Binding("BodyBrush"));
+        body.Bind(TextBlock.TextProperty, new Binding("Text"));
+        body.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
         content.Children.Add(body);
 
         var suggestion = new Border
@@ -90,12 +90,12 @@ public partial class ShellView : UserControl, IDialogHost
 
         var suggestionCaption = new TextBlock { FontSize = 11 };
         suggestionCaption.Classes.Add("dim");
-        suggestionCaption.Bind(TextBlock.TextProperty, new Binding("SuggestionCaption"));
+        suggestionCaption.Bind(TextBlock.TextProperty, new Binding("SuggestionHeader"));
         suggestionContent.Children.Add(suggestionCaption);
 
         var suggestionText = new TextBlock { FontSize = 11.5, TextWrapping = TextWrapping.Wrap };
         suggestionText.Classes.Add("mono");
-        suggestionText.Bind(TextBlock.TextProperty, new Binding("SuggestionText"));
+        suggestionText.Bind(TextBlock.TextProperty, new Binding("Suggestion"));
         suggestionContent.Children.Add(suggestionText);
 
         var actions = new WrapPanel();
@@ -126,14 +126,14 @@ public partial class ShellView : UserControl, IDialogHost
             return button;
         }
 
-        actions.Children.Add(LinkButton("Reply", "CanReply", "ReplyReviewCommand"));
+        actions.Children.Add(LinkButton("Reply", "CanReply", "ReplyToThreadCommand"));
         // Resolve and Reopen run the same toggle command. Only the CanResolve and CanReopen flags
         // decide which label is shown.
-        actions.Children.Add(LinkButton("Resolve", "CanResolve", "ToggleResolvedCommand"));
-        actions.Children.Add(LinkButton("Reopen", "CanReopen", "ToggleResolvedCommand"));
-        actions.Children.Add(LinkButton("Apply suggestion…", "CanApplySuggestion", "ApplySuggestionCommand"));
-        actions.Children.Add(LinkButton("Edit", "CanEdit", "EditReviewCommand"));
-        actions.Children.Add(LinkButton("Delete", "CanDelete", "DeleteReviewCommand"));
+        actions.Children.Add(LinkButton("Resolve", "CanResolve", "ResolveThreadCommand"));
+        actions.Children.Add(LinkButton("Reopen", "CanUnresolve", "ResolveThreadCommand"));
+        actions.Children.Add(LinkButton("Apply suggestion…", "CanApply", "ApplySuggestionCommand"));
+        actions.Children.Add(LinkButton("Edit", "CanEdit", "EditReviewCommentCommand"));
+        actions.Children.Add(LinkButton("Delete", "CanDelete", "DeleteReviewCommentCommand"));
 
         return root;
     }

@@ -47,8 +47,8 @@ public partial class ShellView : UserControl, IDialogHost
             Margin = new Thickness(8d, 0d, 8d, 0d)
         };
         DockPanel.SetDock(statusText, Dock.Right);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        statusText.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StateText"));
+        statusText.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
         header.Children.Add(statusText);
 
         var titleText = new TextBlock
@@ -72,8 +72,8 @@ public partial class ShellView : UserControl, IDialogHost
         stack.Children.Add(progressBar);
 
         var progressText = new TextBlock { FontSize = 11.5 };
-        progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
-        progressText.Bind(Visual.IsVisibleProperty, new Binding("HasProgressText"));
+        progressText.Bind(TextBlock.TextProperty, new Binding("Step"));
+        progressText.Bind(Visual.IsVisibleProperty, new Binding("Step.Length"));
         stack.Children.Add(progressText);
 
         // Wraps up to three lines, then ends with an ellipsis.
@@ -86,7 +86,7 @@ public partial class ShellView : UserControl, IDialogHost
         };
         lastOutput.Classes.Add("dim");
         lastOutput.Classes.Add("mono");
-        lastOutput.Bind(TextBlock.TextProperty, new Binding("LastOutput"));
+        lastOutput.Bind(TextBlock.TextProperty, new Binding("Detail"));
         stack.Children.Add(lastOutput);
 
         var toggleOutputButton = new Button
@@ -95,8 +95,8 @@ public partial class ShellView : UserControl, IDialogHost
             FontSize = 11d
         };
         toggleOutputButton.Classes.Add("link");
-        toggleOutputButton.Bind(ContentControl.ContentProperty, new Binding("ToggleOutputText"));
-        toggleOutputButton.Bind(Button.CommandProperty, new Binding("ToggleOutputCommand"));
+        toggleOutputButton.Bind(ContentControl.ContentProperty, new Binding("ShowLogText"));
+        toggleOutputButton.Bind(Button.CommandProperty, new Binding("ToggleLogCommand"));
         stack.Children.Add(toggleOutputButton);
 
         var outputBox = new TextBox
@@ -109,8 +109,8 @@ public partial class ShellView : UserControl, IDialogHost
         outputBox.Classes.Add("mono");
         // TextBox.Text binds two-way by default. OneWay keeps the read-only log from writing back
         // to Output.
-        outputBox.Bind(TextBox.TextProperty, new Binding("Output") { Mode = BindingMode.OneWay });
-        outputBox.Bind(Visual.IsVisibleProperty, new Binding("IsOutputExpanded"));
+        outputBox.Bind(TextBox.TextProperty, new Binding("LogText") { Mode = BindingMode.OneWay });
+        outputBox.Bind(Visual.IsVisibleProperty, new Binding("ShowLog"));
         stack.Children.Add(outputBox);
 
         return border;

@@ -123,7 +123,7 @@ public partial class ShellView : UserControl, IDialogHost
                                           || tn.Kind == NodeKind.Threads):
                 if (tn.Children.Count > 0)
                     Item(ti.IsExpanded ? "Collapse" : "Expand",
-                        () => { ti.IsExpanded = !ti.IsExpanded; });
+                        () => MenuBuilder.ToggleExpanded(ti));
                 // Collects threads from the direct children and from one level inside Archived
                 // children. Only threads that have a branch are kept.
                 var threads = tn.Children
@@ -215,7 +215,7 @@ public partial class ShellView : UserControl, IDialogHost
             case BinderNodeVm fn when row is TreeViewItem navTree:
                 if (fn.Children.Count > 0)
                     Item(navTree.IsExpanded ? "Collapse" : "Expand",
-                        () => { navTree.IsExpanded = !navTree.IsExpanded; });
+                        () => MenuBuilder.ToggleExpanded(navTree));
                 Item("Open", () => mb.SelectBinderNode(fn));
                 if (fn.Kind == NodeKind.Server)
                     CollapseTreeItem();
@@ -403,8 +403,8 @@ public partial class ShellView : UserControl, IDialogHost
                 Item("Open issue", Vm.OpenMatrixCaseCommand, null);
                 break;
             default:
-                if (inNav && Vm.AgentOnline)
-                    Item("New workspace…", Vm.NewWorkspaceCommand, null);
+                if (inNav)
+                    mb.AddCreateItems();
                 // Copies the text of the nearest text block on the chain, if it has any.
                 var text = chain.OfType<TextBlock>().FirstOrDefault()?.Text;
                 if (!string.IsNullOrEmpty(text)) Copy("Copy text", text);

@@ -13,6 +13,12 @@ namespace EvviLix.UI.Views;
 
 public partial class ShellView : UserControl, IDialogHost
 {
+    // The switcher's rows sit inside the server group's DataTemplate, so the list takes its row template when attached.
+    private void WorkspaceRowsAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        if (sender is ItemsControl list) list.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<WorkspaceRowVm>((_, _) => BuildWorkspaceRow());
+    }
+
     // Row layout for one entry of the workspace list.
     private Control BuildWorkspaceRow()
     {
@@ -26,7 +32,7 @@ public partial class ShellView : UserControl, IDialogHost
         // The row's own DataContext is its WorkspaceRowVm, so the command is taken from the
         // DataContext of the nearest enclosing UserControl. Placing the list inside another
         // UserControl would make this resolve against that control instead.
-        row[!Button.CommandProperty] = new Binding("DataContext.OpenWorkspaceCommand")
+        row[!Button.CommandProperty] = new Binding("DataContext.PickWorkspaceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

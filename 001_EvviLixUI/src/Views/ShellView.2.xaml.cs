@@ -51,13 +51,13 @@ public partial class ShellView : UserControl, IDialogHost
             // The status is added first and docked right. The path row, added last, fills what
             // width remains, so a long path does not push the status out.
             DockPanel.SetDock(status, Dock.Right);
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
-            status.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+            status.Bind(TextBlock.TextProperty, new Binding("StateText"));
+            status.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
             panel.Children.Add(status);
 
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
             var glyph = new Glyph();
-            glyph.Bind(Glyph.KindProperty, new Binding("Icon"));
+            glyph.Bind(Glyph.KindProperty, new Binding("GlyphKind"));
             row.Children.Add(glyph);
 
             var path = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis };
@@ -78,7 +78,7 @@ public partial class ShellView : UserControl, IDialogHost
             };
 
             var glyph = new Glyph();
-            glyph.Bind(Glyph.KindProperty, new Binding("Icon"));
+            glyph.Bind(Glyph.KindProperty, new Binding("GlyphKind"));
             row.Children.Add(glyph);
 
             var path = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
@@ -95,8 +95,8 @@ public partial class ShellView : UserControl, IDialogHost
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0, 6, 0)
             };
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
-            status.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+            status.Bind(TextBlock.TextProperty, new Binding("StateText"));
+            status.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
             return status;
         }
 
@@ -133,7 +133,7 @@ public partial class ShellView : UserControl, IDialogHost
             };
 
             var glyph = new Glyph();
-            glyph.Bind(Glyph.KindProperty, new Binding("Icon"));
+            glyph.Bind(Glyph.KindProperty, new Binding("GlyphKind"));
             row.Children.Add(glyph);
 
             var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };

@@ -46,17 +46,17 @@ public partial class ShellView : UserControl, IDialogHost
     private static Control BuildMyWorkSection()
     {
         var section = new StackPanel();
-        // The whole section, header included, is hidden while HasRows is false. All bindings here
+        // The whole section, header included, is hidden while Any is false. All bindings here
         // resolve against the section's inherited DataContext.
-        section.Bind(Visual.IsVisibleProperty, new Binding("HasRows"));
+        section.Bind(Visual.IsVisibleProperty, new Binding("Any"));
 
         var header = new DockPanel { Margin = new Thickness(40, 3, 8, 1) };
         var summary = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 11 };
         // The summary must be added before the title: DockPanel gives the last child the remaining
         // space, so the title fills what the right-docked summary leaves.
         DockPanel.SetDock(summary, Dock.Right);
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
-        summary.Bind(TextBlock.ForegroundProperty, new Binding("SummaryBrush"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Count"));
+        summary.Bind(TextBlock.ForegroundProperty, new Binding("CountBrush"));
         header.Children.Add(summary);
 
         var title = new TextBlock { FontSize = 11 };

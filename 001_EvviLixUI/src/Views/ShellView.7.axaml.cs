@@ -39,10 +39,22 @@ public partial class ShellView : UserControl, IDialogHost
 
     private static readonly FuncTemplate<Panel?> MappingItemsPanel = new(() => new StackPanel());
 
+    // The thread and mapping lists sit inside the workspace entry's DataTemplate, so each takes
+    // its row template and panel when it is attached.
+    private void BranchListAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        if (sender is ItemsControl list) { list.ItemTemplate = BranchRowTemplate; list.ItemsPanel = BranchItemsPanel; }
+    }
+
+    private void MappingListAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        if (sender is ItemsControl list) { list.ItemTemplate = MappingRowTemplate; list.ItemsPanel = MappingItemsPanel; }
+    }
+
     private static Control BuildBranchRow()
     {
         var row = new DockPanel { Margin = new Thickness(76, 1, 8, 1) };
-        row.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        row.Bind(ToolTip.TipProperty, new Binding("LightTip"));
 
         var branch = new TextBlock { FontSize = 10 };
         // A DockPanel gives its last child the remaining space. Adding the right-docked branch
@@ -50,7 +62,7 @@ public partial class ShellView : UserControl, IDialogHost
         DockPanel.SetDock(branch, Dock.Right);
         branch.Classes.Add("dim");
         branch.Classes.Add("mono");
-        branch.Bind(TextBlock.TextProperty, new Binding("Branch"));
+        branch.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         branch.VerticalAlignment = VerticalAlignment.Center;
         branch.Margin = new Thickness(6, 0, 0, 0);
         row.Children.Add(branch);
@@ -59,15 +71,15 @@ public partial class ShellView : UserControl, IDialogHost
 
         var openButton = new Button();
         openButton.Classes.Add("light");
-        openButton.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        openButton.Bind(ToolTip.TipProperty, new Binding("LightTip"));
         // Rows get a WsBranchVm as their DataContext, so the command is looked up on the
-        // DataContext of the nearest UserControl ancestor. The row's own Path is passed as the
+        // DataContext of the nearest UserControl ancestor. The row's own Name is passed as the
         // parameter.
-        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenBranchCommand")
+        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenThreadChatsCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });
-        openButton.Bind(Button.CommandParameterProperty, new Binding("Path"));
+        openButton.Bind(Button.CommandParameterProperty, new Binding("Name"));
 
         var statusIcon = new StatusIcon();
         statusIcon.Bind(StatusIcon.StatusProperty, new Binding("Status"));
@@ -97,8 +109,8 @@ public partial class ShellView : UserControl, IDialogHost
         // title takes the remaining width.
         DockPanel.SetDock(state, Dock.Right);
         state.FontSize = 10;
-        state.Bind(TextBlock.TextProperty, new Binding("StateText"));
-        state.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
+        state.Bind(TextBlock.TextProperty, new Binding("Mode"));
+        state.Bind(TextBlock.ForegroundProperty, new Binding("ModeBrush"));
         state.Margin = new Thickness(6, 0, 0, 0);
         state.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(state);
@@ -107,7 +119,7 @@ public partial class ShellView : UserControl, IDialogHost
         title.Children.Add(new Glyph { Kind = "folder" });
 
         var name = new TextBlock();
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Folder"));
         name.FontSize = 11.5;
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         name.VerticalAlignment = VerticalAlignment.Center;
@@ -120,7 +132,7 @@ public partial class ShellView : UserControl, IDialogHost
         path.Classes.Add("dim");
         path.Classes.Add("mono");
         path.FontSize = 10;
-        path.Bind(TextBlock.TextProperty, new Binding("LocalPath"));
+        path.Bind(TextBlock.TextProperty, new Binding("RepoBranch"));
         path.Margin = new Thickness(21, 0, 0, 0);
         path.TextTrimming = TextTrimming.CharacterEllipsis;
         root.Children.Add(path);

@@ -24,8 +24,8 @@ public partial class ShellView : UserControl, IDialogHost
         public static readonly FuncDataTemplate<LinkedMemberRowVm> LinkedMemberCell =
             new FuncDataTemplate<LinkedMemberRowVm>((_, _) => new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Name"),
-                [!TextBlock.ForegroundProperty] = new Binding("Brush"),
+                [!TextBlock.TextProperty] = new Binding("Mode"),
+                [!TextBlock.ForegroundProperty] = new Binding("ModeBrush"),
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0, 6, 0),
@@ -49,7 +49,7 @@ public partial class ShellView : UserControl, IDialogHost
                     {
                         Classes = { "dim" },
                         FontSize = 10.5,
-                        [!TextBlock.TextProperty] = new Binding("EditedBy") { StringFormat = "edited by {0}" },
+                        [!TextBlock.TextProperty] = new Binding("Author") { StringFormat = "edited by {0}" },
                     },
                 },
             });
@@ -57,7 +57,7 @@ public partial class ShellView : UserControl, IDialogHost
         public static readonly FuncDataTemplate<VersionRowVm> VersionCell =
             new FuncDataTemplate<VersionRowVm>((_, _) => new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Label"),
+                [!TextBlock.TextProperty] = new Binding("Version"),
                 [!TextBlock.FontWeightProperty] = new Binding("Weight"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0, 6, 0),
@@ -70,8 +70,8 @@ public partial class ShellView : UserControl, IDialogHost
         {
             var text = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Text"),
-                [!TextBlock.ForegroundProperty] = new Binding("Brush"),
+                [!TextBlock.TextProperty] = new Binding("Branch"),
+                [!TextBlock.ForegroundProperty] = new Binding("KindBrush"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0, 6, 0),
             };

@@ -17,6 +17,25 @@ public partial class ShellView : UserControl, IDialogHost
 {
     public ShellView()
     { InitializeComponent();
+        // The left pane's and the background panel's rows: BuildMyWorkSection and BuildBackgroundTaskView on the named lists.
+        this.FindControl<ItemsControl>("MyWorkList")!.ItemTemplate = new FuncDataTemplate<MyWorkSectionVm>((_, _) => BuildMyWorkSection());
+        this.FindControl<ItemsControl>("BackgroundTaskList")!.ItemTemplate = new FuncDataTemplate<BackgroundTaskVm>((_, _) => BuildBackgroundTaskView());
+        // The centre panes' rows: the row templates of RowTemplates and BuildReviewEntry, on the named lists and columns.
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("PendingGrid")!.Columns.First(c => c.Header as string == "File")).CellTemplate = RowTemplates.PendingRowName;
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("PendingGrid")!.Columns.First(c => c.Header as string == "Action")).CellTemplate = RowTemplates.PendingRowStatus;
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LibraryGrid")!.Columns.First(c => c.Header as string == "Name")).CellTemplate = RowTemplates.FileRowName;
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LibraryGrid")!.Columns.First(c => c.Header as string == "Status")).CellTemplate = RowTemplates.FileRowStatus;
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LinkedMemberGrid")!.Columns.First(c => c.Header as string == "Mode")).CellTemplate = RowTemplates.LinkedMemberCell;
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LinkedChangeGrid")!.Columns.First(c => c.Header as string == "Branch")).CellTemplate = RowTemplates.LinkedChangeCell;
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("VersionGrid")!.Columns.First(c => c.Header as string == "Version")).CellTemplate = RowTemplates.VersionCell;
+        this.FindControl<ListBox>("WikiPageList")!.ItemTemplate = RowTemplates.WikiItem;
+        this.FindControl<ItemsControl>("RedlineList")!.ItemTemplate = RowTemplates.DocBlockRow;
+        this.FindControl<ItemsControl>("ReviewEntryList")!.ItemTemplate = new FuncDataTemplate<ReviewEntryVm>((_, _) => BuildReviewEntry());
+        ((DataGridTemplateColumn)this.FindControl<DataGrid>("FileHistoryGrid")!.Columns[0]).CellTemplate = FileLogRowTemplate;
+        this.FindControl<ItemsControl>("BoundList")!.ItemTemplate = BoundRowTemplate;
+        this.FindControl<ItemsControl>("ReviewCheckList")!.ItemTemplate = CheckRowTemplate;
+        // Every KeyValue list in the view (Details, Section and the administration pane) takes KeyValueTemplate.
+        DataTemplates.Add(KeyValueTemplate);
         ContextRequested += WorkbenchContextRequested;
         // Live, without pressing refresh: a check on a quiet interval. Nothing happens
         // while no listener is registered or the view is off the visual tree.
@@ -230,8 +249,7 @@ public partial class ShellView : UserControl, IDialogHost
 	        grid.Columns.Insert(fixedEnd++, new DataGridTemplateColumn
 	        {
 		        Header = name, Tag = "prop", Width = new(col.Kind == "date" ? 86 : 90),
-		        CellTemplate = new FuncDataTemplate<FileRowVm>((row, ns) => new TextBlock
-			        { Text = row is null ? "" : row.Props.GetValueOrDefault(name, ""), FontSize = 11, Background = Avalonia.Media.Brushes.Transparent }),
+		        CellTemplate = PropertyCellTemplate(name),
 	        });
         }
     }
@@ -327,6 +345,8 @@ public partial class ShellView : UserControl, IDialogHost
     }
 
     private void PendingOpen(object? sender, TappedEventArgs e) => Vm?.ShowPendingCommand.Execute(null);
+    // The navigator's pending list sits inside the workspace entry's DataTemplate, so it takes its row template when attached.
+    private void PendingListAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e) { if (sender is ListBox list) list.ItemTemplate = RowTemplates.PendingRowDetail; }
     private void MappingOpen(object? sender, TappedEventArgs e) => Vm?.OpenMappingCommand.Execute(null);
 
     private void FocusSearch(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
