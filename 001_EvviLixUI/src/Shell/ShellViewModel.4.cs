@@ -265,6 +265,8 @@ public sealed partial class ShellViewModel : ObservableObject
   private async Task LoadVersions(FileRowVm f)
   {
     var all = await Server.DocVersions(Repo!.Path, Branch!.Name, f.Path);
+    if (SelectedFile?.Path != f.Path)
+      return;    // another document was selected while awaiting: its own versions fill the list
     Versions.Clear();
     foreach (var v in all)
       Versions.Add(new VersionRowVm(v));
