@@ -273,10 +273,10 @@ public sealed partial class ShellViewModel : ObservableObject
     SelectedVersion = Versions.FirstOrDefault();
   }
 
-  /// <summary>Compares <paramref name="v"/> against the version before it and fills the
-  /// redline with the compared blocks.</summary>
   private int compareRequest;
 
+  /// <summary>Compares <paramref name="v"/> against the version before it and fills the
+  /// redline with the compared blocks.</summary>
   private async Task CompareVersion(VersionRowVm v)
   {
     var request = ++compareRequest;

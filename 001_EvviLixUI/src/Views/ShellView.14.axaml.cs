@@ -127,7 +127,7 @@ public partial class ShellView : UserControl, IDialogHost
         }
 
         actions.Children.Add(LinkButton("Reply", "CanReply", "ReplyToThreadCommand"));
-        // Resolve and Reopen run the same toggle command. Only the CanResolve and CanReopen flags
+        // Resolve and Reopen run the same toggle command. Only the CanResolve and CanUnresolve flags
         // decide which label is shown.
         actions.Children.Add(LinkButton("Resolve", "CanResolve", "ResolveThreadCommand"));
         actions.Children.Add(LinkButton("Reopen", "CanUnresolve", "ResolveThreadCommand"));

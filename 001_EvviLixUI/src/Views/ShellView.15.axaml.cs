@@ -108,7 +108,7 @@ public partial class ShellView : UserControl, IDialogHost
         };
         outputBox.Classes.Add("mono");
         // TextBox.Text binds two-way by default. OneWay keeps the read-only log from writing back
-        // to Output.
+        // to LogText.
         outputBox.Bind(TextBox.TextProperty, new Binding("LogText") { Mode = BindingMode.OneWay });
         outputBox.Bind(Visual.IsVisibleProperty, new Binding("ShowLog"));
         stack.Children.Add(outputBox);
