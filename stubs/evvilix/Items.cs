@@ -96,9 +96,11 @@ static partial class Server
     static CaseDoc CaseDoc(State s, string doc)
     {
         if (DocOf(s, doc) is not var (repo, path)) return new(doc, "", "missing", null!, null!);
-        var main = s.Branches.First(b => b.RepoId == repo.Id && b.Name == "main");
-        var revs = s.Lineage(main, ulong.MaxValue).SelectMany(c => c.Files.Where(f => f.Path == path)).Reverse().TakeWhile(f => f.Action != "delete").ToList();
-        return revs.Count == 0 ? new(doc, "", "missing", null!, null!) : new(doc, revs[0].Blob, $"0.{revs.Count}", null!, null!);
+        // As docs/list gives the document on main: its version, the last published one, its lock and its ID.
+        var versions = Versions(s, repo.Path, "main", path);
+        return versions.Count == 0 || versions[^1].Blob is null ? new(doc, "", "missing", null!, null!)
+            : new(doc, MetaOf(s, repo.Path, path).DocId ?? "", versions[^1].Version, versions.LastOrDefault(v => v.Published)?.Version!,
+                LockOf(s, repo.Path, "main", path)?.User!);
     }
 
     static void MapItems(RouteGroupBuilder v, Store db)

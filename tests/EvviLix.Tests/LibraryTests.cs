@@ -166,6 +166,9 @@ public class LibraryTests
         vm.BottomTab = 1;
         vm.SelectedFile = vm.Files.First(f => f.Name == "design.md");
         await Until(() => vm.CompareTitle == "Version 0.1 (first version)" && vm.Versions.Count == 1, vm);
+        // Back to the document selected while the versions showed: its compare, not the one before.
+        vm.SelectedFile = vm.Files.First(f => f.Name == "plan.md");
+        await Until(() => vm.CompareTitle == "Version 0.1 → 0.2" && vm.Versions.Count == 2, vm);
         window.Close();
     }
 

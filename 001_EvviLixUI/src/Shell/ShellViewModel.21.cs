@@ -141,9 +141,11 @@ public sealed partial class ShellViewModel
     partial void OnSelectedVersionChanged(VersionRowVm? value)
     {
         // A version list that has not caught up (the grid on a hidden tab) hands back a version of the
-        // document selected before: only the selected document's own versions are compared.
+        // document selected before: only the selected document's own versions are compared, and the
+        // stray one is let go, so that an equal version of that document is a change when it comes back.
         if (value == null || !Versions.Contains(value))
         {
+            if (value != null) SelectedVersion = null;
             return;
         }
         Guard(() => CompareVersion(value));

@@ -55,8 +55,8 @@ public partial class ShellView : UserControl, IDialogHost
             status.Bind(TextBlock.ForegroundProperty, new Binding("StateBrush"));
             panel.Children.Add(status);
 
-            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
-            var glyph = new Glyph();
+            var row = new DockPanel();
+            var glyph = new Glyph { Margin = new Thickness(0, 0, 5, 0) };
             glyph.Bind(Glyph.KindProperty, new Binding("GlyphKind"));
             row.Children.Add(glyph);
 
