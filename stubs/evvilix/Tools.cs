@@ -140,8 +140,10 @@ sealed class HaveHandler(HttpMessageHandler inner) : DelegatingHandler(inner)
         var id = Store.Sha(data);
         if (File.Exists(Where(id))) return;
         Directory.CreateDirectory(Path.GetDirectoryName(Where(id))!);
-        File.WriteAllBytes(Where(id) + ".tmp", data);
-        File.Move(Where(id) + ".tmp", Where(id), true);
+        // Two processes may keep the same content at once: each writes its own temporary file.
+        var tmp = $"{Where(id)}.{Guid.NewGuid():N}.tmp";
+        File.WriteAllBytes(tmp, data);
+        File.Move(tmp, Where(id), true);
     }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)

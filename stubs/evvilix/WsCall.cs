@@ -166,11 +166,23 @@ static partial class WsCall
     static List<AgentWorkspace> Registry() =>
         File.Exists(RegistryPath) ? JsonSerializer.Deserialize<List<AgentWorkspace>>(File.ReadAllText(RegistryPath), Json.Options)! : [];
 
-    static void SaveRegistry(List<AgentWorkspace> list)
+    /// <summary>Changes the registry holding its lock file: every evvilix process of the computer rewrites it, and
+    /// two at once would each write back a list without the other's workspace.</summary>
+    static void ChangeRegistry(Func<List<AgentWorkspace>, List<AgentWorkspace>> change)
     {
         Directory.CreateDirectory(Brand.UserHome);
-        File.WriteAllText(RegistryPath + ".tmp", JsonSerializer.Serialize(list, Json.Options));
-        File.Move(RegistryPath + ".tmp", RegistryPath, true);
+        for (var wait = 0; ; wait++)
+        {
+            FileStream held;
+            try { held = new FileStream(RegistryPath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (wait < 400) { Thread.Sleep(25); continue; }
+            using (held)
+            {
+                File.WriteAllText(RegistryPath + ".tmp", JsonSerializer.Serialize(change(Registry()), Json.Options));
+                File.Move(RegistryPath + ".tmp", RegistryPath, true);
+            }
+            return;
+        }
     }
 
     /// <summary>The registered workspaces that still exist, as their own state describes them.</summary>
@@ -244,7 +256,7 @@ static partial class WsCall
     {
         Save(root, ws);
         var made = Describe(root, ws);
-        SaveRegistry([.. Registry().Where(w => w.Root != root), made]);
+        ChangeRegistry(list => [.. list.Where(w => w.Root != root), made]);
         await Register(api, root, ws);
         return made;
     }
@@ -369,9 +381,8 @@ static partial class WsCall
 
     static async Task<bool> Forget(string root)
     {
-        var list = Registry();
-        var known = list.RemoveAll(w => w.Root == root) > 0;
-        SaveRegistry(list);
+        var known = false;
+        ChangeRegistry(list => { known = list.RemoveAll(w => w.Root == root) > 0; return list; });
         if (!File.Exists(DbPath(root))) return known;
         var ws = Load(root);
         try { await Register(Api.Connect(ws.Server), root, ws, forget: true); } catch (Exception e) when (e is EvviLixException or Fail) { }
@@ -420,7 +431,27 @@ static partial class WsCall
     static AgentWorkspace Headline(string root)
     {
         var ws = Load(root);
-        return Describe(root, ws) with { Opened = Scan(root, ws).Count(e => e.State != "untracked"), Conflicts = ws.Conflicts.Count };
+        return Describe(root, ws) with { Opened = Scan(root, ws).Count(e => e.State != "untracked"), Conflicts = ws.Conflicts.Count, Behind = Behind(ws) };
+    }
+
+    /// <summary>Each server's branches of a repository, read once per call; null where the server did not answer.</summary>
+    static readonly Dictionary<string, List<BranchRec>?> heads = [];
+
+    /// <summary>How many unpinned mappings are synced to a change before their branch's head on the server;
+    /// unknown while the server does not answer.</summary>
+    static int? Behind(Ws ws)
+    {
+        var behind = 0;
+        foreach (var m in ws.Maps.Where(m => m.Pin is null))
+        {
+            var key = ws.Server + " " + m.Repo;
+            if (!heads.TryGetValue(key, out var branches))
+                try { heads[key] = branches = Api.Connect(ws.Server).Client.Branches(m.Repo).GetAwaiter().GetResult(); }
+                catch (Exception e) when (e is EvviLixException or HttpRequestException or Fail) { heads[key] = branches = null; }
+            if (branches is null) return null;
+            if (branches.FirstOrDefault(b => b.Name == m.Branch)?.HeadChange > (m.Synced ?? 0)) behind++;
+        }
+        return behind;
     }
 
     static async Task<LocalDiff> LocalDiff(string root, string path)
@@ -681,7 +712,7 @@ static partial class WsCall
         }
         ws.Maps.Remove(m);
         Save(root, ws);
-        SaveRegistry([.. Registry().Where(w => w.Root != root), Describe(root, ws)]);
+        ChangeRegistry(list => [.. list.Where(w => w.Root != root), Describe(root, ws)]);
         return Status(root);
     }
 

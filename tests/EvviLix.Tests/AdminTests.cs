@@ -28,16 +28,17 @@ public class AdminTests
     [AvaloniaFact]
     public async Task ServerStatusStopStartAndRestartUnderTheSupervisor()
     {
-        string root, url;
+        string root;
         int port;
+        ServerClient server;
         using (var first = new StandIn())
         {
-            (root, url, port) = (first.Root, first.Url, first.Port);
-            await first.SignIn();
+            (root, port) = (first.Root, first.Port);
+            // The supervised server keeps this root's certificate, which this client has trusted.
+            (server, _) = await first.SignIn();
         }
         var supervisor = new ServerSupervisor(root, $"127.0.0.1:{port}");
         await supervisor.Start();
-        var server = new ServerClient(url, new ServerTrust(new Uri(url)).Handler());
         try
         {
             var hello = await server.Hello();

@@ -52,6 +52,12 @@ public class AgentsTests
         throw new TimeoutException("The agent asked for no approval");
     }
 
+    /// <summary>Runs a background pass; one that the start's own pass is running meanwhile is skipped (false) and run again.</summary>
+    static async Task Pass(ShellViewModel vm)
+    {
+        for (var i = 0; i < 100 && !await vm.RefreshInBackground(true); i++) await Task.Delay(100);
+    }
+
     static string Marker(string agent) =>
         Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "evvilix-stand-in-agents", agent);
 
@@ -60,7 +66,8 @@ public class AgentsTests
     {
         var (s, server, local, ws) = await Workspace();
         using var _ = s;
-        File.Delete(Marker("codex"));
+        // No earlier test need have signed an agent in, so the marker's folder may not exist yet.
+        if (File.Exists(Marker("codex"))) File.Delete(Marker("codex"));
         var chats = new WorkspaceChats(ws, server, local);
         Assert.False(await CodingAgents.SignedIn(CodingAgent.Codex, Soon));
 
@@ -300,10 +307,10 @@ public class AgentsTests
         await vm.Start();
         var chats = AgentNavigator.Session(vm, ws);
         // With no summarizer chosen, the background pass asks no agent.
-        Assert.True(await vm.RefreshInBackground(true));
+        await Pass(vm);
         Assert.Equal("", chats.SummaryStatus);
         chats.Preferences.Summarizer = CodingAgent.Codex;
-        Assert.True(await vm.RefreshInBackground(true));
+        await Pass(vm);
         Assert.Equal("Summarized notes.txt at @1", chats.SummaryStatus);
         Assert.Equal("Adds notes.txt: 1 line added, 0 removed.", (await server.ChangeDiff(1)).Single().Summary);
         // Nothing is left to claim.

@@ -30,7 +30,8 @@ public class DevModeTests
         Assert.Equal("--dev-resume", args[0]);
         var handoff = ServerClient.TakeHandoff(args[1])!;
         var resumed = new ServerClient(handoff.Server, new ServerTrust(new Uri(handoff.Server)).Handler());
-        Assert.Equal(StandIn.User, (await resumed.Resume(handoff.Ticket)).User.Name);
+        using (await StandIn.HoldPins())
+            Assert.Equal(StandIn.User, (await resumed.Resume(handoff.Ticket)).User.Name);
     }
 
     [Fact]

@@ -19,7 +19,8 @@ public class SignInTests
         Assert.Equal("unreachable", refused.Kind);
         Assert.NotNull(trust.Presented);
         Assert.False(trust.HasPin);
-        trust.Remember(trust.Presented!);
+        using (await StandIn.HoldPins())
+            trust.Remember(trust.Presented!);
 
         var hello = await server.Hello();
         Assert.Equal("evvilix", hello.Product);
@@ -43,7 +44,8 @@ public class SignInTests
         // Another server root, another certificate, on the same address.
         using var second = new StandIn(port);
         var trust = new ServerTrust(new Uri(second.Url));
-        Assert.True(trust.HasPin);
+        using (await StandIn.HoldPins())
+            Assert.True(trust.HasPin);
         await Assert.ThrowsAsync<EvviLixException>(() => new ServerClient(second.Url, trust.Handler()).Hello());
         Assert.NotNull(trust.Presented);
     }
@@ -68,7 +70,8 @@ public class SignInTests
         Assert.NotNull(h);
         Assert.Null(ServerClient.TakeHandoff(handoff));
         var resumed = new ServerClient(h.Server, new ServerTrust(new Uri(h.Server)).Handler());
-        await resumed.Resume(h.Ticket);
+        using (await StandIn.HoldPins())
+            await resumed.Resume(h.Ticket);
         Assert.Equal(StandIn.User, resumed.User!.Name);
 
         var stale = server.WriteHandoff();

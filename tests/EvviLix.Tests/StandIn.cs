@@ -36,16 +36,31 @@ public sealed class StandIn : IDisposable
         var trust = new ServerTrust(new Uri(Url));
         var server = new ServerClient(Url, trust.Handler());
         Hello hello;
-        // A first contact, or a pin left by an earlier server on this port: trusted, as the Connect window asks.
-        try { hello = await server.Hello(); }
-        catch (EvviLixException) when (trust.Presented is not null)
+        using (await HoldPins())
         {
-            trust.Remember(trust.Presented);
-            hello = await server.Hello();
+            // A first contact, or a pin left by an earlier server on this port: trusted, as the Connect window asks.
+            try { hello = await server.Hello(); }
+            catch (EvviLixException) when (trust.Presented is not null)
+            {
+                trust.Remember(trust.Presented);
+                hello = await server.Hello();
+            }
         }
         await server.Login(user, password);
         return (server, hello);
     }
+
+    static readonly SemaphoreSlim pins = new(1, 1);
+
+    /// <summary>The run's one profile has one trusted-servers.json. A test holds this while it reads or rewrites the
+    /// pins there, so that two rewrites do not lose a pin and no read finds the file half written.</summary>
+    public static async Task<IDisposable> HoldPins()
+    {
+        await pins.WaitAsync();
+        return new Held();
+    }
+
+    sealed class Held : IDisposable { public void Dispose() => pins.Release(); }
 
     internal static int FreePort()
     {

@@ -93,8 +93,11 @@ public class TrayTests
     static async Task<(ServerClient, Hello)> SignIn(string url)
     {
         var trust = new ServerTrust(new Uri(url));
-        await Assert.ThrowsAsync<EvviLixException>(() => new ServerClient(url, trust.Handler()).Hello());
-        trust.Remember(trust.Presented!);
+        using (await StandIn.HoldPins())
+        {
+            await Assert.ThrowsAsync<EvviLixException>(() => new ServerClient(url, trust.Handler()).Hello());
+            trust.Remember(trust.Presented!);
+        }
         var server = new ServerClient(url, trust.Handler());
         var hello = await server.Hello();
         await server.Login(StandIn.User, StandIn.Password);
