@@ -62,13 +62,20 @@ public sealed class StandIn : IDisposable
 
     sealed class Held : IDisposable { public void Dispose() => pins.Release(); }
 
+    static readonly HashSet<int> given = [];
+
+    /// <summary>A free port, never one given before in this run: the profile's workspaces, pins and tabs name a server
+    /// by its address, and an earlier test's would show in this one's.</summary>
     internal static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        while (true)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            lock (given) if (given.Add(port)) return port;
+        }
     }
 
     static Process Run(params string[] args)
