@@ -125,7 +125,7 @@ public sealed partial class ShellViewModel
             Guard(() => LoadCompositions());
         }
         // Deleted and Wiki load on their tab as their commands do; a running command is not started twice.
-        if (value == 2 && ShowDeletedCommand.CanExecute(null)) ShowDeletedCommand.Execute(null);
+        if (value == DeletedTab && ShowDeletedCommand.CanExecute(null)) ShowDeletedCommand.Execute(null);
         if (value == WikiTab) Guard(EnsureWikiScopes);
         ContextChanged();
     }

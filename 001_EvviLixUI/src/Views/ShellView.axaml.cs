@@ -21,13 +21,15 @@ public partial class ShellView : UserControl, IDialogHost
         this.FindControl<ItemsControl>("MyWorkList")!.ItemTemplate = new FuncDataTemplate<MyWorkSectionVm>((_, _) => BuildMyWorkSection());
         this.FindControl<ItemsControl>("BackgroundTaskList")!.ItemTemplate = new FuncDataTemplate<BackgroundTaskVm>((_, _) => BuildBackgroundTaskView());
         // The centre panes' rows: the row templates of RowTemplates and BuildReviewEntry, on the named lists and columns.
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("PendingGrid")!.Columns.First(c => c.Header as string == "File")).CellTemplate = RowTemplates.PendingRowName;
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("PendingGrid")!.Columns.First(c => c.Header as string == "Action")).CellTemplate = RowTemplates.PendingRowStatus;
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LibraryGrid")!.Columns.First(c => c.Header as string == "Name")).CellTemplate = RowTemplates.FileRowName;
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LibraryGrid")!.Columns.First(c => c.Header as string == "Status")).CellTemplate = RowTemplates.FileRowStatus;
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LinkedMemberGrid")!.Columns.First(c => c.Header as string == "Mode")).CellTemplate = RowTemplates.LinkedMemberCell;
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("LinkedChangeGrid")!.Columns.First(c => c.Header as string == "Branch")).CellTemplate = RowTemplates.LinkedChangeCell;
-        ((DataGridTemplateColumn)this.FindControl<DataGrid>("VersionGrid")!.Columns.First(c => c.Header as string == "Version")).CellTemplate = RowTemplates.VersionCell;
+        void Cell(string grid, string header, IDataTemplate template) =>
+            ((DataGridTemplateColumn)this.FindControl<DataGrid>(grid)!.Columns.First(c => c.Header as string == header)).CellTemplate = template;
+        Cell("PendingGrid", "File", RowTemplates.PendingRowName);
+        Cell("PendingGrid", "Action", RowTemplates.PendingRowStatus);
+        Cell("LibraryGrid", "Name", RowTemplates.FileRowName);
+        Cell("LibraryGrid", "Status", RowTemplates.FileRowStatus);
+        Cell("LinkedMemberGrid", "Mode", RowTemplates.LinkedMemberCell);
+        Cell("LinkedChangeGrid", "Branch", RowTemplates.LinkedChangeCell);
+        Cell("VersionGrid", "Version", RowTemplates.VersionCell);
         this.FindControl<ListBox>("WikiPageList")!.ItemTemplate = RowTemplates.WikiItem;
         this.FindControl<ItemsControl>("RedlineList")!.ItemTemplate = RowTemplates.DocBlockRow;
         this.FindControl<ItemsControl>("ReviewEntryList")!.ItemTemplate = new FuncDataTemplate<ReviewEntryVm>((_, _) => BuildReviewEntry());
