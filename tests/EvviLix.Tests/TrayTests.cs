@@ -42,7 +42,8 @@ public class TrayTests
         await server.Hello();
         await supervisor.Stop();
         Assert.False(supervisor.Owns);
-        Assert.Equal("stopped", supervisor.Phase);
+        // The process's exit handler sets the phase, and may run after Stop has seen the process gone.
+        await Until(() => supervisor.Phase == "stopped");
     }
 
     [Fact]
