@@ -6,6 +6,8 @@ using EvviLix.Client;
 using EvviLix.UI.Shell;
 using EvviLix.UI.Tray;
 
+using static EvviLix.Tests.Waits;
+
 namespace EvviLix.Tests;
 
 /// <summary>The server tray (`--server-tray`), its supervisor, and starting a local server from the Connect window.</summary>
@@ -103,11 +105,5 @@ public class TrayTests
         var hello = await server.Hello();
         await server.Login(StandIn.User, StandIn.Password);
         return (server, hello);
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 150 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
     }
 }
