@@ -9,9 +9,14 @@ namespace EvviLix.Tests;
 
 /// <summary>Screen recording of an issue (ffmpeg's x11grab on an Xvfb display of the test's own) and local
 /// transcription through whisper.cpp's command line (stubs/whisper/whisper-cli, recognising with pocketsphinx).
-/// Needs Debian's ffmpeg, xvfb, espeak-ng, pocketsphinx and pocketsphinx-en-us.</summary>
+/// Needs Debian's ffmpeg, xvfb, espeak-ng, pocketsphinx and pocketsphinx-en-us. The class runs after the others, on
+/// its own, so the suite's servers, agents and builds do not hold up ffmpeg while it records.</summary>
+[Collection(nameof(MediaTests))]
 public class MediaTests : IClassFixture<MediaTests.Screen>
 {
+    [CollectionDefinition(nameof(MediaTests), DisableParallelization = true)]
+    public sealed class Alone;
+
     /// <summary>An Xvfb display for the recordings, and the transcriber stand-in set up as whisper.cpp.</summary>
     public sealed class Screen : IDisposable
     {
@@ -81,20 +86,23 @@ public class MediaTests : IClassFixture<MediaTests.Screen>
         var dir = Directory.CreateTempSubdirectory("evvilix-rec").FullName;
         var recorder = new ScreenRecorder(Ffmpeg, null, dir);
         await recorder.Start();
-        await Task.Delay(2500);
+        await Task.Delay(4000);
         await recorder.Pause();
         var paused = recorder.Elapsed;
-        await Task.Delay(5000);
+        await Task.Delay(12000);
         Assert.Equal(paused, recorder.Elapsed);
         await recorder.Resume();
-        await Task.Delay(2500);
+        await Task.Delay(4000);
         var file = await recorder.Stop();
         Assert.Equal([file], Directory.GetFiles(dir));
-        // Two parts of about 4 s each (1.5 s of the start check, then the wait), give or take ffmpeg's start
-        // and stop on a busy machine: one part alone would be too short, the 5 s pause too long.
+        // Two parts of about 5.5 s each (1.5 s of the start check, then the wait); the pause is not counted.
         var recorded = recorder.Elapsed.TotalSeconds;
-        Assert.InRange(recorded, 7.5, 9.5);
-        Assert.InRange(await Seconds(file), recorded - 2.5, recorded + 2.5);
+        Assert.InRange(recorded, 10.5, 12.5);
+        // The file holds both parts and not the pause. An ffmpeg held up on a busy machine when "q" reaches it
+        // grabs one more frame when it runs again, so the file runs on by as long as it was held at each of the
+        // two stops: 6 s over is let pass, still 6 s short of a file that holds the 12 s pause. An ffmpeg slow to
+        // start makes the file short by as much: 3.5 s under is let pass, 2 s short of one part alone.
+        Assert.InRange(await Seconds(file), recorded - 3.5, recorded + 6);
     }
 
     [Fact]
