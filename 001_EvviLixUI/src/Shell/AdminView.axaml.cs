@@ -16,7 +16,7 @@ public partial class AdminViewModel
 
     // ---- Server tab ----
     public IAsyncRelayCommand StartServerCommand { get; } = null!;
-    public bool ServerDown { get; }
+    public bool ServerDown => !ServerUp;
     public IAsyncRelayCommand StopServerCommand { get; } = null!;
     public bool ServerUp { get; set; }
     public IAsyncRelayCommand RestartServerCommand { get; } = null!;
