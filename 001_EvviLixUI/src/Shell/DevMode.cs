@@ -295,10 +295,12 @@ public sealed class DevMode
             var markerJson = JsonSerializer.Serialize(new { version, change, title, built = DateTime.UtcNow });
             await File.WriteAllTextAsync(markerFile, markerJson);
             var folder = Path.Combine(BuildsRoot, $"{version}-{change}");
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            var isRunning = string.Equals(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar),
+                Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+            if (!isRunning && Directory.Exists(folder)) Directory.Delete(folder, true);
             // The marker is written before the move, so a folder named version-change always holds
             // a finished build. For example, 1.4.2 at change 318 becomes "1.4.2-318".
-            Directory.Move(partial, folder);
+            if (!isRunning) Directory.Move(partial, folder);
             Prune();
 
             var exe = Path.Combine(folder, OperatingSystem.IsWindows() ? "EvviLixDesktop.exe" : "EvviLixDesktop");
