@@ -179,7 +179,12 @@ public sealed partial class ShellViewModel : ObservableObject
         // With no report loaded, the desk list becomes empty rather than keeping the previous
         // rows.
         var reviews = ToolsReport?.ReviewsOmitShelves();
-        DeskRows = reviews is null ? [] : [.. reviews.Select(ReviewRowVm.From)];
+        var filter = ReviewFilter;
+        DeskRows = reviews is null
+            ? []
+            : [.. reviews
+                .Where(r => string.IsNullOrEmpty(filter) || ReviewOps.Matches(r, filter))
+                .Select(ReviewRowVm.From)];
     }
 
     partial void OnReviewFilterChanged(string value)
