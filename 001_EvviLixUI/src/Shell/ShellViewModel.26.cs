@@ -109,10 +109,10 @@ public sealed partial class ShellViewModel : ObservableObject
 
 		// Any choice other than "Another program" is saved as Araxis.
 		var id = page[0] == presets[1] ? "custom" : "araxis";
-		// Typed arguments are sent only for a custom program; Araxis gets null. ToolsReport keeps
-		// the merge call's result, which the message reads.
-		ToolsReport = await ExternalTools.Set("diff", id, page[1], id == "custom" ? page[2] : null);
-		ToolsReport = await ExternalTools.Set("merge", id, page[1], id == "custom" ? page[3] : null);
+		// Typed arguments are sent for a custom program; Araxis gets null unless they differ from
+		// its defaults. ToolsReport keeps the merge call's result, which the message reads.
+		ToolsReport = await ExternalTools.Set("diff", id, page[1], NonDefaultArgs(page[2], araxis?.DiffArgs, id));
+		ToolsReport = await ExternalTools.Set("merge", id, page[1], NonDefaultArgs(page[3], araxis?.MergeArgs, id));
 		Say(ToolsReport.Problems.Count > 0
 			? string.Join("; ", ToolsReport.Problems)
 			: $"Diff: {ExternalDiffName} · Merge: {ExternalMergeName}", error: ToolsReport.Problems.Count > 0);
