@@ -66,14 +66,20 @@ public sealed partial class ShellViewModel : ObservableObject
                 if (r.Target.Shelf is ulong shelf)
                 {
                     var title = $"R{r.Number} · shelf S{shelf}";
-                    ShowDiffs(title, await Server.ShelfDiff(shelf));
+                    var shelfDiffs = await Server.ShelfDiff(shelf);
+                    if (request != diffRequest || CentreTab != 4)
+                        return;
+                    ShowDiffs(title, shelfDiffs);
                 }
                 break;
             case "change":
                 if (r.Target.Change is ulong change)
                 {
                     var title = $"R{r.Number} · change @{change}";
-                    ShowDiffs(title, await Server.ChangeDiff(change));
+                    var changeDiffs = await Server.ChangeDiff(change);
+                    if (request != diffRequest || CentreTab != 4)
+                        return;
+                    ShowDiffs(title, changeDiffs);
                 }
                 break;
             case "document":
@@ -81,6 +87,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 if (path == null)
                     break;
                 var versions = await Server.DocVersions(r.Target.Repo, r.Target.Branch, path);
+                if (request != diffRequest || CentreTab != 4)
+                    return;
                 var at = versions.FindIndex(v => v.Blob == r.Target.Blob);
                 if (at < 0)
                     break;
@@ -93,6 +101,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     // A null earlier blob compares the first version against nothing.
                     var compare = await Server.DocCompare(path, before?.Blob, blob);
+                    if (request != diffRequest || CentreTab != 4)
+                        return;
                     CompareTitle = $"R{r.Number} · {Path.GetFileName(path)}  " + (before == null
                         ? "version " + versions[at].Version + " (first version)"
                         : "version " + before.Version + " → " + versions[at].Version);
