@@ -179,8 +179,8 @@ public sealed partial class ShellViewModel : ObservableObject
     foreach (var (key, value) in f.Props)
       Details.Add(new KeyValue(key, value, null));
     var linked = await ItemsBinding(Repo.Path + "/" + f.Path);    // open work items bound to the file
-    // In library view only a tab change stops the work here.
-    if ((IsSource && SelectedFile != f) || CentreTab != 1)
+    // A selection change or a tab change stops the work here.
+    if (SelectedFile != f || CentreTab != 1)
       return;    // selection moved on while awaiting
     if (linked.Count > 0)
       Details.Add(new KeyValue("Work items", string.Join("\n", linked.Select(i => $"#{i.Number} {i.Title} ({i.State})")), Native.Accent));
