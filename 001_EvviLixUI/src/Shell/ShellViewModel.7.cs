@@ -318,9 +318,9 @@ public sealed partial class ShellViewModel
         if (!File.Exists(path)) return;
         var draftDir = Path.Combine(Brand.StateDir(mount.Root), "drafts", entry.Path);
         Directory.CreateDirectory(draftDir);
-        // Read and Delete sharing lets the editing application keep working while the file is
+        // Read, Write and Delete sharing lets the editing application keep working while the file is
         // hashed.
-        using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
+        using var source = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         var hash = Convert.ToHexString(await SHA256.HashDataAsync(source));
         var destination = Path.Combine(draftDir, hash + Path.GetExtension(path));
         // Drafts are named by content hash, so unchanged content is stored only once.
