@@ -245,8 +245,7 @@ public sealed partial class ShellViewModel
         var added = r.Reviewers.Select(x => x.User).ToList();
         Say($"Opened {(draft ? "draft " : "")}pull request R{r.Number}: {f[0]} → {f[1]}"
             + (added.Count > 0 ? ", reviewers " + string.Join(", ", added) : ", no reviewers yet"), false);
-        if (draft) ReviewFilter = "All";
-        ReviewFilter = "Open";
+        ReviewFilter = draft ? "All" : "Open";
         // Reviews are reloaded before selecting, so the new request is in the list.
         await LoadReviews();
         CentreTab = 4;
