@@ -269,12 +269,12 @@ public sealed partial class ShellViewModel
             // Users split on commas and spaces alike, so "jdoe, ksmith" and "jdoe ksmith" both
             // give two users.
             owners.Add(new OwnerRule(line[..eq].Trim(),
-                line[(eq + 1)..].Split(',', ' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()));
+                line[(eq + 1)..].Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()));
         }
         // Branches split the same way; an empty field gives an empty list. An approval count that
         // does not parse is sent as 0, and the checkboxes count only when they read "true".
         var set = await Server.ReviewPolicySet(new ReviewPolicy(p.Repo,
-            v[5].Split(',', ' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
+            v[5].Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
             uint.TryParse(v[0], out var n) ? n : 0, v[1] == "true", v[2] == "true", v[3] == "true",
             v[4] == "true", owners, "", 0));
         // The message reports the policy the vault returned, not the values that were sent.
