@@ -216,13 +216,13 @@ public sealed class ArtifactMatchesDialog : Window
         rows.Children.Clear();
         // The empty notice waits for a finished load, so it never shows while the list is still
         // loading.
-        EmptyText.IsVisible = IsLoaded && Files!.Count == 0;
+        EmptyText.IsVisible = IsLoaded && Files is { Count: 0 };
         EmptyText.Text = "No files in this workspace match " + row.Where + ".\n"
             + "Files appear here once a build writes them there. Right-click the listener "
             + "and choose Edit to change what it matches.";
 
         var separator = (IBrush)Application.Current!.FindResource("Line")!;
-        foreach (var file in Files!)
+        foreach (var file in Files ?? new List<ArtifactFile>())
         {
             var grid = new Grid
             {
