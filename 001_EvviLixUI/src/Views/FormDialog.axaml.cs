@@ -204,11 +204,12 @@ public sealed class FormDialog : Window
             // handler is used. With a suggestion and no fields at all, Last() throws.
             var suggested = suggest != null ? inputs.Last() as TextBox : null;
             bool updating = false, edited = false;
-            // Each call overwrites the last field and clears edited. The updating flag keeps this
-            // programmatic write from counting as a user edit. A user edit therefore only lasts
-            // until another text or combo field changes.
+            // Until the user edits the last field, each call overwrites it. The updating flag keeps
+            // this programmatic write from counting as a user edit. Once edited, the user's text
+            // is kept when other text or combo fields change.
             void Recompute()
             {
+                if (edited) return;
                 updating = true;
                 try { suggested.Text = suggest(Values(inputs)); }
                 finally { updating = false; edited = false; }
