@@ -166,10 +166,17 @@ public sealed class ResolveConflictsWindow : Window
                 // The path is relative to the checkout root. The shell opens it with its
                 // associated application, and the file stays in conflict until it is marked
                 // resolved.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(root, path))
+                try
                 {
-                    UseShellExecute = true,
-                });
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(root, path))
+                    {
+                        UseShellExecute = true,
+                    });
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    throw new InvalidOperationException($"Could not open {path}: {ex.Message}", ex);
+                }
                 return Task.CompletedTask;
             }));
             actions.Children.Add(Action("Mark edited file resolved", () => Resolve(path, "merged")));
