@@ -217,7 +217,8 @@ public sealed class SendToAgentDialog : Window
         // below.
         var prior = Session!.Preferences.LastSettings.GetValueOrDefault(agent) ?? new AgentSettings("", "");
 
-        if (!ModelCache.TryGetValue((agent, ws.Root), out var found))
+        if (ModelCache.TryGetValue((agent, ws.Root), out var found)) Explain();
+        else
         {
             note.Text = $"Reading {agent}'s models…";
             try
