@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -152,7 +153,8 @@ public partial class ShellView : UserControl, IDialogHost
         // A negative index means no remaining match, so the selection is left unchanged.
         int index = TextMatching.Find(doc.Content.Text, find, regexMode);
         if (index >= 0)
-            MatchNavigator.Select(doc.Content, index, find.Length);
+            MatchNavigator.Select(doc.Content, index,
+                regexMode ? new Regex(find).Match(doc.Content.Text, index).Length : find.Length);
     }
 
     private void TextEditor_IncrementalSearchRequested(object? sender, RoutedEventArgs e)
@@ -470,7 +472,8 @@ public partial class ShellView : UserControl, IDialogHost
             TailBox.Text = "";
             // Run starts on a thread-pool thread and is not awaited, so this handler returns at
             // once and Run's outcome is not observed here.
-            _ = Task.Run(() => Task.Run(() => Vm.Run()));
+            var vm = Vm;
+            _ = Task.Run(() => Task.Run(() => vm.Run()));
         }
     }
 }
