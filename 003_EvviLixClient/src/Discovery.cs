@@ -116,7 +116,7 @@ public static class Discovery
         return batches
             .Where(batch => batch != null)
             .SelectMany(batch => batch!)
-            .OrderBy(server => server.OnThisPc)
+            .OrderByDescending(server => server.OnThisPc)
             .DistinctBy(server => server.Id.Length > 0 ? server.Id : server.Name + "|" + server.Url)
             .OrderBy(server => server.Name, StringComparer.OrdinalIgnoreCase)
             .ThenBy(server => server.Url)
