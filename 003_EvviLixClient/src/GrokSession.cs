@@ -212,7 +212,7 @@ internal sealed class GrokSession : IDisposable
             ? CodingAgents.Field(raw, "command") : "").Trim();
         if (command.Length == 0)
         {
-            command = CodingAgents.Field(call, "title").Trim();
+            return false;
         }
         var pieces = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // The first word must be exactly evvilix and a subcommand must follow. Chaining,
