@@ -187,7 +187,10 @@ public sealed partial class ShellViewModel
 
     private async Task ShowPr(Review r)
     {
+        // A review or diff opened while the status loads makes this one stale.
+        var request = diffRequest;
         var st = await Server.PrStatus(r.Number);
+        if (request != diffRequest) return;
         CurrentPr = st;
         ShowReviewProcess(CurrentReview);
         // The server can report the merge before the review's state says so; the review is
