@@ -101,6 +101,12 @@ public class ArtifactsTests
         // The other build differs from the stream's newest file.
         await dialog.Load();
         Assert.Equal("2.1.0", dialog.Files[1].Previous?.Version);
+
+        // A first load that fails says why in the status line.
+        Directory.Delete(root, true);
+        var failed = new ArtifactMatchesDialog(vm, row);
+        await failed.Load();
+        Assert.StartsWith("Could not check the matching files", failed.StatusText.Text);
     }
 
     [AvaloniaFact]

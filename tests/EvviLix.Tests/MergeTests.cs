@@ -167,6 +167,11 @@ public class MergeTests
         Assert.Equal("a.txt resolved in tool", vm.StatusText);
         Assert.Equal("one\nfeature two\nthree\n", File.ReadAllText(Path.Combine(main, "a.txt")));
         Assert.DoesNotContain(vm.Pending, p => p.State == "conflict");
+
+        // Arguments typed for Araxis Merge are kept.
+        Answer(vm, ["Araxis Merge", tool, "$LEFT $RIGHT", "$BASE $OURS $THEIRS $MERGED"]);
+        await vm.ConfigureExternalToolsCommand.ExecuteAsync(null);
+        Assert.Equal(("araxis", "$LEFT $RIGHT"), (vm.ToolsReport?.DiffConfig?.Preset, vm.ToolsReport?.DiffConfig?.Args));
     }
 
     // ---- the rules the jobs rest on ----

@@ -104,6 +104,24 @@ public class ReviewsTests
         var main = await ann.Server.Manifest(Repo, "main");
         Assert.Contains(main.Files, f => f.Path == "b.txt");
         Assert.Equal(new[] { "feature" }, (await ann.Server.Changes(Repo, "main", 1)).Single().MergedFrom);
+
+        // A draft is listed under All, where it is selected.
+        await Commit(ann.Agent, feature, "c.txt", "more\n");
+        Answer(ann, ["feature", "main", "", "", "", "true"]);
+        await ann.NewPullRequestCommand.ExecuteAsync(null);
+        Assert.Equal(("All", "R2"), (ann.ReviewFilter, ann.SelectedReview?.Number));
+    }
+
+    [AvaloniaFact]
+    public async Task ThePolicyFormTakesBranchesAndOwnersSeparatedBySpaces()
+    {
+        using var s = new StandIn();
+        var (ann, _) = await Workbench(s);
+        Answer(ann, ["1", "false", "false", "false", "false", "main release/*", "src/ = bob ann"]);
+        await ann.EditReviewPolicyCommand.ExecuteAsync(null);
+        var policy = await ann.Server.ReviewPolicy(Repo);
+        Assert.Equal(["main", "release/*"], policy.Branches);
+        Assert.Equal(["bob", "ann"], Assert.Single(policy.Owners!).Users);
     }
 
     [AvaloniaFact]
