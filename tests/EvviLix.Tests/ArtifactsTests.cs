@@ -5,7 +5,7 @@ using EvviLix.UI.Views;
 
 namespace EvviLix.Tests;
 
-/// <summary>Artifacts (issue 11): listeners on a workspace's build outputs, the matching files and publishing
+/// <summary>Artifacts: listeners on a workspace's build outputs, the matching files and publishing
 /// them, and sending a repository file to an artifact stream.</summary>
 public class ArtifactsTests
 {

@@ -8,7 +8,7 @@ using static EvviLix.Tests.Waits;
 
 namespace EvviLix.Tests;
 
-/// <summary>The documents library (issue 9): a library made from the depot menu, its documents checked out,
+/// <summary>The documents library: a library made from the depot menu, its documents checked out,
 /// in, published, compared, deleted and restored, and the library mounted as a folder.</summary>
 public class LibraryTests
 {
