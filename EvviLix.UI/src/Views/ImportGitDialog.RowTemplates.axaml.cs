@@ -14,11 +14,11 @@ public partial class ImportGitDialog : UserControl
     private static class RowTemplates
     {
         public static Control BuildSourceRow() => BuildRepoRow();
-        public static Control BuildTargetRow() => (Control)dy.Build_2(null);
-        public static Control BuildProgressRow() => (Control)dy.Build_3(null);
+        public static Control BuildTargetRow() => (Control)RowBuilders.TargetRow(null);
+        public static Control BuildProgressRow() => (Control)RowBuilders.ProgressRow(null);
     }
 
-    private partial class dy
+    private partial class RowBuilders
     {
         private static object FindResource(IServiceProvider? provider, string key)
         {
@@ -32,12 +32,12 @@ public partial class ImportGitDialog : UserControl
         /// Builds one editable row per repository. The row hides itself while IsIncluded is false,
         /// so excluded repositories take no space.
         /// </summary>
-        public static object Build_2(IServiceProvider? a)
+        public static object TargetRow(IServiceProvider? provider)
         {
             var row = new Border();
             // If the resource is missing or of another type, the row keeps no border brush, so the
             // bottom separator is not drawn.
-            if (FindResource(a, "Line") is IBrush line)
+            if (FindResource(provider, "Line") is IBrush line)
             {
                 row.BorderBrush = line;
             }
@@ -83,7 +83,7 @@ public partial class ImportGitDialog : UserControl
             // TextBox.Text binds two-way by default, so edits reach TargetName without an explicit
             // mode.
             target.Bind(TextBox.TextProperty, new Binding("Name"));
-            if (FindResource(a, "Mono") is FontFamily mono)
+            if (FindResource(provider, "Mono") is FontFamily mono)
             {
                 target.FontFamily = mono;
             }
@@ -116,7 +116,7 @@ public partial class ImportGitDialog : UserControl
         /// Builds the summary line for a repository. It also collapses when IsIncluded is false,
         /// and its name shows ResolvedName rather than TargetName.
         /// </summary>
-        public static object Build_3(IServiceProvider? a)
+        public static object ProgressRow(IServiceProvider? provider)
         {
             var grid = new Grid
             {
