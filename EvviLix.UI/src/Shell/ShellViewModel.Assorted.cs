@@ -104,7 +104,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var diff = await Server.ShelfDiff(value.S.Number);
         // A later selection bumps diffRequest, and leaving the centre tab also drops this result,
         // so a slow diff never overwrites a newer one.
-        if (request != diffRequest || CentreTab != 3) return;
+        if (request != diffRequest || CentreTab != ShelvesTab) return;
         ShowDiffs($"Shelf S{value.S.Number} · {value.S.Owner} · {value.Description}", diff);
         Details.Clear();
         DetailsTitle = $"Shelf S{value.S.Number}";

@@ -349,7 +349,7 @@ public sealed partial class ShellViewModel : ObservableObject
         await LoadReviewsAndShelves();
         // The map is cleared on every load, so it never shows data from the previous selection.
         StrataMap = null;
-        if (CentreTab == 8)
+        if (CentreTab == StrataTab)
             await LoadStrata();
     }
 

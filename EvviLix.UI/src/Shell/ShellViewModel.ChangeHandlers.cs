@@ -76,9 +76,9 @@ public sealed partial class ShellViewModel
         OnPropertyChanged(nameof(LensText));
         OnPropertyChanged(nameof(ShowWorkspacePending));
         // a lens without pending moves the centre off the pending tab onto the document
-        if (CentreTab == 0 && !ShowWorkspacePending)
+        if (CentreTab == PendingTab && !ShowWorkspacePending)
         {
-            CentreTab = 1;
+            CentreTab = FilesTab;
         }
         NotifyContext();
         SelectSupportTabs();
@@ -101,7 +101,7 @@ public sealed partial class ShellViewModel
         lastDocument = (Repo?.Path, value.Path);
         // The document is only rendered while centre tab 1 is up, but lastDocument is recorded
         // either way.
-        if (CentreTab == 1)
+        if (CentreTab == FilesTab)
         {
             Guard(() => ShowFile(value));
         }
@@ -115,7 +115,7 @@ public sealed partial class ShellViewModel
     partial void OnCentreTabChanged(int value)
     {
         // The map is reloaded only when it is missing or belongs to another repo path.
-        if (value == 8 && (StrataMap == null || StrataMap.Repo != Repo?.Path))
+        if (value == StrataTab && (StrataMap == null || StrataMap.Repo != Repo?.Path))
         {
             Guard(LoadStrata);
         }
@@ -134,7 +134,7 @@ public sealed partial class ShellViewModel
     {
         if (value != null)
         {
-            LoadChangeDiff(value, BottomTab != 2, true);
+            LoadChangeDiff(value, BottomTab != HistoryTab, true);
         }
     }
 
@@ -287,7 +287,7 @@ public sealed partial class ShellViewModel
     // A shelf is only drawn while the Shelves tab is up.
     partial void OnSelectedShelfChanged(ShelfRowVm? value)
     {
-        if (value != null && CentreTab == 3)
+        if (value != null && CentreTab == ShelvesTab)
         {
             Guard(() => ShowShelf(value));
         }
@@ -298,7 +298,7 @@ public sealed partial class ShellViewModel
     // The Review tab alone opens the selected review.
     partial void OnSelectedReviewChanged(ReviewRowVm? value)
     {
-        if (value == null || CentreTab != 4)
+        if (value == null || CentreTab != ReviewsTab)
         {
             return;
         }

@@ -52,7 +52,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// <summary>
     /// Depends on both the row count and the tab, so it must be raised when either changes.
     /// </summary>
-    public bool HasBound => Bound.Count > 0 && CentreTab == 1;
+    public bool HasBound => Bound.Count > 0 && CentreTab == FilesTab;
     public ObservableCollection<KeyValue> SectionInfo { get; }
     public AdminViewModel Admin { get; }
     public bool IsAdmin => User.IsAdmin;
@@ -371,27 +371,27 @@ public sealed partial class ShellViewModel : ObservableObject
             OpenUrl?.Invoke(receipt.Link(Server.BaseUrl));
     }
 
-    public bool ShowIssuePane => CentreTab is 5 or 6;
-    public bool ShowLedger => CentreTab is 0 or 1 or 7 or 8;
-    public bool ShowBottomTabs => ShowLedger || CentreTab is 3 or 4
+    public bool ShowIssuePane => CentreTab is ItemsTab or WhereFixedTab;
+    public bool ShowLedger => CentreTab is PendingTab or FilesTab or BaselinesTab or StrataTab;
+    public bool ShowBottomTabs => ShowLedger || CentreTab is ShelvesTab or ReviewsTab
         || (CentreTab == WikiTab && (IsWikiHistory || WikiHasConflict));
     public bool ShowBottomPane => ShowIssuePane || ShowBottomTabs;
     public int CentreRowSpan => ShowBottomPane ? 1 : 3;
-    public bool ShowVersionsTab => IsLibrary && CentreTab == 1;
-    public bool ShowCompareTab => IsLibrary && CentreTab is 1 or 4;
+    public bool ShowVersionsTab => IsLibrary && CentreTab == FilesTab;
+    public bool ShowCompareTab => IsLibrary && CentreTab is FilesTab or ReviewsTab;
     public string DiffTabHeader => !ShowLedger ? "Files changed" : "History";
     public int DiffColumn => ShowLedger ? 2 : 0;
     public int DiffColumnSpan => ShowLedger ? 1 : 3;
-    public bool ShowRightPane => WorkOpen && (ShowLedger || CentreTab is 3 or 4);
+    public bool ShowRightPane => WorkOpen && (ShowLedger || CentreTab is ShelvesTab or ReviewsTab);
     /// <summary>Centre and detail side by side; the detail column exists only while the pane shows.</summary>
     public int CentreColumnSpan => ShowRightPane ? 1 : 3;
-    public bool ShowFileHistoryTab => IsSource && CentreTab == 1;
-    public bool ShowDetailsTab => ShowLedger || CentreTab == 3;
-    public bool ShowSectionTab => CentreTab == 1;
-    public bool ShowReviewTab => CentreTab == 4;
+    public bool ShowFileHistoryTab => IsSource && CentreTab == FilesTab;
+    public bool ShowDetailsTab => ShowLedger || CentreTab == ShelvesTab;
+    public bool ShowSectionTab => CentreTab == FilesTab;
+    public bool ShowReviewTab => CentreTab == ReviewsTab;
 
-    public bool ShowMarking => HasMarking && CentreTab == 1;
-    private LedgerRowVm? LedgerChange => !ShowLedger || BottomTab != 2 ? null : SelectedChange;
+    public bool ShowMarking => HasMarking && CentreTab == FilesTab;
+    private LedgerRowVm? LedgerChange => !ShowLedger || BottomTab != HistoryTab ? null : SelectedChange;
 
     /// <summary>
     /// These properties have no backing fields. Any property derived from CentreTab, the lens or
@@ -411,7 +411,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private void SelectSupportTabs()
     {
-        BottomTab = ShowVersionsTab ? 0 : 2;
+        BottomTab = ShowVersionsTab ? VersionsTab : HistoryTab;
         RightTab = ShowReviewTab ? 3 : ShowFileHistoryTab ? 0 : 1;
     }
     /// <summary>
@@ -435,13 +435,13 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         switch (CentreTab)
         {
-            case 5: SyncIssuePane(SelectedWorkItem?.I.Number, SelectedWorkItem?.I.UpdatedNs); return;
-            case 6: SyncIssuePane(SelectedMatrixRow?.R.Item); return;
-            case 3:
+            case ItemsTab: SyncIssuePane(SelectedWorkItem?.I.Number, SelectedWorkItem?.I.UpdatedNs); return;
+            case WhereFixedTab: SyncIssuePane(SelectedMatrixRow?.R.Item); return;
+            case ShelvesTab:
                 if (SelectedShelf is { } shelf) ShowShelf(shelf);
                 else { ClearDetails("Shelves"); ClearDiffPane("Select a shelf to see its files"); }
                 return;
-            case 4:
+            case ReviewsTab:
                 if (SelectedReview is { } review)
                     Guard(() => ShowReview(review.R.Number));
                 else
@@ -450,25 +450,25 @@ public sealed partial class ShellViewModel : ObservableObject
                     ClearDiffPane("Select a review or pull request to see its changes");
                 }
                 return;
-            case 11: ClearDiffPane("Select a revision, then Compare with previous"); return;
+            case WikiTab: ClearDiffPane("Select a revision, then Compare with previous"); return;
             // Must come before the general tab 1 case: a file on tab 1 shows its document instead
             // of the change ledger.
-            case 1 when SelectedFile is { IsDir: false } liveFile && Repo is not null && Branch is not null:
+            case FilesTab when SelectedFile is { IsDir: false } liveFile && Repo is not null && Branch is not null:
                 Guard(() => ShowFile(liveFile)); return;
-            case 0 or 1 or 7 or 8:
+            case PendingTab or FilesTab or BaselinesTab or StrataTab:
                 break;
             default:
                 return;
         }
         // On tab 7 a selected baseline keeps the details pane, so it is not cleared below.
-        if (CentreTab == 7 && SelectedBaseline is { } changeBaseline)
+        if (CentreTab == BaselinesTab && SelectedBaseline is { } changeBaseline)
             ShowBaseline(changeBaseline);
         if (SelectedChange is { } marked)
         {
-            LoadChangeDiff(marked, false, CentreTab != 7 || SelectedBaseline is null);
+            LoadChangeDiff(marked, false, CentreTab != BaselinesTab || SelectedBaseline is null);
             return;
         }
-        if (CentreTab != 7 || SelectedBaseline is null)
+        if (CentreTab != BaselinesTab || SelectedBaseline is null)
             ClearDetails(Repo?.Path ?? "");
         ClearDiffPane("");
     }

@@ -163,7 +163,7 @@ public sealed partial class ShellViewModel : ObservableObject
             SubmitDescription = "Merge " + mv[0] + " into " + ws.Lockstep;
             await LoadWorkspace();
             // The centre switches to the Changes tab, where the pending merge is reviewed.
-            CentreTab = 0;
+            CentreTab = PendingTab;
             return;
         }
 
@@ -185,7 +185,7 @@ public sealed partial class ShellViewModel : ObservableObject
         Say($"Merging {v[0]} into {Branch.Name}: review the pending change, resolve conflicts, then submit", false);
         SubmitDescription = "Merge " + v[0] + " into " + Branch.Name;
         await LoadWorkspace();
-        CentreTab = 0;
+        CentreTab = PendingTab;
     });
 
     [RelayCommand]
@@ -539,7 +539,7 @@ public sealed partial class ShellViewModel : ObservableObject
             return;
         }
         SelectedDiffFile = files[index];
-        BottomTab = 2;
+        BottomTab = HistoryTab;
     }
 
     // ---- External diff & merge tools (spec §14.A, §15) ----------

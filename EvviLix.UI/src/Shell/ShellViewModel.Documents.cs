@@ -30,7 +30,7 @@ public sealed partial class ShellViewModel : ObservableObject
       // hidden while the request was in flight.
       if (!ReferenceEquals(SelectedChange, value) || request != diffRequest || !ShowLedger) return;
       ShowDiffFiles($"Change @{value.C.Number} · {value.C.Author} · {value.C.When} · {value.C.Title}", files);
-      if (open) BottomTab = 2;
+      if (open) BottomTab = HistoryTab;
       // With details false, only the diff panel changes, and the Details list keeps whatever it
       // showed before.
       if (!details) return;
@@ -50,20 +50,20 @@ public sealed partial class ShellViewModel : ObservableObject
   [RelayCommand]
   void ShowHistory()
   {
-    if (!ShowLedger) CentreTab = 1;
-    BottomTab = 2;
+    if (!ShowLedger) CentreTab = FilesTab;
+    BottomTab = HistoryTab;
   }
 
-  [RelayCommand] void ShowFiles() => CentreTab = 1;
+  [RelayCommand] void ShowFiles() => CentreTab = FilesTab;
 
   [RelayCommand]
   void Compare()
   {
     // This keeps tab 0 or 1 if either is already showing, and moves to tab 1 from any other tab.
-    if (CentreTab is not (1 or 0)) CentreTab = 1;
+    if (CentreTab is not (FilesTab or PendingTab)) CentreTab = FilesTab;
     if (IsLibrary)
     {
-      BottomTab = 1;
+      BottomTab = CompareTab;
       return;
     }
     // A selected file with a pending change shows its workspace diff in tab 0 rather than the
@@ -71,10 +71,10 @@ public sealed partial class ShellViewModel : ObservableObject
     if (SelectedFile is { } selected && PendingFile(selected) is { } pending)
     {
       SelectedPending = pending;
-      CentreTab = 0;
+      CentreTab = PendingTab;
       return;
     }
-    BottomTab = 2;
+    BottomTab = HistoryTab;
   }
 
   [RelayCommand]
@@ -340,7 +340,7 @@ public sealed partial class ShellViewModel : ObservableObject
     if (Repo is null || Branch is null) return;
     DeletedItems.Clear();
     foreach (var d in await Server.Deleted(Repo.Path, Branch.Name, Dir)) DeletedItems.Add(new(d));
-    CentreTab = 2;
+    CentreTab = DeletedTab;
     Say(DeletedItems.Count == 0 ? "No deleted items in this folder" : $"{DeletedItems.Count} deleted items in this folder");
   });
 

@@ -180,7 +180,7 @@ public sealed partial class ShellViewModel : ObservableObject
       Details.Add(new KeyValue(key, value, null));
     var linked = await ItemsBinding(Repo.Path + "/" + f.Path);    // open work items bound to the file
     // A selection change or a tab change stops the work here.
-    if (SelectedFile != f || CentreTab != 1)
+    if (SelectedFile != f || CentreTab != FilesTab)
       return;    // selection moved on while awaiting
     if (linked.Count > 0)
       Details.Add(new KeyValue("Work items", string.Join("\n", linked.Select(i => $"#{i.Number} {i.Title} ({i.State})")), Native.Accent));
@@ -195,7 +195,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
       // Source: the file's revisions are the history (standard revision control model).
       var log = await Server.FileLog(Repo.Path, Branch.Name, f.Path);
-      if (SelectedFile != f || CentreTab != 1)
+      if (SelectedFile != f || CentreTab != FilesTab)
         return;    // selection moved on while awaiting
       FileHistory.Clear();
       foreach (var e in log)
@@ -216,7 +216,7 @@ public sealed partial class ShellViewModel : ObservableObject
   {
     if (SelectedFile is not { } file)
       return;
-    BottomTab = 2;
+    BottomTab = HistoryTab;
     _ = Guard(() => ShowRevisionDiff(file, row.E.Rev.Change));
   }
 
@@ -487,7 +487,7 @@ public sealed partial class ShellViewModel : ObservableObject
       return;
     if (SubmitDescription.Trim().Length == 0)
     {
-      CentreTab = 0;
+      CentreTab = PendingTab;
       Say("Enter a description for the change", true);
       return;
     }

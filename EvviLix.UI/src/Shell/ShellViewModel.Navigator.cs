@@ -154,7 +154,7 @@ public sealed partial class ShellViewModel
 
     /// <summary>Change the centre tab to the Strata history map.</summary>
     [RelayCommand]
-    private void ShowStrata() => CentreTab = 8;
+    private void ShowStrata() => CentreTab = StrataTab;
 
     /// <summary>Reload the Strata history map.</summary>
     [RelayCommand]
@@ -166,7 +166,7 @@ public sealed partial class ShellViewModel
     {
         var tick = SelectedTick;
         if (tick is null) return;
-        BottomTab = 2;
+        BottomTab = HistoryTab;
         // A tick on another band is no row of this branch's ledger: the repository's change index has it.
         SelectedChange = Ledger.FirstOrDefault(c => c.C.Number == tick.Change)
             ?? (changeIndex.TryGetValue(tick.Change, out var change) ? new(change) : null);
@@ -205,7 +205,7 @@ public sealed partial class ShellViewModel
             if (answer is null || answer[0].Trim().Length == 0) return;
             path = answer[0].Trim();
         }
-        CentreTab = 9;
+        CentreTab = TraceTab;
         var t = await Server.Trace(Repo.Path, Branch.Name, path);
         lastTrace = t;
         // The path is kept so that the next run reuses it when nothing is selected.

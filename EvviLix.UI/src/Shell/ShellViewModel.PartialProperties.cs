@@ -34,7 +34,7 @@ public sealed partial class ShellViewModel : ObservableObject
             ApplyWorkspaceState();
         }
         // A workspace opens on changes when there are any, otherwise on its description to fill in.
-        if (CentreTab == 0 && !ShowWorkspacePending) CentreTab = 1;
+        if (CentreTab == PendingTab && !ShowWorkspacePending) CentreTab = FilesTab;
         SelectSupportTabs();
         SaveTabs();
         RebuildNav();
@@ -260,7 +260,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // syncingItemRow stops a selection set from code from reloading the issue pane, and the
         // sync runs only while the centre tab is 5.
-        if (value != null && !syncingItemRow && CentreTab == 5)
+        if (value != null && !syncingItemRow && CentreTab == ItemsTab)
             SyncIssuePane(value.I.Number, value.I.UpdatedNs);
     }
 
@@ -280,7 +280,7 @@ public sealed partial class ShellViewModel : ObservableObject
     partial void OnSelectedMatrixRowChanged(MatrixRowVm? value)
     {
         // Matrix rows pass no update stamp, unlike work item rows, which pass UpdatedNs.
-        if (value != null && CentreTab == 6) SyncIssuePane(value.R.Item, null);
+        if (value != null && CentreTab == WhereFixedTab) SyncIssuePane(value.R.Item, null);
     }
 
     [ObservableProperty]
@@ -290,7 +290,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // Only the baseline view of the centre pane is redrawn; other centre tabs keep their
         // contents.
-        if (value != null && CentreTab == 7) ShowBaseline(value);
+        if (value != null && CentreTab == BaselinesTab) ShowBaseline(value);
     }
 
     [ObservableProperty]

@@ -209,7 +209,7 @@ public sealed partial class ShellViewModel
         OnPropertyChanged(nameof(IsPr));
         NotifyMerge();
         // The diffs are replaced only while that tab is showing.
-        if (CentreTab == 4) ShowDiffs($"R{r.Number} · pull request {st.Source} → {st.Into} · {st.Changes.Count} changes", st.Files);
+        if (CentreTab == ReviewsTab) ShowDiffs($"R{r.Number} · pull request {st.Source} → {st.Into} · {st.Changes.Count} changes", st.Files);
     }
 
     [RelayCommand] private Task NewPullRequest() => Guard(async () =>
@@ -251,7 +251,7 @@ public sealed partial class ShellViewModel
         ReviewFilter = draft ? "All" : "Open";
         // Reviews are reloaded before selecting, so the new request is in the list.
         await LoadReviews();
-        CentreTab = 4;
+        CentreTab = ReviewsTab;
         SelectedReview = Reviews.FirstOrDefault(x => x.R.Number == r.Number);
     });
 

@@ -392,7 +392,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public bool HasReviewChecks => ReviewChecks.Count > 0;
 
     /// <summary>The diff pane shows the changes of a live review.</summary>
-    public bool DiffIsReview => CentreTab == 4 && CurrentReview is { IsLive: true };
+    public bool DiffIsReview => CentreTab == ReviewsTab && CurrentReview is { IsLive: true };
     /// <summary>The review's author, or an admin, may manage it.</summary>
     public bool IsReviewAuthor => CurrentReview is { } r && (r.Author == User.Name || IsAdmin);
     public bool CanMarkReady => CurrentReview is { IsDraft: true } && IsReviewAuthor;

@@ -334,9 +334,9 @@ public sealed partial class ShellViewModel
                 await LoadReviews();
             }
             // If the review is not in this repository even under All, the selection becomes null.
-            CentreTab = 4; SelectedReview = Reviews.FirstOrDefault(x => x.R.Number == rn);
+            CentreTab = ReviewsTab; SelectedReview = Reviews.FirstOrDefault(x => x.R.Number == rn);
         }
-        if (pendingShelf is { } sn) { pendingShelf = null; CentreTab = 3; SelectedShelf = Shelves.FirstOrDefault(x => x.S.Number == sn); }
+        if (pendingShelf is { } sn) { pendingShelf = null; CentreTab = ShelvesTab; SelectedShelf = Shelves.FirstOrDefault(x => x.S.Number == sn); }
         if (pendingPath is { } p) { pendingPath = null; SelectedFile = Files.FirstOrDefault(f => f.Path == p); }
     }
 }

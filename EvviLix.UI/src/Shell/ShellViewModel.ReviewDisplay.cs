@@ -49,10 +49,10 @@ public sealed partial class ShellViewModel : ObservableObject
     private async Task ShowReview(ulong number)
     {
         // Each call takes a new token; a reply is dropped when a later request started or the
-        // centre tab is no longer 4.
+        // centre tab is no longer ReviewsTab.
         var request = ++diffRequest;
         var r = await Server.Review(number);
-        if (request != diffRequest || CentreTab != 4)
+        if (request != diffRequest || CentreTab != ReviewsTab)
             return;
 
         CurrentReview = r;
@@ -67,7 +67,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     var title = $"R{r.Number} · shelf S{shelf}";
                     var shelfDiffs = await Server.ShelfDiff(shelf);
-                    if (request != diffRequest || CentreTab != 4)
+                    if (request != diffRequest || CentreTab != ReviewsTab)
                         return;
                     ShowDiffs(title, shelfDiffs);
                 }
@@ -77,7 +77,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     var title = $"R{r.Number} · change @{change}";
                     var changeDiffs = await Server.ChangeDiff(change);
-                    if (request != diffRequest || CentreTab != 4)
+                    if (request != diffRequest || CentreTab != ReviewsTab)
                         return;
                     ShowDiffs(title, changeDiffs);
                 }
@@ -87,7 +87,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 if (path == null)
                     break;
                 var versions = await Server.DocVersions(r.Target.Repo, r.Target.Branch, path);
-                if (request != diffRequest || CentreTab != 4)
+                if (request != diffRequest || CentreTab != ReviewsTab)
                     return;
                 var at = versions.FindIndex(v => v.Blob == r.Target.Blob);
                 if (at < 0)
@@ -101,7 +101,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     // A null earlier blob compares the first version against nothing.
                     var compare = await Server.DocCompare(path, before?.Blob, blob);
-                    if (request != diffRequest || CentreTab != 4)
+                    if (request != diffRequest || CentreTab != ReviewsTab)
                         return;
                     CompareTitle = $"R{r.Number} · {Path.GetFileName(path)}  " + (before == null
                         ? "version " + versions[at].Version + " (first version)"
@@ -111,7 +111,7 @@ public sealed partial class ShellViewModel : ObservableObject
                         Redline.Add(block);
                 }
                 if (IsLibrary)
-                    BottomTab = 1;
+                    BottomTab = CompareTab;
                 break;
         }
     }

@@ -23,15 +23,15 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     [RelayCommand]
-    void ShowShelves() => CentreTab = 3;
+    void ShowShelves() => CentreTab = ShelvesTab;
 
     [RelayCommand]
-    void ShowReviews() => CentreTab = 4;
+    void ShowReviews() => CentreTab = ReviewsTab;
 
     void ShowDiffs(string title, List<FileDiff> diffs)
     {
         ShowDiffFiles(title, diffs);
-        BottomTab = 2;
+        BottomTab = HistoryTab;
     }
 
     [RelayCommand]
@@ -70,7 +70,7 @@ public sealed partial class ShellViewModel : ObservableObject
         Say($"Shelved {s.Files.Count} files as S{s.Number}" + (v[1].StartsWith("Revert") ? "; workspace reverted" : ""), false);
         await LoadWorkspace();
         await LoadShelves();
-        CentreTab = 3;
+        CentreTab = ShelvesTab;
         // The shelf list is rebuilt by the reload, so the new shelf is found again by number.
         SelectedShelf = Shelves.FirstOrDefault(x => x.S.Number == s.Number);
     });
@@ -94,7 +94,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var files = await Agent.Unshelve(Workspace.Root, s.S.Number);
         Say($"Unshelved S{s.S.Number} into {Workspace.Name}: {files.Count} files", false);
         await LoadWorkspace();
-        CentreTab = 0;
+        CentreTab = PendingTab;
     });
 
     [RelayCommand]
@@ -145,7 +145,7 @@ public sealed partial class ShellViewModel : ObservableObject
         string title;
         // Order decides the target: a selected shelf counts only while the Shelves tab shows, then
         // a history change, then a document.
-        if (CentreTab == 3 && SelectedShelf is { } shelf)
+        if (CentreTab == ShelvesTab && SelectedShelf is { } shelf)
         {
             target = new ReviewTarget("shelf", Repo.Path, Branch.Name, shelf.S.Number, null, null, null, null);
             title = shelf.Description;
@@ -187,7 +187,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The filter is set to Open before reloading so the new review is in the list to select.
         ReviewFilter = "Open";
         await LoadReviews();
-        CentreTab = 4;
+        CentreTab = ReviewsTab;
         SelectedReview = Reviews.FirstOrDefault(x => x.R.Number == r.Number);
     });
 

@@ -33,7 +33,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // below counts it as 0.
         Sec("Unresolved conflicts", true, mineWs.Where(w => w.Conflicts > 0).Select(w =>
             new MyWorkRowVm($"{w.Name}: {w.Conflicts} {(w.Conflicts == 1 ? "file" : "files")}", w.Root,
-                () => Guard(async () => { await OpenWorkspaceTab(w); CentreTab = 0; }))));
+                () => Guard(async () => { await OpenWorkspaceTab(w); CentreTab = PendingTab; }))));
         Sec("Out-of-date workspaces", true, mineWs.Where(w => w.Behind > 0).Select(w =>
             new MyWorkRowVm($"{w.Name}: {w.Behind} {(w.Behind == 1 ? "repo" : "repos")} behind", "open the tab, then Get latest",
                 () => Guard(() => OpenWorkspaceTab(w)))));
@@ -43,7 +43,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Things you can choose to act on.
         Sec("Pending changes", false, mineWs.Where(w => w.Opened > 0).Select(w =>
             new MyWorkRowVm($"{w.Name}: {w.Opened} {(w.Opened == 1 ? "file" : "files")}", w.IsMulti ? $"{w.Mappings.Count} repos · one submit, one change" : $"{w.Repo} ▸ {w.Branch}",
-                () => Guard(async () => { await OpenWorkspaceTab(w); CentreTab = 0; }))));
+                () => Guard(async () => { await OpenWorkspaceTab(w); CentreTab = PendingTab; }))));
         Sec("Your shelves", false, (mine?.Shelves ?? new()).Select(s =>
             new MyWorkRowVm($"S{s.Number}  {s.Description.Split('\n')[0]}", $"{s.Repo} ▸ {s.Branch} · {s.Files.Count} files",
                 () => OpenDeskShelf(new ShelfRowVm(s)))));
@@ -69,7 +69,7 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ShowPending() => CentreTab = 0;
+    private void ShowPending() => CentreTab = PendingTab;
 
     [RelayCommand]
     private void OpenMyWorkRow(MyWorkRowVm? row) => row?.Open();

@@ -111,7 +111,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (keep != null)
             SelectedWorkItem = WorkItems.FirstOrDefault(x => x.I.Number == keep);
         // Reapply the exact choice; clear only a selection that no longer exists.
-        if (SelectedWorkItem == null && CentreTab == 5)
+        if (SelectedWorkItem == null && CentreTab == ItemsTab)
             SyncIssuePane(null, null);
     }
 
@@ -148,9 +148,9 @@ public sealed partial class ShellViewModel : ObservableObject
     /// Centre tabs: 5 items, 6 matrix, 7 baselines. The same numbers are tested and set elsewhere
     /// in this class.
     /// </summary>
-    [RelayCommand] void ShowItems() => CentreTab = 5;
-    [RelayCommand] void ShowMatrix() => CentreTab = 6;
-    [RelayCommand] void ShowBaselines() => CentreTab = 7;
+    [RelayCommand] void ShowItems() => CentreTab = ItemsTab;
+    [RelayCommand] void ShowMatrix() => CentreTab = WhereFixedTab;
+    [RelayCommand] void ShowBaselines() => CentreTab = BaselinesTab;
 
     [RelayCommand] Task SearchItems() => Guard(LoadItems);
 
@@ -196,7 +196,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // reload does not return the new item.
         ItemStateFilter = "Unresolved";
         await LoadItems();
-        CentreTab = 5;
+        CentreTab = ItemsTab;
         SelectedWorkItem = WorkItems.FirstOrDefault(x => x.I.Number == it.Number);
     });
 
@@ -386,7 +386,7 @@ public sealed partial class ShellViewModel : ObservableObject
             + (b.Item is { } ri ? $" with release item #{ri}" : ""));
         await LoadBaselines();
         await LoadMatrix();
-        CentreTab = 7;
+        CentreTab = BaselinesTab;
         SelectedBaseline = Baselines.FirstOrDefault(x => x.Name == b.Name);
     }
 
@@ -408,7 +408,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (input == null) return;
         var notes = await Server.Notes(Repo.Path, input[0], input[1]);
         // The centre tab is left alone while the ledger is showing.
-        if (!ShowLedger) CentreTab = 7;
+        if (!ShowLedger) CentreTab = BaselinesTab;
         ClearDiff();
         // With an empty "from", the title omits the arrow.
         DiffTitle = $"Release notes {(input[0].Length > 0 ? input[0] + " → " : "")}{input[1]}: "
@@ -418,7 +418,7 @@ public sealed partial class ShellViewModel : ObservableObject
             Diff.Add(new DiffLineVm("", "", "", line,
                 line.StartsWith('#') ? Brush.Parse("#E8ECF0") : Brushes.Transparent,
                 Native.Ink));
-        BottomTab = 2;
+        BottomTab = HistoryTab;
         Say($"Release notes: {notes.Items.Count} items, {notes.Changes.Count} changes");
     });
 

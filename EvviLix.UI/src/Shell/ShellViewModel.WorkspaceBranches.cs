@@ -129,7 +129,7 @@ public sealed partial class ShellViewModel : ObservableObject
 		}
 		Say($"Workspace {dlg.Created.Name} ready at {dlg.Created.Root}: {dlg.Created.Mappings.Count} repos" + (dlg.SavedTemplate is not null ? ", saved as template " + dlg.SavedTemplate : ""), false);
 		await ChooseWorkspaceAsync(dlg.Created);
-		CentreTab = 0;
+		CentreTab = PendingTab;
 	});
 
 	/// <summary>Workspace ▸ New branch…: a lockstep branch across the workspace.</summary>

@@ -232,7 +232,7 @@ public partial class ShellView : UserControl, IDialogHost
         internal void OpenPending(PendingRowVm row)
         {
             vm.SelectedPending = row;
-            vm.CentreTab = 0;
+            vm.CentreTab = ShellViewModel.PendingTab;
         }
 
         internal void AddMappingRowListener(AgentWorkspace mappedWorkspace, MappingRowVm mapping) =>
