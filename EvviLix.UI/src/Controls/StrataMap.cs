@@ -86,11 +86,11 @@ public sealed class StrataMap : Control
     {
         var cols = Columns().Count;
         var bands = Map?.Bands.Count ?? 0;
-        // Rows are spaced by Right (40 px: a 30 px band and a 10 px gap), matching the row y in
+        // Rows are spaced by BandH + BandGap (40 px: a 30 px band and a 10 px gap), matching the row y in
         // Render. Three bands give a height of 38 + 120 + 40 = 198, and at least four columns are
         // always reserved.
         return new Size(Gutter + Math.Max(cols, 4) * Step + Right,
-                        Top + bands * Right + Right);
+                        Top + bands * (BandH + BandGap) + Right);
     }
 
     static double X(Dictionary<ulong, int> cols, ulong change)
@@ -130,7 +130,7 @@ public sealed class StrataMap : Control
         var width = Bounds.Width;
 
         // Band i's top y: oldest band at the top, each successor below.
-        var rows = s.Bands.Select((b, i) => (b, y: Top + i * Right)).ToList();
+        var rows = s.Bands.Select((b, i) => (b, y: Top + i * (BandH + BandGap))).ToList();
         // ToDictionary throws if two bands share a name, so band names must be unique.
         var yOf = rows.ToDictionary(r => r.b.Name, r => r.y);
 
@@ -156,7 +156,7 @@ public sealed class StrataMap : Control
             // advances on a skipped day, so that day is never labelled further right.
             if (at != lastDay && x - lastDayAt > 54)
             {
-                ctx.DrawLine(new Pen(Hair), new Point(x, 28), new Point(x, Top + rows.Count * Right));
+                ctx.DrawLine(new Pen(Hair), new Point(x, 28), new Point(x, Top + rows.Count * (BandH + BandGap)));
                 ctx.DrawText(Text(at, Mono, 10, Dim), new Point(x + 3, 8));
                 lastDayAt = x;
             }
@@ -296,7 +296,7 @@ public sealed class StrataMap : Control
             }
         }
 
-        var legendy = Top + rows.Count * Right + 8;
+        var legendy = Top + rows.Count * (BandH + BandGap) + 8;
         ctx.DrawText(Text("▮ code change    W document version    ◆ code and documents    ┃ merge seam (from the source band)    ⚑ baseline / release    - - - linked branch", Sans, 10.5, Dim), new Point(12, legendy));
     }
 

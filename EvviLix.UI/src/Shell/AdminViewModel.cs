@@ -507,7 +507,7 @@ public sealed partial class AdminViewModel : ObservableObject
         DiscoveryToggleText = d.Config.Enabled ? "Turn off" : "Turn on";
         DiscoveryFacts.Add(new KeyValue("Shown as", d.Config.Name.Length > 0 ? d.Config.Name : "(server name)"));
         // A port of 0 stands for the default 7878, both here and in the settings form.
-        DiscoveryFacts.Add(new KeyValue("UDP port", (d.Config.Port != 0 ? d.Config.Port : 7878).ToString()));
+        DiscoveryFacts.Add(new KeyValue("UDP port", (d.Config.Port != 0 ? d.Config.Port : Discovery.DefaultPort).ToString()));
         DiscoveryFacts.Add(new KeyValue("Answers", d.Config.AnySender ? "any sender" : "local-network senders only (private, link-local, loopback)"));
         if (d.Advertised.Length > 0) DiscoveryFacts.Add(new KeyValue("Clients connect to", d.Advertised));
         DiscoveryFacts.Add(new KeyValue("Queries", $"{d.Answered:N0} answered, {d.Refused:N0} refused since start"));
@@ -532,7 +532,7 @@ public sealed partial class AdminViewModel : ObservableObject
         [
             new FormField("Discovery on", discovery.Enabled ? "true" : "false", Check: true, Hint: "answer discovery queries; off = clients must type the address"),
             new FormField("Shown as", discovery.Name, Hint: "name in the clients' list; empty = the server's own name"),
-            new FormField("UDP port", (discovery.Port != 0 ? discovery.Port : 7878).ToString(), Hint: "clients look on 7878; change only if 7878 is taken"),
+            new FormField("UDP port", (discovery.Port != 0 ? discovery.Port : Discovery.DefaultPort).ToString(), Hint: "clients look on 7878; change only if 7878 is taken"),
             new FormField("Answer any sender", discovery.AnySender ? "true" : "false", Check: true, Hint: "for networks that use public addresses internally; off = private, link-local and loopback only"),
         ]));
         if (f is null) return;
@@ -540,7 +540,7 @@ public sealed partial class AdminViewModel : ObservableObject
         // separately.
         if (!ushort.TryParse(f[2].Trim(), out var port) || port == 0) { shell.SayPublic("UDP port must be 1-65535", true); return; }
         // 7878 is stored as 0, the value that is read as the default.
-        await Server.DiscoverySave(new EvviLix.Client.DiscoveryConfig { Enabled = f[0] == "true", Name = f[1].Trim(), Port = port == 7878 ? (ushort)0 : port, AnySender = f[3] == "true" });
+        await Server.DiscoverySave(new EvviLix.Client.DiscoveryConfig { Enabled = f[0] == "true", Name = f[1].Trim(), Port = port == Discovery.DefaultPort ? (ushort)0 : port, AnySender = f[3] == "true" });
         shell.SayPublic("Network discovery settings saved", false);
         await Task.Delay(1100);
         await LoadDiscovery();

@@ -149,7 +149,7 @@ public sealed partial class ShellViewModel
         var map = await Server.Strata(Repo.Path);
         StrataMap = map;
         var merges = map.Bands.Sum(b => b.Ticks.Count(t => t.Kind == "merge"));
-        StrataHeader = $"{map.Bands.Count} branches · {map.Bands.Sum(b => b.Ticks.Count)} changes · {merges} merge seams · {Time.Utc(map.FromNs)[..LinkedTab]} → {Time.Utc(map.ToNs)[..LinkedTab]}";
+        StrataHeader = $"{map.Bands.Count} branches · {map.Bands.Sum(b => b.Ticks.Count)} changes · {merges} merge seams · {Time.Utc(map.FromNs)[..10]} → {Time.Utc(map.ToNs)[..10]}";
     }
 
     /// <summary>Change the centre tab to the Strata history map.</summary>
