@@ -94,19 +94,19 @@ public sealed partial class ShellViewModel
     /// Mount state is kept per server and user, so two accounts on one machine never share folders.
     /// </summary>
     string MountHome => Path.Combine(Path.GetDirectoryName(UiStateFile)!, "libraries", Digest(Server.BaseUrl + "\n" + User.Name));
-    string MountPreferences => Path.Combine(MountHome, "mounts.json");
+    string MountPreferencesFile => Path.Combine(MountHome, "mounts.json");
     List<MountPreference> Preferences()
-        => File.Exists(MountPreferences)
-            ? JsonSerializer.Deserialize<List<MountPreference>>(File.ReadAllText(MountPreferences)) ?? new()
+        => File.Exists(MountPreferencesFile)
+            ? JsonSerializer.Deserialize<List<MountPreference>>(File.ReadAllText(MountPreferencesFile)) ?? new()
             : new();
     void SavePreferences(List<MountPreference> items)
     {
         Directory.CreateDirectory(MountHome);
         // Writes to a uniquely named file and then moves it over mounts.json, so a crash leaves
         // either the old file or the new one, never a partial one.
-        var temporary = MountPreferences + "." + Guid.NewGuid().ToString("N");
+        var temporary = MountPreferencesFile + "." + Guid.NewGuid().ToString("N");
         File.WriteAllText(temporary, JsonSerializer.Serialize(items));
-        File.Move(temporary, MountPreferences, true);
+        File.Move(temporary, MountPreferencesFile, true);
     }
     async Task StartMounts()
     {

@@ -195,7 +195,7 @@ public sealed partial class ShellViewModel
         // document, if it belongs to this repository; then the previously traced path. Only when
         // none applies is the user asked.
         var path = SelectedFile is { IsDir: false } f ? f.Path
-            : lastDocument.Item1 == Repo.Path && lastDocument.Item2.Length > 0 ? lastDocument.Item2
+            : lastDocument.repo == Repo.Path && lastDocument.path.Length > 0 ? lastDocument.path
             : TraceDocument.Length > 0 ? TraceDocument : null;
         if (path is null)
         {

@@ -144,8 +144,8 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty, NotifyPropertyChangedFor(nameof(HasDiffSummary))]
 	private string diffSummary = "";
 	[ObservableProperty] private ToolsReport? toolsReport;
-	(string libraryPath, string path)? extLocal;
-	(FileDiff current, string revision, string path)? extRevision;
+	(string root, string path)? extLocal;
+	(FileDiff diff, string beforeTitle, string afterTitle)? extRevision;
 	DispatcherTimer? itemAgentTimer;
 
 	readonly List<KeyValue> caseAgentRows = new();
@@ -169,7 +169,7 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private string traceDocument = "";
 	[ObservableProperty] private bool traceGapsOnly;
 	Trace? lastTrace;
-	(string lib, string path) lastDocument;
+	(string repo, string path) lastDocument;
 
 	// Linked baselines
 	[ObservableProperty] private Composition? selectedComposition;
@@ -273,7 +273,7 @@ public sealed partial class ShellViewModel : ObservableObject
 	[ObservableProperty] private bool caseHasAttachments;
 
 	// Screen recordings for the selected ticket
-	readonly Dictionary<(ulong branch, ulong artifact), Avalonia.Media.Imaging.Bitmap> thumbs = new();
+	readonly Dictionary<(ulong item, ulong attachment), Avalonia.Media.Imaging.Bitmap> thumbs = new();
 	ScreenRecorder? recorder;
 	ulong recordingItem;
 	string? recordingFfmpeg;

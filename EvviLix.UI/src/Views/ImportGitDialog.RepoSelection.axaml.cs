@@ -72,7 +72,7 @@ public partial class ImportGitDialog : UserControl
         grid.Children.Add(role);
 
         // The whole grid is the checkbox content, so clicking anywhere on the row toggles
-        // IsSelected.
+        // Picked.
         var check = new CheckBox { Content = grid };
         check.Bind(CheckBox.IsCheckedProperty, new Binding("Picked"));
 

@@ -29,7 +29,7 @@ public partial class ImportGitDialog : UserControl
         }
 
         /// <summary>
-        /// Builds one editable row per repository. The row hides itself while IsIncluded is false,
+        /// Builds one editable row per repository. The row hides itself while Picked is false,
         /// so excluded repositories take no space.
         /// </summary>
         public static object TargetRow(IServiceProvider? provider)
@@ -80,7 +80,7 @@ public partial class ImportGitDialog : UserControl
             var target = new TextBox();
             grid.Children.Add(target);
             Grid.SetColumn(target, 2);
-            // TextBox.Text binds two-way by default, so edits reach TargetName without an explicit
+            // TextBox.Text binds two-way by default, so edits reach Name without an explicit
             // mode.
             target.Bind(TextBox.TextProperty, new Binding("Name"));
             if (FindResource(provider, "Mono") is FontFamily mono)
@@ -105,7 +105,7 @@ public partial class ImportGitDialog : UserControl
             error.Classes.Add("err");
             error.FontSize = 11;
             error.Bind(TextBlock.TextProperty, new Binding("Problem"));
-            // ErrorText stays bound when there is no error; only HasError decides whether it
+            // Problem stays bound when there is no error; only HasProblem decides whether it
             // shows.
             error.Bind(Visual.IsVisibleProperty, new Binding("HasProblem"));
 
@@ -113,8 +113,8 @@ public partial class ImportGitDialog : UserControl
         }
 
         /// <summary>
-        /// Builds the summary line for a repository. It also collapses when IsIncluded is false,
-        /// and its name shows ResolvedName rather than TargetName.
+        /// Builds the summary line for a repository. It also collapses when Picked is false,
+        /// and its name shows Target rather than Name.
         /// </summary>
         public static object ProgressRow(IServiceProvider? provider)
         {

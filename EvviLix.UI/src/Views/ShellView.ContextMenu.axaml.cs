@@ -72,9 +72,9 @@ public partial class ShellView : UserControl, IDialogHost
         // Many items below pass a null parameter, and their commands act on the view model's
         // selection. Selecting the clicked row first keeps those commands aimed at that row. Tree
         // items are not selected here.
-        if (row is DataGridRow row_g && row_g.FindAncestorOfType<DataGrid>() is { } grid)
+        if (row is DataGridRow gridRow && gridRow.FindAncestorOfType<DataGrid>() is { } grid)
             grid.SelectedItem = item;
-        if (row is ListBoxItem row_l && row_l.FindAncestorOfType<ListBox>() is { } list)
+        if (row is ListBoxItem listItem && listItem.FindAncestorOfType<ListBox>() is { } list)
             list.SelectedItem = item;
         var menu = new ContextMenu();
         var mb = new MenuBuilder { menu = menu, vm = Vm, view = this };
@@ -94,12 +94,12 @@ public partial class ShellView : UserControl, IDialogHost
                     || cmd == Vm.ToggleWsArchivedCommand):
                 Item(Vm.WsThreadsExpanded ? "Collapse threads" : "Expand threads",
                     Vm.ToggleWsThreadsCommand, null);
-                NavSection(ExpandCurrent(), null, BranchLinks());
+                ThreadItems(SingleWorkspaceRepo(), null, WorkspaceThreadNames());
                 break;
             case ShellViewModel when row is Button { Command: var cmd } && cmd == Vm.NavSelectServerCommand:
                 Item("Open server", Vm.NavSelectServerCommand, null);
                 Item(Vm.NavServerExpanded ? "Collapse" : "Expand", Vm.NavToggleServerCommand, null);
-                CollapseTreeItem();
+                CollapseAllItem();
                 refresh = Vm.RefreshServerTreeCommand;
                 break;
             case ShellViewModel when row is Button { Command: var cmd } && cmd == Vm.NavSelectMyWorkCommand:
@@ -113,7 +113,7 @@ public partial class ShellView : UserControl, IDialogHost
                 break;
             case WsBranchVm wt when (wt.IsThread):
                 Item("Open agent chats", Vm.OpenThreadChatsCommand, wt.Name);
-                NavSection(ExpandCurrent(), wt.Name, BranchLinks());
+                ThreadItems(SingleWorkspaceRepo(), wt.Name, WorkspaceThreadNames());
                 Copy("Copy branch name", wt.Name);
                 break;
             // The when-guard fails for other node kinds, so they fall through to the general
@@ -132,7 +132,7 @@ public partial class ShellView : UserControl, IDialogHost
                     .Where(c => c.IsThread && c.Branch != null)
                     .ToList();
                 // The repository comes from the first thread; with no threads it is null.
-                NavSection(threads.FirstOrDefault()?.Repo, null,
+                ThreadItems(threads.FirstOrDefault()?.Repo, null,
                     threads.Select(c => c.Branch!).ToList());
                 refresh = Vm.RefreshBinderNodeCommand;
                 refreshTarget = tn;
@@ -197,7 +197,7 @@ public partial class ShellView : UserControl, IDialogHost
                 // An empty repository name makes the row stand for its depot, which offers
                 // creating a repository there.
                 if (ar.Repo.Length == 0)
-                    NewRepositoryItem(ar.Depot);
+                    DepotItems(ar.Depot);
                 else
                 {
                     Item("Rename repository…", Vm.Admin.RenameRepoCommand, ar.Path);
@@ -218,7 +218,7 @@ public partial class ShellView : UserControl, IDialogHost
                         () => MenuBuilder.ToggleExpanded(navTree));
                 Item("Open", () => mb.SelectBinderNode(fn));
                 if (fn.Kind == NodeKind.Server)
-                    CollapseTreeItem();
+                    CollapseAllItem();
                 if (fn.Kind == NodeKind.Admin)
                 {
                     Item("New depot…", Vm.NewDepotCommand, null);
@@ -226,14 +226,14 @@ public partial class ShellView : UserControl, IDialogHost
                 }
                 if (fn.Kind == NodeKind.Section && fn.Section != null
                                                 && Vm.BinderSource.StartsWith("generated"))
-                    NewRepositoryItem(fn.Section.Key);
+                    DepotItems(fn.Section.Key);
                 if (fn.Repo != null)
                 {
                     if (fn.IsThread && fn.Branch != null)
                     {
                         Item("Open agent chats", Vm.OpenThreadChatsCommand, fn.Branch);
                         var siblings = Vm.ThreadSiblings(fn);
-                        NavSection(fn.Repo, fn.Branch, siblings);
+                        ThreadItems(fn.Repo, fn.Branch, siblings);
                     }
                     else if (fn.Kind == NodeKind.Branch && Vm.CanSwitchWorkspaceTo(fn))
                         Item("Switch workspace to " + fn.Branch,
@@ -427,14 +427,14 @@ public partial class ShellView : UserControl, IDialogHost
             else if (target is Action action) mb.Add(label, action);
         }
         void Copy(string label, string value) => mb.AddCopy(label, value);
-        void NavSection(string? repo, string? branch, IReadOnlyList<string> threads)
+        void ThreadItems(string? repo, string? branch, IReadOnlyList<string> threads)
         {
             if (repo != null) mb.AddThreadItems(repo, branch, threads);
         }
-        string? ExpandCurrent() => mb.SingleWorkspaceRepo();
-        List<string> BranchLinks() => mb.WorkspaceThreadNames();
-        void CollapseTreeItem() => Item("Collapse all", Vm.NavCollapseAllCommand);
-        void NewRepositoryItem(string depot) => mb.AddDepotItems(depot);
+        string? SingleWorkspaceRepo() => mb.SingleWorkspaceRepo();
+        List<string> WorkspaceThreadNames() => mb.WorkspaceThreadNames();
+        void CollapseAllItem() => Item("Collapse all", Vm.NavCollapseAllCommand);
+        void DepotItems(string depot) => mb.AddDepotItems(depot);
     }
 
     // ----------------------------------------------------------------- tour --
