@@ -294,10 +294,10 @@ internal sealed class GrokSession : IDisposable
         using var client = new GrokSession(root, emit, token, environment)
         { Checkout = summaryOnly ? null : root, Approve = summaryOnly ? null : approve };
         await client.Authenticate();
-        var exe2 = summaryOnly ? null : EvviLixExe.Find();
-        var servers = summaryOnly || exe2 is null ? Array.Empty<object>() : [new
+        var mcpExe = summaryOnly ? null : EvviLixExe.Find();
+        var servers = summaryOnly || mcpExe is null ? Array.Empty<object>() : [new
         {
-            name = "evvilix", command = exe2, args = new[] { "mcp" },
+            name = "evvilix", command = mcpExe, args = new[] { "mcp" },
             env = (environment ?? new Dictionary<string, string>()).Select(e => new { name = e.Key, value = e.Value }).ToArray(),
         }];
         var session = await client.Request("session/new", new { cwd = root, mcpServers = servers });

@@ -165,7 +165,7 @@ public sealed partial class MarkdownEditor : DockPanel
 		format.Children.Add(Separator());
 		format.Children.Add(Tool("{ }", "Code block", CodeBlock));
 		format.Children.Add(Tool("▦", "Table: Tab moves to the next cell and lines the columns up", InsertTable));
-		format.Children.Add(Tool("―", "Horizontal rule", Rule_));
+		format.Children.Add(Tool("―", "Horizontal rule", InsertRule));
 		format.Children.Add(Tool("🔗", "Link (Ctrl+K). Pasting a web address over selected text links it too.", Link));
 		wikiLinkTool = Tool("[[ ]]", "Link to a wiki page: type [[ and pick a page", WikiLink);
 		wikiLinkTool.IsVisible = false;
@@ -812,7 +812,7 @@ public sealed partial class MarkdownEditor : DockPanel
 	}
 
 	/// <summary>A rule on its own lines, with a blank line either side.</summary>
-	private void Rule_()
+	private void InsertRule()
 	{
 		var (a, b) = Selection();
 		var text = Text;

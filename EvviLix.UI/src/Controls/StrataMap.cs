@@ -171,14 +171,14 @@ public sealed class StrataMap : Control
             // change, else the gutter. Main always starts at the gutter; a
             // forked band starts no later than just right of its fork column.
             var veinX = b.Ticks.Count > 0 ? X(cols, b.Ticks[0].Change) - Step * .5
-                        : b.BaseChange is { } iota ? X(cols, iota)
+                        : b.BaseChange is { } veinBase ? X(cols, veinBase)
                         : Gutter;
             var forkX = b.Btype == "main" ? Gutter : veinX;
-            if (b.BaseChange is { } rho && b.Parent != null)
+            if (b.BaseChange is { } forkBase && b.Parent != null)
             {
                 // The +4 matches the fork line's x, so the child band reaches under the end of
                 // that line.
-                forkX = Math.Min(forkX, X(cols, rho) + 4);
+                forkX = Math.Min(forkX, X(cols, forkBase) + 4);
             }
 
             // Sized from the current bounds, not the measured size. The band is kept at least 8 px
@@ -201,9 +201,9 @@ public sealed class StrataMap : Control
         // Children are tied to their PARENT's band at the change they forked from.
         foreach (var (b, y) in rows)
         {
-            if (b.BaseChange is { } beta && b.Parent != null && yOf.TryGetValue(b.Parent, out var pm))
+            if (b.BaseChange is { } baseChange && b.Parent != null && yOf.TryGetValue(b.Parent, out var pm))
             {
-                var fx = X(cols, beta) + 4;
+                var fx = X(cols, baseChange) + 4;
                 var fp = new Pen(BandEdge(b.Btype), 1.2, new DashStyle([2, 2], 0));
                 var fr = new Point(fx, pm + BandH);   // the parent band's foot…
                 var fs = new Point(fx, y);            // …down to this band's top
@@ -296,8 +296,8 @@ public sealed class StrataMap : Control
             }
         }
 
-        var legendy = Top + rows.Count * (BandH + BandGap) + 8;
-        ctx.DrawText(Text("▮ code change    W document version    ◆ code and documents    ┃ merge seam (from the source band)    ⚑ baseline / release    - - - linked branch", Sans, 10.5, Dim), new Point(12, legendy));
+        var legendY = Top + rows.Count * (BandH + BandGap) + 8;
+        ctx.DrawText(Text("▮ code change    W document version    ◆ code and documents    ┃ merge seam (from the source band)    ⚑ baseline / release    - - - linked branch", Sans, 10.5, Dim), new Point(12, legendY));
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)

@@ -668,7 +668,7 @@ public sealed partial class AdminViewModel : ObservableObject
         if (c.MirrorTarget.Length > 0)
         {
             // The difference is taken only when the server is ahead, so it never goes below zero.
-            var lag = s.ServerChange > s.MirrorChange ? (ulong)(s.ServerChange - s.MirrorChange) : 0;
+            var lag = s.ServerChange > s.MirrorChange ? s.ServerChange - s.MirrorChange : 0;
             // Catching up is highlighted only while the mirror is off. While it is on, a lag is
             // expected to close by itself.
             MirrorFacts.Add(new KeyValue("Up to", $"change @{s.MirrorChange} of @{s.ServerChange}" + (lag > 0 ? "  ·  catching up" : "  ·  current"), lag > 0 && !c.MirrorEnabled ? Native.Signal : null));

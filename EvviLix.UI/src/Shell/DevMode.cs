@@ -112,9 +112,9 @@ public sealed class DevMode
                 // A marker missing "version" or "change" throws KeyNotFoundException, and the
                 // version then comes from the assembly instead.
                 using var doc = JsonDocument.Parse(File.ReadAllText(marker));
-                var version1 = doc.RootElement.GetProperty("version").GetString() ?? "";
+                var markerVersion = doc.RootElement.GetProperty("version").GetString() ?? "";
                 var change = doc.RootElement.GetProperty("change").GetUInt64();
-                return (version1, change);
+                return (markerVersion, change);
             }
         }
         catch (Exception e) when (e is IOException or JsonException or KeyNotFoundException or InvalidOperationException or FormatException) { }
@@ -278,10 +278,10 @@ public sealed class DevMode
 
             Begin(task, 4, "Finishing the build", 0.95);
             cancel.Token.ThrowIfCancellationRequested();
-            var ocExe = OperatingSystem.IsWindows() ? "evvilix.exe" : "evvilix";
+            var cliExe = OperatingSystem.IsWindows() ? "evvilix.exe" : "evvilix";
             // The command line is copied into the publish output so one build folder holds both
             // programs.
-            File.Copy(Path.Combine(SourceRoot, "target", "release", ocExe), Path.Combine(partial, ocExe), overwrite: true);
+            File.Copy(Path.Combine(SourceRoot, "target", "release", cliExe), Path.Combine(partial, cliExe), overwrite: true);
             var title = "";
             try
             {

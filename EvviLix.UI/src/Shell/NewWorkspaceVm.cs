@@ -187,7 +187,7 @@ public sealed partial class NewWorkspaceVm : ObservableObject
         var common = lsRows.Count == 0 ? new List<string>()
                    : lsRows.Select(r => r.Branches.AsEnumerable()).Aggregate((a, b) => a.Intersect(b)).ToList();
         // Branches the server links across repos come first, then the rest the lockstep repos share.
-        var common2 = linked.Where(l => common.Contains(l.Name)).Select(l => l.Name)
+        var orderedCommon = linked.Where(l => common.Contains(l.Name)).Select(l => l.Name)
                             .Concat(common.Where(n => linked.All(l => l.Name != n))).ToList();
         // Raised while the branch list, LockstepBranch and Name are rewritten, so
         // OnLockstepBranchChanged and OnNameChanged ignore these writes. Otherwise the name would
@@ -195,10 +195,10 @@ public sealed partial class NewWorkspaceVm : ObservableObject
         // again.
         applying = true;
         var keep = LockstepBranch; CommonBranches.Clear();
-        foreach (var b in common2) CommonBranches.Add(b);
+        foreach (var b in orderedCommon) CommonBranches.Add(b);
         // Keep the chosen branch while every lockstep repo still has it. Otherwise take the branch
         // the lockstep rows already agree on, or null when they disagree or there are none.
-        LockstepBranch = keep != null && common2.Contains(keep) ? keep
+        LockstepBranch = keep != null && orderedCommon.Contains(keep) ? keep
                        : lsRows.Select(r => r.Branch).Distinct().Count() == 1 ? lsRows[0].Branch : null;
         // With one repo the default is "user-repo". Otherwise it is "user-" plus the last folder
         // of Root, so ".../workspace/" gives "user-workspace".

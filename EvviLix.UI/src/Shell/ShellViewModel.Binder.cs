@@ -321,10 +321,10 @@ public sealed partial class ShellViewModel : ObservableObject
 
         var want = mapping?.Branch ?? node.Branch ?? node.Def?.Branch ?? "main";
         // This falls back to the first branch, or null when the repository has none.
-        var b2 = Branches.FirstOrDefault(b => b.Name == want) ?? Branches.FirstOrDefault();
+        var wantedBranch = Branches.FirstOrDefault(b => b.Name == want) ?? Branches.FirstOrDefault();
         // The assignment is made with suppressBranch set. The load then happens once, through
         // LoadAll below.
-        if (b2 != Branch) { suppressBranch = true; Branch = b2; suppressBranch = false; }
+        if (wantedBranch != Branch) { suppressBranch = true; Branch = wantedBranch; suppressBranch = false; }
 
         await LoadAll();
     }

@@ -26,9 +26,9 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>Returns null when the araxis preset's arguments were left at their default.</summary>
-    private static string? NonDefaultArgs(string given, string? preset0, string preset)
+    private static string? NonDefaultArgs(string given, string? defaultArgs, string presetId)
     {
-        if (preset == "araxis" && given.Trim() == (preset0 ?? "").Trim())
+        if (presetId == "araxis" && given.Trim() == (defaultArgs ?? "").Trim())
             return null;
         return given;
     }

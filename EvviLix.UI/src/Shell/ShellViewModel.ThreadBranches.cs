@@ -18,39 +18,39 @@ public sealed partial class ShellViewModel : ObservableObject
         // which keeps the section indexes fixed.
         var mine = lastDesk;
 
-        void Sec(string title, bool action, IEnumerable<MyWorkRowVm> rows) => MyWork.Add(new MyWorkSectionVm(title, action, rows.ToList()));
+        void AddSection(string title, bool action, IEnumerable<MyWorkRowVm> rows) => MyWork.Add(new MyWorkSectionVm(title, action, rows.ToList()));
         // Only this computer's workspaces are ours to show workspace results on; the
         // cross-workspace top lines would double every one of them.
         var mineWs = Workspaces.Where(OnThisServer).ToList();
 
-        // This must run before any Sec call, because the counts below read sections by index.
+        // This must run before any AddSection call, because the counts below read sections by index.
         MyWork.Clear();
         // Things waiting on a human, most important first.
-        Sec("Waiting for your review", true, (mine?.ToReview ?? new()).Select(r =>
+        AddSection("Waiting for your review", true, (mine?.ToReview ?? new()).Select(r =>
             new MyWorkRowVm($"R{r.Number}  {r.Title}", $"{r.Target.Repo} ▸ {r.Target.Branch} · from {r.Author}",
                 () => OpenDeskReview(new ReviewRowVm(r)))));
         // A null conflict count fails this filter, so that workspace gets no row, and the sum
         // below counts it as 0.
-        Sec("Unresolved conflicts", true, mineWs.Where(w => w.Conflicts > 0).Select(w =>
+        AddSection("Unresolved conflicts", true, mineWs.Where(w => w.Conflicts > 0).Select(w =>
             new MyWorkRowVm($"{w.Name}: {w.Conflicts} {(w.Conflicts == 1 ? "file" : "files")}", w.Root,
                 () => Guard(async () => { await OpenWorkspaceTab(w); CentreTab = PendingTab; }))));
-        Sec("Out-of-date workspaces", true, mineWs.Where(w => w.Behind > 0).Select(w =>
+        AddSection("Out-of-date workspaces", true, mineWs.Where(w => w.Behind > 0).Select(w =>
             new MyWorkRowVm($"{w.Name}: {w.Behind} {(w.Behind == 1 ? "repo" : "repos")} behind", "open the tab, then Get latest",
                 () => Guard(() => OpenWorkspaceTab(w)))));
-        Sec("Issues assigned to you", true, (mine?.Items ?? new()).Select(i =>
+        AddSection("Issues assigned to you", true, (mine?.Items ?? new()).Select(i =>
             new MyWorkRowVm($"#{i.Number}  {i.Title}", $"{i.Kind} · {i.State}{(string.IsNullOrEmpty(i.Severity) ? "" : " · " + i.Severity)}",
                 () => OpenDeskItem(new ItemRowVm(i)))));
         // Things you can choose to act on.
-        Sec("Pending changes", false, mineWs.Where(w => w.Opened > 0).Select(w =>
+        AddSection("Pending changes", false, mineWs.Where(w => w.Opened > 0).Select(w =>
             new MyWorkRowVm($"{w.Name}: {w.Opened} {(w.Opened == 1 ? "file" : "files")}", w.IsMulti ? $"{w.Mappings.Count} repos · one submit, one change" : $"{w.Repo} ▸ {w.Branch}",
                 () => Guard(async () => { await OpenWorkspaceTab(w); CentreTab = PendingTab; }))));
-        Sec("Your shelves", false, (mine?.Shelves ?? new()).Select(s =>
+        AddSection("Your shelves", false, (mine?.Shelves ?? new()).Select(s =>
             new MyWorkRowVm($"S{s.Number}  {s.Description.Split('\n')[0]}", $"{s.Repo} ▸ {s.Branch} · {s.Files.Count} files",
                 () => OpenDeskShelf(new ShelfRowVm(s)))));
-        Sec("Your review requests", false, (mine?.MyReviews ?? new()).Select(r =>
+        AddSection("Your review requests", false, (mine?.MyReviews ?? new()).Select(r =>
             new MyWorkRowVm($"R{r.Number}  {r.Title}", $"{r.State} · {r.Reviewers.Count(v => v.Vote == "approve")} of {r.Reviewers.Count} approved",
                 () => OpenDeskReview(new ReviewRowVm(r)))));
-        Sec("Your check-outs", false, (mine?.Locks ?? new()).Select(l =>
+        AddSection("Your check-outs", false, (mine?.Locks ?? new()).Select(l =>
             {
                 // A path with no '/' keeps its whole text as the row name.
                 var leaf = l.Path.Split('/');

@@ -283,13 +283,13 @@ public sealed partial class ShellViewModel : ObservableObject
         if (Workspace?.Root != root) return;
         // Folders of mappings out of lockstep. Their count feeds the subtitle and turns it to the
         // Signal brush.
-        var out2 = WsStatus.Mappings?.Where(m => m.OutOfLockstep).Select(m => m.Folder).ToList() ?? [];
+        var outOfLockstep = WsStatus.Mappings?.Where(m => m.OutOfLockstep).Select(m => m.Folder).ToList() ?? [];
         WorkspaceTitle = Workspace.Name;
         WorkspaceSubtitle = Workspace.IsMulti
             ? (Workspace.Lockstep is { } line ? "lockstep · " + line : "no lockstep") + $" · {Workspace.Mappings!.Count} repos"
-                + (out2.Count > 0 ? $" · {out2.Count} out of lockstep" : "")
+                + (outOfLockstep.Count > 0 ? $" · {outOfLockstep.Count} out of lockstep" : "")
             : Workspace.Repo + " ▸ " + Workspace.Branch;
-        WorkspaceSubtitleBrush = out2.Count > 0 ? Native.Signal : Native.Dim;
+        WorkspaceSubtitleBrush = outOfLockstep.Count > 0 ? Native.Signal : Native.Dim;
         // A workspace mid-switch can hold a per-repo version not yet on this branch.
         var shown = WsStatus.Mappings is { } pm ? pm.Where(x => x.Pin is null).Select(x => x.SyncedChange).Max() ?? WsStatus.SyncedChange : WsStatus.SyncedChange;
         StatusWorkspace = $"Workspace {Workspace.Name} · " + (shown is { } sc ? $"have @{sc}" : "empty");

@@ -202,7 +202,7 @@ public sealed partial class AgentChatWindow : Window
         Mode();
         Refresh();
         session.Changed += Changed;
-        Opened += (_, _) => (chat.DocumentMode ? editor.Source : (Control)message).Focus();
+        Opened += (_, _) => (chat.DocumentMode ? editor.Source : message).Focus();
         Closed += (_, _) =>
         {
             session.Changed -= Changed;
@@ -848,7 +848,7 @@ public sealed partial class AgentChatWindow : Window
         var counts = new Dictionary<string, int>();
         foreach (var step in steps)
         {
-            var kind = Describe(step).Item1;
+            var kind = Describe(step).verb;
             // "Created" merges with "Edited", and "Searched" is counted as "Ran N searches".
             // Fetches, results and unknown tools fall under "Used N tool calls".
             var noun = kind switch { "Ran" => "command", "Edited" or "Created" => "file", "Read" => "file", "Searched" => "search", "Asked:" => "approval", _ => "tool call" };
