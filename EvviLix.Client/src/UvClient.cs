@@ -31,7 +31,7 @@ public sealed record ServerStatus(
         .Select(c => c[1].GetInt64()).FirstOrDefault();
 }
 
-/// <summary>One repository's many-to-one storage usage (#2572).</summary>
+/// <summary>One repository's many-to-one storage usage.</summary>
 public sealed record RepoUsage(
     string Path, ulong Branches, ulong Changes,
     /// <summary>Bytes of object data before deduplication.</summary>

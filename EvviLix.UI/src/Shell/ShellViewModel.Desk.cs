@@ -87,7 +87,7 @@ public sealed partial class ShellViewModel
     [RelayCommand]
     private Task RefreshDesk() => Guard(LoadDesk);
 
-    // -- M5.5 · reviews and shelves (Chapter 25) ----------------------------
+    // -- reviews and shelves (Chapter 25) ---------------------------------
 
     /// <summary>Selects the binder entry of the repository a Desk entry belongs to
     /// (Chapter 25); the pending review or shelf opens when the repository loads.</summary>
