@@ -14,8 +14,8 @@ public partial class ImportGitDialog : UserControl
     private static class RowTemplates
     {
         public static Control BuildSourceRow() => BuildRepoRow();
-        public static Control BuildTargetRow() => (Control)RowBuilders.TargetRow(null);
-        public static Control BuildProgressRow() => (Control)RowBuilders.ProgressRow(null);
+        public static Control BuildTargetRow() => RowBuilders.TargetRow(null);
+        public static Control BuildProgressRow() => RowBuilders.ProgressRow(null);
     }
 
     private partial class RowBuilders
@@ -32,7 +32,7 @@ public partial class ImportGitDialog : UserControl
         /// Builds one editable row per repository. The row hides itself while Picked is false,
         /// so excluded repositories take no space.
         /// </summary>
-        public static object TargetRow(IServiceProvider? provider)
+        public static Control TargetRow(IServiceProvider? provider)
         {
             var row = new Border();
             // If the resource is missing or of another type, the row keeps no border brush, so the
@@ -116,7 +116,7 @@ public partial class ImportGitDialog : UserControl
         /// Builds the summary line for a repository. It also collapses when Picked is false,
         /// and its name shows Target rather than Name.
         /// </summary>
-        public static object ProgressRow(IServiceProvider? provider)
+        public static Control ProgressRow(IServiceProvider? provider)
         {
             var grid = new Grid
             {
