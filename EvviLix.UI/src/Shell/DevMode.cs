@@ -295,8 +295,7 @@ public sealed class DevMode
             var markerJson = JsonSerializer.Serialize(new { version, change, title, built = DateTime.UtcNow });
             await File.WriteAllTextAsync(markerFile, markerJson);
             var folder = Path.Combine(BuildsRoot, $"{version}-{change}");
-            var isRunning = string.Equals(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar),
-                Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+            var isRunning = IsRunningBuild(folder);
             if (!isRunning && Directory.Exists(folder)) Directory.Delete(folder, true);
             // The marker is written before the move, so a folder named version-change always holds
             // a finished build. For example, 1.4.2 at change 318 becomes "1.4.2-318".
@@ -401,9 +400,13 @@ public sealed class DevMode
         if (p.ExitCode != 0) { await Task.Delay(100); throw new EvviLixException("failed", $"{Path.GetFileNameWithoutExtension(exe)} exited with code {p.ExitCode}: {task.Detail}"); }
     }
 
+    /// True when folder is the build this process runs from.
+    private static bool IsRunningBuild(string folder) =>
+        string.Equals(Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar),
+            Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+
     private static void Prune()
     {
-        var running = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
         var builds = Directory.GetDirectories(BuildsRoot)
             .Select(d => (Path: d, m: Regex.Match(Path.GetFileName(d), @"^\d+\.\d+\.\d+-(\d+)$")))
             .Where(b => b.m.Success)
@@ -413,7 +416,7 @@ public sealed class DevMode
         {
             // The build this process runs from is never deleted, even when it falls outside the
             // newest three.
-            if (string.Equals(Path.GetFullPath(b.Path).TrimEnd(Path.DirectorySeparatorChar), running, StringComparison.OrdinalIgnoreCase)) continue;
+            if (IsRunningBuild(b.Path)) continue;
             try { Directory.Delete(b.Path, true); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
