@@ -27,9 +27,9 @@ public partial class AdminViewModel
     /// These collections are get-only, so refresh them by changing their items, because the view
     /// keeps the same instance.
     /// </summary>
-    public ObservableCollection<KeyValue> Facts { get; } = null!;
-    public ObservableCollection<KeyValue> Counts { get; } = null!;
-    public ObservableCollection<KeyValue> Storage { get; } = null!;
+    public ObservableCollection<KeyValue> Facts { get; } = new();
+    public ObservableCollection<KeyValue> Counts { get; } = new();
+    public ObservableCollection<KeyValue> Storage { get; } = new();
     public string DiscoveryToggleText { get; set; } = "";
     public IAsyncRelayCommand ToggleDiscoveryCommand { get; } = null!;
     public bool DiscoveryKnown { get; set; }
@@ -37,7 +37,7 @@ public partial class AdminViewModel
     public string DiscoveryState { get; set; } = "";
     public IBrush DiscoveryBrush { get; set; } = null!;
     public string DiscoveryDetail { get; set; } = "";
-    public ObservableCollection<KeyValue> DiscoveryFacts { get; } = null!;
+    public ObservableCollection<KeyValue> DiscoveryFacts { get; } = new();
     /// <summary>
     /// Local server root and listen address, with an accompanying note.
     /// </summary>
