@@ -30,11 +30,13 @@ public sealed class StandIn : IDisposable
         throw new InvalidOperationException("the stand-in did not start: " + serve.StandardError.ReadToEnd());
     }
 
-    /// <summary>Signs in as the Connect window does: trust on first use, then hello and login.</summary>
-    public async Task<(ServerClient Server, Hello Hello)> SignIn(string user = User, string password = Password)
+    /// <summary>Signs in as the Connect window does: trust on first use, then hello and login; <paramref name="through"/>
+    /// may wrap the connection.</summary>
+    public async Task<(ServerClient Server, Hello Hello)> SignIn(string user = User, string password = Password,
+        Func<HttpMessageHandler, HttpMessageHandler>? through = null)
     {
         var trust = new ServerTrust(new Uri(Url));
-        var server = new ServerClient(Url, trust.Handler());
+        var server = new ServerClient(Url, through is null ? trust.Handler() : through(trust.Handler()));
         Hello hello;
         using (await HoldPins())
         {

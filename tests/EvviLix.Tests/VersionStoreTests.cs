@@ -123,6 +123,64 @@ public class VersionStoreTests
         Assert.Equal("//kestrel/spare", program.Children[1].Children.Single().Repo);
     }
 
+    /// <summary>Holds the server's replies to one API path until released, as a slow server does.</summary>
+    sealed class Slow(HttpMessageHandler inner, string path) : DelegatingHandler(inner)
+    {
+        public readonly TaskCompletionSource Reached = new(), Released = new(), Passed = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            var reply = await base.SendAsync(request, token);
+            if (request.RequestUri!.AbsolutePath.EndsWith(path) && !Released.Task.IsCompleted)
+            {
+                Reached.TrySetResult();
+                await Released.Task;
+                Passed.TrySetResult();
+            }
+            return reply;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TheDocumentsARepositoryImplementsAreListedForThatRepositoryAlone()
+    {
+        using var s = new StandIn();
+        var slow = default(Slow);
+        var (server, hello) = await s.SignIn(through: inner => slow = new Slow(inner, "/docs/versions"));
+        await server.DepotCreate("kestrel", "");
+        await server.RepoCreate("//kestrel/flight-ctl");
+        await server.RepoCreate("//kestrel/spare");
+        var vm = new ShellViewModel(server, hello);
+        await vm.Start();
+        var ws = await vm.Agent.WorkspaceCreate(Directory.CreateTempSubdirectory("evvilix-ws").FullName, s.Url, "//kestrel/flight-ctl", "main", "b");
+        File.WriteAllText(Path.Combine(ws.Root, "binder.toml"), """
+            [binder]
+            [[section.avionics.node]]
+            path = "//kestrel/flight-ctl"
+            implements = ["//kestrel/spare/spec.md", "//kestrel/spare/icd.md"]
+            [[section.avionics.node]]
+            path = "//kestrel/spare"
+            """);
+        await vm.Agent.Add(ws.Root, ["binder.toml"]);
+        await vm.Agent.Submit(ws.Root, "binder");
+        await vm.Start();
+        BinderNodeVm Node(string repo) => Waits.Flatten(vm.Binder).First(n => n.Kind == NodeKind.Repo && n.Repo == repo);
+
+        // flight-ctl's documents are still loading when spare, which implements none, is opened.
+        vm.SelectedNode = Node("//kestrel/flight-ctl");
+        await slow!.Reached.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        vm.SelectedNode = Node("//kestrel/spare");
+        await Waits.Until(() => vm.Repo?.Path == "//kestrel/spare" && vm.BoundTitle.Length == 0 && !vm.Busy, vm);
+        slow.Released.SetResult();
+        await slow.Passed.Task;
+        await Task.Delay(1000);
+        Assert.Empty(vm.Bound);
+
+        vm.SelectedNode = Node("//kestrel/flight-ctl");
+        await Waits.Until(() => vm.Bound.Count == 2, vm);
+        Assert.Equal(["spec.md", "icd.md"], vm.Bound.Select(b => b.Name));
+    }
+
     [Fact]
     public void BinderFileParsing()
     {

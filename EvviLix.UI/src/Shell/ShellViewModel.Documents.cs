@@ -149,8 +149,13 @@ public sealed partial class ShellViewModel : ObservableObject
     SectionInfo.Add(new("Binder", BinderSource));
   }
 
+  private int boundRequest;
+
   void ShowBound()
   {
+    // Each call bumps boundRequest, so a load still awaiting the server for an earlier selection
+    // drops its rows instead of adding them to the list cleared here.
+    var request = ++boundRequest;
     Bound.Clear();
     BoundTitle = "";
     // HasBound is raised even on this early exit so the view drops the rows cleared above.
@@ -170,6 +175,7 @@ public sealed partial class ShellViewModel : ObservableObject
           try
           {
             var versions = await Server.DocVersions(lib, "main", path);
+            if (request != boundRequest) return;
             // The first entry counts as the working version and the first published entry as the
             // issued one. The row is flagged with Signal when nothing is issued or the two differ.
             var working = versions.FirstOrDefault();
@@ -180,7 +186,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 : "Working " + working!.Version + ", issued " + issued.Version,
               issued is null || working != issued ? Native.Signal : Native.Ok));
           }
-          catch (EvviLixException) { Bound.Add(new(System.IO.Path.GetFileName(path), "word", "—", "Not found", Native.Error)); }
+          catch (EvviLixException) { if (request != boundRequest) return; Bound.Add(new(System.IO.Path.GetFileName(path), "word", "—", "Not found", Native.Error)); }
         }
         // Raised again here because the list fills after the synchronous raise at the end of
         // ShowBound has already run.
@@ -204,6 +210,7 @@ public sealed partial class ShellViewModel : ObservableObject
           foreach (var user in users)
           {
             var branches = await Server.Branches(RepoOf(user.Path));
+            if (request != boundRequest) return;
             foreach (var branch in branches)
               Bound.Add(new(user.Title + " " + branch.Name, "repo",
                 branch.HeadChange is { } b ? $"@{b}" : "—",
