@@ -9,9 +9,10 @@ namespace EvviLix.Tests;
 public class VersionStoreTests
 {
     /// <summary>A started workbench whose forms are answered by title.</summary>
-    static async Task<ShellViewModel> Workbench(StandIn s, Dictionary<string, string[]> answers)
+    static async Task<ShellViewModel> Workbench(StandIn s, Dictionary<string, string[]> answers,
+        Func<HttpMessageHandler, HttpMessageHandler>? through = null)
     {
-        var (server, hello) = await s.SignIn();
+        var (server, hello) = await s.SignIn(through: through);
         var vm = new ShellViewModel(server, hello) { Ask = spec => Task.FromResult(answers.GetValueOrDefault(spec.Title)) };
         await vm.Start();
         return vm;
@@ -146,12 +147,10 @@ public class VersionStoreTests
     {
         using var s = new StandIn();
         var slow = default(Slow);
-        var (server, hello) = await s.SignIn(through: inner => slow = new Slow(inner, "/docs/versions"));
-        await server.DepotCreate("kestrel", "");
-        await server.RepoCreate("//kestrel/flight-ctl");
-        await server.RepoCreate("//kestrel/spare");
-        var vm = new ShellViewModel(server, hello);
-        await vm.Start();
+        var vm = await Workbench(s, [], inner => slow = new Slow(inner, "/docs/versions"));
+        await vm.Server.DepotCreate("kestrel", "");
+        await vm.Server.RepoCreate("//kestrel/flight-ctl");
+        await vm.Server.RepoCreate("//kestrel/spare");
         var ws = await vm.Agent.WorkspaceCreate(Directory.CreateTempSubdirectory("evvilix-ws").FullName, s.Url, "//kestrel/flight-ctl", "main", "b");
         File.WriteAllText(Path.Combine(ws.Root, "binder.toml"), """
             [binder]
