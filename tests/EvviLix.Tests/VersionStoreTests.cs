@@ -100,24 +100,31 @@ public class VersionStoreTests
         Assert.Contains((await vm.Agent.Status(b.Root)).Conflicts, c => c.Path == "main.c");
     }
 
+    /// <summary>The kestrel depot with flight-ctl and spare, <paramref name="binder"/> submitted as flight-ctl's
+    /// binder.toml, and the workbench started again to read it.</summary>
+    static async Task Kestrel(ShellViewModel vm, StandIn s, string binder)
+    {
+        await vm.Server.DepotCreate("kestrel", "");
+        await vm.Server.RepoCreate("//kestrel/flight-ctl");
+        await vm.Server.RepoCreate("//kestrel/spare");
+        var ws = await vm.Agent.WorkspaceCreate(Directory.CreateTempSubdirectory("evvilix-ws").FullName, s.Url, "//kestrel/flight-ctl", "main", "b");
+        File.WriteAllText(Path.Combine(ws.Root, "binder.toml"), binder);
+        await vm.Agent.Add(ws.Root, ["binder.toml"]);
+        await vm.Agent.Submit(ws.Root, "binder");
+        await vm.Start();
+    }
+
     [AvaloniaFact]
     public async Task ABinderTomlInARepositoryShapesTheTree()
     {
         using var s = new StandIn();
         var vm = await Workbench(s, []);
-        await vm.Server.DepotCreate("kestrel", "");
-        await vm.Server.RepoCreate("//kestrel/flight-ctl");
-        await vm.Server.RepoCreate("//kestrel/spare");
-        var ws = await vm.Agent.WorkspaceCreate(Directory.CreateTempSubdirectory("evvilix-ws").FullName, s.Url, "//kestrel/flight-ctl", "main", "b");
-        File.WriteAllText(Path.Combine(ws.Root, "binder.toml"), """
+        await Kestrel(vm, s, """
             [binder]
             title = "Kestrel"
             [[section.avionics.node]]
             path = "//kestrel/flight-ctl"
             """);
-        await vm.Agent.Add(ws.Root, ["binder.toml"]);
-        await vm.Agent.Submit(ws.Root, "binder");
-        await vm.Start();
         Assert.Equal("Kestrel", vm.BinderTitle);
         var program = vm.Binder.Single(n => n.Kind == NodeKind.Program);
         Assert.Equal(["Avionics", "Not in binder"], program.Children.Select(c => c.Title));
@@ -148,11 +155,7 @@ public class VersionStoreTests
         using var s = new StandIn();
         var slow = default(Slow);
         var vm = await Workbench(s, [], inner => slow = new Slow(inner, "/docs/versions"));
-        await vm.Server.DepotCreate("kestrel", "");
-        await vm.Server.RepoCreate("//kestrel/flight-ctl");
-        await vm.Server.RepoCreate("//kestrel/spare");
-        var ws = await vm.Agent.WorkspaceCreate(Directory.CreateTempSubdirectory("evvilix-ws").FullName, s.Url, "//kestrel/flight-ctl", "main", "b");
-        File.WriteAllText(Path.Combine(ws.Root, "binder.toml"), """
+        await Kestrel(vm, s, """
             [binder]
             [[section.avionics.node]]
             path = "//kestrel/flight-ctl"
@@ -160,9 +163,6 @@ public class VersionStoreTests
             [[section.avionics.node]]
             path = "//kestrel/spare"
             """);
-        await vm.Agent.Add(ws.Root, ["binder.toml"]);
-        await vm.Agent.Submit(ws.Root, "binder");
-        await vm.Start();
         BinderNodeVm Node(string repo) => Waits.Flatten(vm.Binder).First(n => n.Kind == NodeKind.Repo && n.Repo == repo);
 
         // flight-ctl's documents are still loading when spare, which implements none, is opened.
